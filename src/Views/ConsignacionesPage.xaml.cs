@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using VelnoTo.Droid.Models;
+using VelnoTo.Droid.Services;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace VelnoTo.Droid.Views
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ConsignacionesPage : ContentPage
+    {
+		int _idTurno;
+        bool canClick = true;
+
+        string _ip = "";
+        string _user = "";
+        string _pass = "";
+
+        public ConsignacionesPage ()
+		{
+			InitializeComponent ();
+
+            if (Application.Current.Properties.ContainsKey("DireccionIp"))
+            {
+                _ip = Convert.ToString(Application.Current.Properties["DireccionIp"]);
+            }
+
+            if (Application.Current.Properties.ContainsKey("UsuarioBD"))
+            {
+                _user = Convert.ToString(Application.Current.Properties["UsuarioBD"]);
+            }
+
+            if (Application.Current.Properties.ContainsKey("PasswordBD"))
+            {
+                _pass = Convert.ToString(Application.Current.Properties["PasswordBD"]);
+            }
+
+            // IdTurno and Vendedor are read without a ContainsKey check, unlike the connection
+            // settings, so the page needs both keys to be set before it is built.
+            _idTurno = Convert.ToInt32(Application.Current.Properties["IdTurno"]);
+            txtTurno.Text = _idTurno.ToString();
+            txtNombre.Text = Application.Current.Properties["Vendedor"].ToString();
+
+            Mostraronsignaciones();
+
+            if (Device.Idiom == TargetIdiom.Phone)
+            {
+                btn_Ok.Image = "POk.png";
+            }
+            else
+            {
+                btn_Ok.Image = "TOk.png";
+            }
+        }
+
+        /// <summary>
+        /// Recounts from the service each time; with no deposits the count shows 0 and the total
+        /// shows zero in the current culture's currency format.
+        /// </summary>
+        private void Mostraronsignaciones()
+        {
+            int _cont = 0;
+            double _total = 0.0;
+            ConsignacionesService _consignacionServicios = new ConsignacionesService(_ip, _user, _pass);
+            List<ConsignacionModel> _consignaciones = _consignacionServicios.ObternerConsignacionesByIdTurno(_idTurno);
+
+            foreach (ConsignacionModel item in _consignaciones)
+            {
+                _cont = _cont + 1;
+                _total = _total + item.Valor;
+            }
+
+            txtNoConsignaciones.Text = _cont.ToString();
+            txtTotalConsignado.Text = _total.ToString("c", NumberFormatInfo.CurrentInfo);
+        }
+
+        private async void click_Ok(Object sender,EventArgs args)
+        {
+            if (canClick)
+            {
+                // The flag is cleared before the first await, so a second tap while an alert or
+                // service call is pending skips the whole body instead of inserting a duplicate
+                // deposit.
+                canClick = false;
+
+                // Only these exact strings are rejected here; other text that double.Parse cannot
+                // read (for example "1,2,3" or "abc") reaches the parse below and throws.
+                if (string.IsNullOrWhiteSpace(txtConsignar.Text) || txtConsignar.Text == "0" || txtConsignar.Text == "." || txtConsignar.Text == "-")
+                {
+                    await DisplayAlert("Informacion", "Ingrese valor a consignar", "OK");
+                }
+                else
+                {
+                    FormaPagoService formaPagoService = new FormaPagoService(_ip, _user, _pass);
+                    // The shift is checked on each tap rather than once at load, because it may
+                    // have been closed after the page opened.
+                    if (formaPagoService.ValidarTurnoAbierto(_idTurno) == true)
+                    {
+                        ConsignacionModel consignacionModel = new ConsignacionModel()
+                        {
+                            IdTurno = _idTurno,
+                            Valor = double.Parse(txtConsignar.Text),
+                            Fecha = DateTime.Now
+                        };
+
+                        ConsignacionesService _consignacionesService = new ConsignacionesService(_ip, _user, _pass);
+                        if (_consignacionesService.InsertarConsignacion(consignacionModel) == true)
+                        {
+                            await DisplayAlert("Informacion", "Operacion realizada correctamente", "OK");
+                            // Closes the page, which is expected to have been pushed modally.
+                            Navigation.PopModalAsync();
+                        }
+                        else
+                        {
+                            await DisplayAlert("Error", "No fue posible realizar la consignacion", "OK");
+                        }
+
+                    }
+                    else
+                    {
+                        await DisplayAlert("Error", "El turno ya se encuentra cerrado, no es posible realizar consignaciones", "OK");
+                    }
+                }
+            }                
+            // Runs on every path, including after a rejected input or failed insert, so the button
+            // works again once the alert is dismissed.
+            canClick = true;
+        }
+
+    }
+}
