@@ -1,9 +1,5 @@
 using Android.App;
-using Android.Content;
 using Android.OS;
-using Android.Runtime;
-using Android.Views;
-using Android.Widget;
 
 using Xamarin;
 using Xamarin.Forms.Platform.Android;

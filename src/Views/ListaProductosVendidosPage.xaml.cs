@@ -1,9 +1,4 @@
 using System;
-using Android.Content;
-using Android.OS;
-using Android.Runtime;
-using Android.Views;
-using Android.Widget;
 using VelnoTo.Droid.Services;
 using VelnoTo.Droid.Models;
 using Xamarin.Forms;

@@ -1,0 +1,7 @@
+namespace VelnoTo.Droid.Models
+{
+    public class CanastaConfiguracionModel
+    {
+        public string Valor { get; set; }
+    }
+}

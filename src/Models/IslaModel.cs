@@ -1,0 +1,7 @@
+namespace VelnoTo.Droid.Models
+{
+    public class IslaModel
+    {
+        public int NumeroIsla { get; set; }
+    }
+}
