@@ -182,7 +182,7 @@ namespace VelnoTo.Droid.Views
                     VendedorIslaModel vendedorIslaModel = App._VendedorIslaModel;
 
                     /* Verificar que la sesion de telvavio plus contenga una sesion abierta asociada al turno (isla) */
-                    SesionVelnoToModel sesionVelnoToModel = sesionVelnoToService.ValidarSesionAbierta(usuario, password, out mensaje, idEquipo);
+                    SesionVelnoToModel sesionVelnoToModel = sesionVelnoToService.ValidarSesionAbierta(usuario, password, ref mensaje, idEquipo);
 
                     // Closes the session by the id returned from the open-session check. The login
                     // page is shown only if the close succeeds.
