@@ -161,10 +161,10 @@ namespace VelnoTo.Droid.Views
 
             if (existeProducto)
             {
-                // On a duplicate Codigo, Cantidad is replaced by the incoming value, not added to
-                // it. Every other field of the existing line, PrecioVenta included, stays as it
-                // was. For example, an existing Cantidad of 2 with an incoming 3 becomes 3.
-                _listaProductoCanastaModel.First(d => d.Codigo == productoCanasta.Codigo).Cantidad = productoCanasta.Cantidad;
+                // On a duplicate Codigo, the incoming line replaces the existing one, so Cantidad
+                // and PrecioVenta are the new ones, not added to the old. For example, an existing
+                // Cantidad of 2 with an incoming 3 becomes 3, priced for 3 units.
+                _listaProductoCanastaModel[_listaProductoCanastaModel.FindIndex(d => d.Codigo == productoCanasta.Codigo)] = productoCanasta;
                 // List<T> raises no change notifications, so the ItemsSource is cleared and
                 // reassigned to make the ListView redraw the changed row.
                 lsvProductos.ItemsSource = null;
@@ -950,7 +950,7 @@ namespace VelnoTo.Droid.Views
                                                                                             detalleTransaccionModel.TotalRegistrado =
                                                                                                 Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2) + productoCanastaModel1.PrecioVenta;
                                                                                             detalleTransaccionModel.Impuesto =
-                                                                                                Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 3);
+                                                                                                Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2);
                                                                                             detalleTransaccionModel.Base = productoCanastaModel1.PrecioVenta;
                                                                                             detalleTransaccionModel.IdTransaccion = idTransaccion;
                                                                                             detalleTransaccionModel.IdProductoCanasta = productoCanastaModel1.Id;
