@@ -1,0 +1,135 @@
+// The station for a test: a fresh copy of the sample database behind the SQL Server stand-in, the
+// TEFCloud stand-in, the app's saved settings, and the app started through MainActivity as the
+// launcher does, driven on the console screen.
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using SqlServerStub;
+using TEFCloudStub;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VelnoTo.Droid.Tests
+{
+    public sealed class Estacion : IDisposable
+    {
+        const string Login = "velnoto", Password = "Velnoto.2026";
+        static readonly string Schema = Path.Combine(AppContext.BaseDirectory, "schema.sql");
+        static readonly string Plantilla = CrearPlantilla();
+        // One port for the whole run: ListaProductosPage is a single instance that keeps the
+        // connection it read first.
+        static readonly int PuertoSql = PuertoLibre();
+
+        readonly string _carpeta = Path.Combine(Path.GetTempPath(), "velnoto-" + Guid.NewGuid().ToString("N"));
+        readonly TdsServer _sql;
+        readonly TefCloudServer _tef;
+
+        public ConsoleScreen Pantalla { get; private set; }
+
+        public Estacion(bool impuestoIncluido = false, bool impresoraFiscal = false, string passwordBD = Password, string terminal = "0012345678;estacion;tef2026", bool configurada = true)
+        {
+            foreach (string archivo in Directory.GetFiles(Plantilla))
+            {
+                Directory.CreateDirectory(Path.Combine(_carpeta, "sql"));
+                File.Copy(archivo, Path.Combine(_carpeta, "sql", Path.GetFileName(archivo)));
+            }
+            SqlConnection.ClearAllPools();
+            _sql = new TdsServer(Path.Combine(_carpeta, "sql"), Schema, Login, Password);
+            _sql.Start(PuertoSql);
+            string[] credenciales = terminal.Split(';');
+            _tef = new TefCloudServer(credenciales[0], credenciales[1], credenciales[2]);
+            _tef.Start(0);
+
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _carpeta);
+            if (configurada)
+            {
+                Directory.CreateDirectory(Path.Combine(_carpeta, "VelnoTo.Droid"));
+                File.WriteAllText(Path.Combine(_carpeta, "VelnoTo.Droid", "properties.json"), JsonSerializer.Serialize(new Dictionary<string, object>
+                {
+                    ["DireccionIp"] = DireccionIp,
+                    ["UsuarioBD"] = Login,
+                    ["PasswordBD"] = passwordBD,
+                    ["Moneda"] = "$",
+                    ["UrlTEFCloud"] = _tef.Url,
+                    ["Impuesto"] = impuestoIncluido,
+                    ["ImpresoraFiscal"] = impresoraFiscal
+                }));
+            }
+        }
+
+        public string DireccionIp => "127.0.0.1," + PuertoSql;
+
+        /// <summary>
+        /// Starts the app as the launcher does, as a new process would (no one logged in), and feeds
+        /// it these lines; returns what the screen printed.
+        /// </summary>
+        public string Ejecutar(params string[] lineas)
+        {
+            App.IsUserLoggedIn = false;
+            var salida = new StringWriter();
+            Pantalla = new ConsoleScreen(new StringReader(string.Join("\n", lineas) + "\n"), salida);
+            Pantalla.Run(() => new MainActivity().PerformCreate(null));
+            return salida.ToString();
+        }
+
+        public object Valor(string sql)
+        {
+            using (var conexion = new SqlConnection("data source=" + DireccionIp + ";user id=" + Login + ";password=" + Password))
+            {
+                conexion.Open();
+                return new SqlCommand(sql, conexion).ExecuteScalar();
+            }
+        }
+
+        public static string[] Vendedor(string usuario, string password, params string[] despues)
+        {
+            return new[] { "set UsuarioEntry " + usuario, "set PasswordEntry " + password, "tap btn_Ok" }.Concat(despues).ToArray();
+        }
+
+        /// <summary>The seller juan on island 1, then in the basket.</summary>
+        public static string[] Canasta(params string[] despues)
+        {
+            return Vendedor("juan", "1234", "answer OK", "tap btn_VentaCanasta", "answer OK").Concat(despues).ToArray();
+        }
+
+        public static string[] Producto(string codigo, int cantidad)
+        {
+            return new[] { "tap BtnAgregar", "set CodigoProductoEntry " + codigo, "set CantidadEntry " + cantidad, "tap btn_Buscar", "tap btnGuardar", "answer OK" };
+        }
+
+        public void Dispose()
+        {
+            _sql.Dispose();
+            _tef.Dispose();
+            SqlConnection.ClearAllPools();
+            Directory.Delete(_carpeta, true);
+        }
+
+        static string CrearPlantilla()
+        {
+            string carpeta = Path.Combine(Path.GetTempPath(), "velnoto-plantilla-" + Guid.NewGuid().ToString("N"));
+            using (var servidor = new TdsServer(carpeta, Schema, Login, Password))
+            {
+                servidor.Start(0);
+                servidor.LoadData(Path.Combine(AppContext.BaseDirectory, "sample.sql"));
+            }
+            return carpeta;
+        }
+
+        static int PuertoLibre()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int puerto = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return puerto;
+        }
+    }
+}
