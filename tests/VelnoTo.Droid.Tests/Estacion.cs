@@ -6,11 +6,11 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using SqlServerStub;
 using TEFCloudStub;
+using VelnoTo.Droid.Views;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 
@@ -23,9 +23,6 @@ namespace VelnoTo.Droid.Tests
         const string Login = "velnoto", Password = "Velnoto.2026";
         static readonly string Schema = Path.Combine(AppContext.BaseDirectory, "schema.sql");
         static readonly string Plantilla = CrearPlantilla();
-        // One port for the whole run: ListaProductosPage is a single instance that keeps the
-        // connection it read first.
-        static readonly int PuertoSql = PuertoLibre();
 
         readonly string _carpeta = Path.Combine(Path.GetTempPath(), "velnoto-" + Guid.NewGuid().ToString("N"));
         readonly TdsServer _sql;
@@ -40,9 +37,8 @@ namespace VelnoTo.Droid.Tests
                 Directory.CreateDirectory(Path.Combine(_carpeta, "sql"));
                 File.Copy(archivo, Path.Combine(_carpeta, "sql", Path.GetFileName(archivo)));
             }
-            SqlConnection.ClearAllPools();
             _sql = new TdsServer(Path.Combine(_carpeta, "sql"), Schema, Login, Password);
-            _sql.Start(PuertoSql);
+            _sql.Start(0);
             string[] credenciales = terminal.Split(';');
             _tef = new TefCloudServer(credenciales[0], credenciales[1], credenciales[2]);
             _tef.Start(0);
@@ -64,15 +60,16 @@ namespace VelnoTo.Droid.Tests
             }
         }
 
-        public string DireccionIp => "127.0.0.1," + PuertoSql;
+        public string DireccionIp => "127.0.0.1," + _sql.Port;
 
         /// <summary>
-        /// Starts the app as the launcher does, as a new process would (no one logged in), and feeds
-        /// it these lines; returns what the screen printed.
+        /// Starts the app as the launcher does, in the state of a new process (no one logged in, no
+        /// basket page yet), and feeds it these lines; returns what the screen printed.
         /// </summary>
         public string Ejecutar(params string[] lineas)
         {
             App.IsUserLoggedIn = false;
+            typeof(ListaProductosPage).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             var salida = new StringWriter();
             Pantalla = new ConsoleScreen(new StringReader(string.Join("\n", lineas) + "\n"), salida);
             Pantalla.Run(() => new MainActivity().PerformCreate(null));
@@ -108,7 +105,6 @@ namespace VelnoTo.Droid.Tests
         {
             _sql.Dispose();
             _tef.Dispose();
-            SqlConnection.ClearAllPools();
             Directory.Delete(_carpeta, true);
         }
 
@@ -121,15 +117,6 @@ namespace VelnoTo.Droid.Tests
                 servidor.LoadData(Path.Combine(AppContext.BaseDirectory, "sample.sql"));
             }
             return carpeta;
-        }
-
-        static int PuertoLibre()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int puerto = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return puerto;
         }
     }
 }
