@@ -116,6 +116,7 @@ namespace VelnoTo.Droid.Tests
                 servidor.Start(0);
                 servidor.LoadData(Path.Combine(AppContext.BaseDirectory, "sample.sql"));
             }
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) => Directory.Delete(carpeta, true);
             return carpeta;
         }
     }

@@ -1,0 +1,139 @@
+// The seller's menu jobs, run on the console screen as the seller juan (island 1, shift 1).
+using System.Linq;
+using VelnoTo.Droid.Views;
+using Xunit;
+
+namespace VelnoTo.Droid.Tests
+{
+    public class MenuTests
+    {
+        static string[] Menu(params string[] despues) => Estacion.Vendedor("juan", "1234", "answer OK").Concat(despues).ToArray();
+
+        /// <summary>A cash sale of one water (2380 with tax) at position 1: invoice 1001.</summary>
+        static string[] VentaDeUnAgua() => Estacion.Canasta(Estacion.Producto("7701", 1).Concat(new[]
+        {
+            "tap BtnFinVenta", "answer OK", "answer Pedro", "answer 1", "answer 1", "answer OK"
+        }).ToArray());
+
+        [Fact]
+        public void BusquedaProducto_MuestraElProductoDeLaIslaOAvisaQueNoEsta()
+        {
+            using (var estacion = new Estacion())
+            {
+                string salida = estacion.Ejecutar(Menu("tap btn_BusquedaProducto",
+                    "set CodigoProductoEntry 7702", "tap btn_Buscar", "set CodigoProductoEntry 9999", "tap btn_Buscar", "answer OK"));
+
+                Assert.Contains("Nombre: Gaseosa Cola 400ml\nPrecioVenta: $ 3000.0000\nImpuesto: 19.00 %", salida.Replace("\r", ""));
+                Assert.Contains("Codigo de producto no existe en la Isla", salida);
+                Assert.IsType<BusquedaProductoPage>(estacion.Pantalla.VisiblePage);
+            }
+        }
+
+        [Fact]
+        public void Stock_SeEncolaParaUnaPosicionDeLaIsla()
+        {
+            using (var estacion = new Estacion())
+            {
+                string salida = estacion.Ejecutar(Menu("tap btn_Stock", "answer OK", "answer 2", "answer OK",
+                    "tap btn_Stock", "answer OK", "answer 3", "answer OK"));
+
+                Assert.Contains("-- Prompt: Digite numero Posicion de la que desea imprimir: 0 1 2", salida);
+                Assert.Contains("La posicion: 3 no corresponde a la Isla", salida);
+                Assert.Equal(1, estacion.Valor("SELECT COUNT(*) FROM dbo.ImpresionPosicion"));
+                string stock = (string)estacion.Valor("SELECT Texto FROM dbo.ImpresionPosicion WHERE Posicion = 2 AND ConsecutivoVenta = 0");
+                Assert.Contains("STOCK ISLA 1|", stock);
+                Assert.Contains("Agua 600ml               50|", stock);
+            }
+        }
+
+        [Fact]
+        public void Reimpresion_MarcaLaUltimaVentaDeLaPosicionOLaFiscal()
+        {
+            using (var estacion = new Estacion())
+            {
+                estacion.Valor("INSERT INTO dbo.ImpresionPosicion (Posicion, ConsecutivoVenta, Texto, Impreso) VALUES (1, 1001, 'venta', 1), (1, 0, 'stock', 1), (2, 1002, 'otra', 1), (0, 1003, 'fiscal', 1)");
+
+                string salida = estacion.Ejecutar(Menu("tap btn_Imprimir", "answer 1", "answer OK"));
+
+                Assert.Contains("Impresion enviada....", salida);
+                Assert.Equal("venta", estacion.Valor("SELECT Texto FROM dbo.ImpresionPosicion WHERE Impreso = 0"));
+            }
+            using (var estacion = new Estacion(impresoraFiscal: true))
+            {
+                estacion.Valor("INSERT INTO dbo.ImpresionPosicion (Posicion, ConsecutivoVenta, Texto, Impreso) VALUES (0, 1001, 'fiscal', 1), (1, 1002, 'venta', 1)");
+
+                estacion.Ejecutar(Menu("tap btn_Imprimir", "answer SI", "answer OK"));
+
+                Assert.Equal("fiscal", estacion.Valor("SELECT Texto FROM dbo.ImpresionPosicion WHERE Impreso = 0"));
+            }
+        }
+
+        [Fact]
+        public void Consignacion_SeGuardaYSeCuentaAlVolverAEntrar()
+        {
+            using (var estacion = new Estacion())
+            {
+                string salida = estacion.Ejecutar(Menu("tap btn_Consignacion", "answer OK",
+                    "set txtConsignar 0", "tap btn_Ok", "answer OK",
+                    "set txtConsignar 50000", "tap btn_Ok", "answer OK",
+                    "tap btn_Consignacion", "answer OK"));
+
+                Assert.Contains("Ingrese valor a consignar", salida);
+                Assert.Contains("Operacion realizada correctamente", salida);
+                Assert.Contains("txtNoConsignaciones: 1", salida.Substring(salida.LastIndexOf("== ConsignacionesPage")));
+                Assert.Equal(50000.0, estacion.Valor("SELECT Valor FROM Consignaciones.Consignacion WHERE Fk_IdTurno = 1 AND Activa = 1"));
+            }
+        }
+
+        [Fact]
+        public void VentasDelTurno_ListaLoVendidoConSuTotal()
+        {
+            using (var estacion = new Estacion())
+            {
+                estacion.Ejecutar(VentaDeUnAgua());
+
+                string salida = estacion.Ejecutar(Menu("tap btn_VentasTurno", "answer OK"));
+
+                Assert.Contains("Codigo=7701, Nombre=Agua 600ml, Cantidad=1, PrecioVenta=2380.0000", salida);
+                Assert.Contains("Total: $ 2380.0000", salida);
+            }
+        }
+
+        [Fact]
+        public void FormasDePago_EfectivoYTarjetaPorElGateway()
+        {
+            using (var estacion = new Estacion())
+            {
+                estacion.Ejecutar(VentaDeUnAgua());
+
+                string salida = estacion.Ejecutar(Menu("tap btn_FormaPago", "answer Ultima Venta", "answer 1",
+                    "set ListFormasPago Efectivo", "set txtValor 3000", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK",
+                    "select lsvFPago 0", "answer OK",
+                    "set ListFormasPago Efectivo", "set txtValor 1000", "tap btn_AgregarFP",
+                    "set ListFormasPago Tarjeta", "set txtValor 1380", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK",
+                    "tap btn_FormaPago", "answer No. Factura", "answer 1001", "answer OK"));
+
+                Assert.Contains("El valor discrimiado es mayor al valor total de la factura", salida);
+                Assert.Contains("Transaccion finalizada correctamente", salida);
+                Assert.Contains("La factura ya cuenta con discriminacion de formas de pago", salida);
+                Assert.Equal(1000m, estacion.Valor("SELECT Valor FROM FormaPago.DetalleFormaPago WHERE Fk_IdFormaPago = 1 AND ConsecutivoReferenciaTabla = 1"));
+                Assert.Equal(1380, estacion.Valor("SELECT Valor FROM dbo.OrdenCredibanco WHERE IdVenta = 1 AND IdTransaccion = 101"));
+            }
+        }
+
+        [Fact]
+        public void FormasDePago_ConCredencialesDelTerminalErradasLaTarjetaFalla()
+        {
+            using (var estacion = new Estacion(terminal: "0012345678;estacion;otra"))
+            {
+                estacion.Ejecutar(VentaDeUnAgua());
+
+                string salida = estacion.Ejecutar(Menu("tap btn_FormaPago", "answer Ultima Venta", "answer 1",
+                    "set ListFormasPago Tarjeta", "set txtValor 2380", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK"));
+
+                Assert.Contains("Transaccion finalizada incorrectamente", salida);
+                Assert.Equal(0, estacion.Valor("SELECT COUNT(*) FROM dbo.OrdenCredibanco"));
+            }
+        }
+    }
+}
