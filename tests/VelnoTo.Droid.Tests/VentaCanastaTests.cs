@@ -44,14 +44,16 @@ namespace VelnoTo.Droid.Tests
         }
 
         [Fact]
-        public void AgregarCambiarYEliminarLineas_LlevaElTotalDeLaCanasta()
+        public void AgregarEscanearCambiarYEliminarLineas_LlevaElTotalDeLaCanasta()
         {
             using (var estacion = new Estacion())
             {
-                string salida = estacion.Ejecutar(Estacion.Canasta(Con(Estacion.Producto("7701", 2), Con(Estacion.Producto("7702", 1),
+                string salida = estacion.Ejecutar(Estacion.Canasta(Con(Estacion.Producto("7701", 2),
+                    "tap BtnAgregar", "set CantidadEntry 1", "tap btnScan", "scan 7702", "tap btnGuardar", "answer OK",
                     "select lsvProductos 0", "set CodigoProductoEntry 7701", "set CantidadEntry 3", "tap btn_Buscar", "tap btnGuardar", "answer OK",
-                    "select lsvProductos 1", "tap btnEliminar", "answer OK"))));
+                    "select lsvProductos 1", "tap btnEliminar", "answer OK")));
 
+                Assert.Contains("[1] Id=2, Codigo=7702, Nombre=Gaseosa Cola 4, Cantidad=1, PrecioVenta=3000.00", salida);
                 Assert.Contains("El producto existe en la carrito y fue modificado", salida);
                 string canasta = salida.Substring(salida.LastIndexOf("== ListaProductosPage"));
                 Assert.Contains("[0] Id=1, Codigo=7701, Nombre=Agua 600ml, Cantidad=3, PrecioVenta=6000.00", canasta);
