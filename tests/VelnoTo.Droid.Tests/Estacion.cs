@@ -32,9 +32,9 @@ namespace VelnoTo.Droid.Tests
 
         public Estacion(bool impuestoIncluido = false, bool impresoraFiscal = false, string passwordBD = Password, string terminal = "0012345678;estacion;tef2026", bool configurada = true)
         {
+            Directory.CreateDirectory(Path.Combine(_carpeta, "sql"));
             foreach (string archivo in Directory.GetFiles(Plantilla))
             {
-                Directory.CreateDirectory(Path.Combine(_carpeta, "sql"));
                 File.Copy(archivo, Path.Combine(_carpeta, "sql", Path.GetFileName(archivo)));
             }
             _sql = new TdsServer(Path.Combine(_carpeta, "sql"), Schema, Login, Password);
