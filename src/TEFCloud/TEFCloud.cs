@@ -67,7 +67,7 @@ namespace VelnoTo.Droid.TEFCloud
                 peticion.Content = new StringContent(envelope.ToString(SaveOptions.DisableFormatting), Encoding.UTF8, "text/xml");
                 peticion.Headers.Add("SOAPAction", "\"" + Ns + operacion + "\"");
 
-                using (HttpResponseMessage respuesta = client.Send(peticion))
+                using (HttpResponseMessage respuesta = client.SendAsync(peticion).GetAwaiter().GetResult())
                 {
                     string texto = respuesta.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                     XDocument documento = null;
