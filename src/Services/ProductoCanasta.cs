@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.SqlClient;
 using VelnoTo.Droid.Enumeraciones;
 using VelnoTo.Droid.Models;
@@ -32,6 +31,7 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public List<VendedorIslaModel> LoginVendedor(string usuarioVendedor, string passwordVendedor, ref string mensaje)
         {
+            var result = new List<VendedorIslaModel>();
             string query = @"SELECT v.[Pk_IdIslero], v.[Nombre], v.[Apellido], t.[Fk_IdIsla], i.[NumeroIsla], t.[Pk_IdTurno]
                                FROM [dbo].[Islero] v
                                JOIN [Turnos].[Turno] t ON t.[Fk_IdIslero] = v.[Pk_IdIslero]
@@ -40,30 +40,61 @@ namespace VelnoTo.Droid.Services
                               ORDER BY i.[NumeroIsla]";
             try
             {
-                return Consultar(query, p =>
+                using (SqlConnection connection = new SqlConnection(cadenaConexion))
                 {
-                    p.Add("@Usuario", SqlDbType.VarChar).Value = usuarioVendedor;
-                    p.Add("@Password", SqlDbType.VarChar).Value = passwordVendedor;
-                }, r => new VendedorIslaModel
-                {
-                    IdIslero = r.GetInt32(0),
-                    Nombre = r.GetString(1),
-                    Apellido = r.GetString(2),
-                    IdIsla = r.GetInt32(3),
-                    NumeroIsla = r.GetInt32(4),
-                    IdTurno = r.GetInt32(5)
-                });
+                    connection.Open();
+                    using (SqlCommand comando = new SqlCommand(query, connection))
+                    {
+                        comando.Parameters.Add("@Usuario", System.Data.SqlDbType.VarChar).Value = usuarioVendedor;
+                        comando.Parameters.Add("@Password", System.Data.SqlDbType.VarChar).Value = passwordVendedor;
+                        using (SqlDataReader reader = comando.ExecuteReader())
+                        {
+                            while (reader.Read())
+                            {
+                                var vendedor = new VendedorIslaModel();
+                                vendedor.IdIslero = reader.GetInt32(0);
+                                vendedor.Nombre = reader.GetString(1);
+                                vendedor.Apellido = reader.GetString(2);
+                                vendedor.IdIsla = reader.GetInt32(3);
+                                vendedor.NumeroIsla = reader.GetInt32(4);
+                                vendedor.IdTurno = reader.GetInt32(5);
+                                result.Add(vendedor);
+                            }
+                        }
+                    }
+                    connection.Close();
+                }
             }
             catch (Exception ex)
             {
                 mensaje = ex.Message;
-                return new List<VendedorIslaModel>();
+                result = new List<VendedorIslaModel>();
             }
+            return result;
         }
 
         public List<IslaModel> ObtenerIslas()
         {
-            return Consultar("SELECT [NumeroIsla] FROM [dbo].[Isla] ORDER BY [NumeroIsla]", p => { }, r => new IslaModel { NumeroIsla = r.GetInt32(0) });
+            var result = new List<IslaModel>();
+            string query = @"SELECT [NumeroIsla] FROM [dbo].[Isla] ORDER BY [NumeroIsla]";
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
+            {
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            var isla = new IslaModel();
+                            isla.NumeroIsla = reader.GetInt32(0);
+                            result.Add(isla);
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return result;
         }
 
         /// <summary>
@@ -72,19 +103,31 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public FacturaModel BuscarFactura()
         {
+            FacturaModel model = new FacturaModel();
             string query = @"SELECT TOP(1) [Pk_IdFactura], [RangoInicial], [RangoFinal], [FechaInicial], [FechaFinal]
                                FROM [dbo].[Factura]
                               WHERE [Activa] = 1
                               ORDER BY [Pk_IdFactura] DESC";
             var hoy = DateTime.Now;
-            var facturas = Consultar(query, p => { }, r => new FacturaModel
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
             {
-                IdFactura = r.GetInt32(0),
-                RangoInicial = r.GetInt32(1),
-                RangoFinal = r.GetInt32(2),
-                Activa = r.GetDateTime(3) <= hoy && hoy <= r.GetDateTime(4)
-            });
-            return facturas.Count > 0 ? facturas[0] : new FacturaModel();
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            model.IdFactura = reader.GetInt32(0);
+                            model.RangoInicial = reader.GetInt32(1);
+                            model.RangoFinal = reader.GetInt32(2);
+                            model.Activa = reader.GetDateTime(3) <= hoy && hoy <= reader.GetDateTime(4);
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return model;
         }
 
         /// <summary>
@@ -92,17 +135,30 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public FacturaDetalleModel BuscarUltimoNumeroFactura(FacturaModel factura)
         {
+            FacturaDetalleModel model = new FacturaDetalleModel();
             string query = @"SELECT TOP(1) [Pk_IdDetalleFactura], [NumeroFactura], [Fk_IdFactura]
                                FROM [dbo].[FacturaDetalle]
                               WHERE [Fk_IdFactura] = @IdFactura
                               ORDER BY [NumeroFactura] DESC";
-            var detalles = Consultar(query, p => p.Add("@IdFactura", SqlDbType.Int).Value = factura.IdFactura, r => new FacturaDetalleModel
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
             {
-                IdDetalleFactura = r.GetInt32(0),
-                NumeroFactura = r.GetInt32(1),
-                IdFactura = r.GetInt32(2)
-            });
-            return detalles.Count > 0 ? detalles[0] : new FacturaDetalleModel();
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    comando.Parameters.Add("@IdFactura", System.Data.SqlDbType.Int).Value = factura.IdFactura;
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            model.IdDetalleFactura = reader.GetInt32(0);
+                            model.NumeroFactura = reader.GetInt32(1);
+                            model.IdFactura = reader.GetInt32(2);
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return model;
         }
 
         /// <summary>
@@ -111,57 +167,103 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public ProductoCanastaModel BuscarProductoCanasta(string codigo, int cantidad, int numeroIsla)
         {
+            ProductoCanastaModel model = new ProductoCanastaModel();
             string query = @"SELECT TOP(1) p.[Pk_IdProductoCanasta], p.[Codigo], p.[Nombre], p.[PrecioVenta], p.[Impuesto], s.[Fk_IdAlmacen], i.[NumeroIsla]
                                FROM [Canasta].[Producto] p
                                JOIN [Canasta].[Stock] s ON s.[Fk_IdProductoCanasta] = p.[Pk_IdProductoCanasta]
                                JOIN [Canasta].[Almacen] a ON a.[Pk_IdAlmacen] = s.[Fk_IdAlmacen]
                                JOIN [dbo].[Isla] i ON i.[Pk_IdIsla] = a.[Fk_IdIsla]
                               WHERE p.[Codigo] = @Codigo and i.[NumeroIsla] = @NumeroIsla and s.[Cantidad] >= @Cantidad";
-            var productos = Consultar(query, p =>
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
             {
-                p.Add("@Codigo", SqlDbType.VarChar).Value = codigo;
-                p.Add("@NumeroIsla", SqlDbType.Int).Value = numeroIsla;
-                p.Add("@Cantidad", SqlDbType.Int).Value = cantidad;
-            }, r => new ProductoCanastaModel
-            {
-                Id = r.GetInt32(0),
-                Codigo = r.GetString(1),
-                Nombre = r.GetString(2),
-                PrecioVenta = r.GetDecimal(3),
-                Impuesto = r.GetDecimal(4),
-                IdAlmacen = r.GetInt32(5),
-                NumeroIsla = r.GetInt32(6),
-                Cantidad = cantidad
-            });
-            return productos.Count > 0 ? productos[0] : new ProductoCanastaModel();
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    comando.Parameters.Add("@Codigo", System.Data.SqlDbType.VarChar).Value = codigo;
+                    comando.Parameters.Add("@NumeroIsla", System.Data.SqlDbType.Int).Value = numeroIsla;
+                    comando.Parameters.Add("@Cantidad", System.Data.SqlDbType.Int).Value = cantidad;
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            model.Id = reader.GetInt32(0);
+                            model.Codigo = reader.GetString(1);
+                            model.Nombre = reader.GetString(2);
+                            model.PrecioVenta = reader.GetDecimal(3);
+                            model.Impuesto = reader.GetDecimal(4);
+                            model.IdAlmacen = reader.GetInt32(5);
+                            model.NumeroIsla = reader.GetInt32(6);
+                            model.Cantidad = cantidad;
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return model;
         }
 
         public List<PosicionIslaModel> BuscarPosicionIsla(int idIsla)
         {
+            var result = new List<PosicionIslaModel>();
             string query = @"SELECT p.[Pk_IdPosicion], p.[Fk_IdDispensador], p.[Fk_IdIsla], p.[NumeroComunicacion], i.[NumeroIsla]
                                FROM [dbo].[Posicion] p
                                JOIN [dbo].[Isla] i ON i.[Pk_IdIsla] = p.[Fk_IdIsla]
                               WHERE p.[Fk_IdIsla] = @IdIsla
                               ORDER BY p.[Pk_IdPosicion]";
-            return Consultar(query, p => p.Add("@IdIsla", SqlDbType.Int).Value = idIsla, r => new PosicionIslaModel
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
             {
-                IdPosicion = r.GetInt32(0),
-                IdDispensador = r.GetInt32(1),
-                IdIsla = r.GetInt32(2),
-                NumeroComunicacion = r.GetInt32(3),
-                NumeroIsla = r.GetInt32(4)
-            });
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    comando.Parameters.Add("@IdIsla", System.Data.SqlDbType.Int).Value = idIsla;
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            var posicion = new PosicionIslaModel();
+                            posicion.IdPosicion = reader.GetInt32(0);
+                            posicion.IdDispensador = reader.GetInt32(1);
+                            posicion.IdIsla = reader.GetInt32(2);
+                            posicion.NumeroComunicacion = reader.GetInt32(3);
+                            posicion.NumeroIsla = reader.GetInt32(4);
+                            result.Add(posicion);
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return result;
         }
 
         public List<StockModel> ObtenerStockByIsla(int idIsla)
         {
+            var result = new List<StockModel>();
             string query = @"SELECT p.[Nombre], s.[Cantidad]
                                FROM [Canasta].[Stock] s
                                JOIN [Canasta].[Almacen] a ON a.[Pk_IdAlmacen] = s.[Fk_IdAlmacen]
                                JOIN [Canasta].[Producto] p ON p.[Pk_IdProductoCanasta] = s.[Fk_IdProductoCanasta]
                               WHERE a.[Fk_IdIsla] = @IdIsla
                               ORDER BY p.[Nombre]";
-            return Consultar(query, p => p.Add("@IdIsla", SqlDbType.Int).Value = idIsla, r => new StockModel { Nombre = r.GetString(0), Cantidad = r.GetInt32(1) });
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
+            {
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    comando.Parameters.Add("@IdIsla", System.Data.SqlDbType.Int).Value = idIsla;
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            var stock = new StockModel();
+                            stock.Nombre = reader.GetString(0);
+                            stock.Cantidad = reader.GetInt32(1);
+                            result.Add(stock);
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return result;
         }
 
         /// <summary>
@@ -169,19 +271,35 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public List<ProductoCanastaModel> ObtenerProductodVendidosByTurno(int idTurno)
         {
+            var result = new List<ProductoCanastaModel>();
             string query = @"SELECT p.[Codigo], p.[Nombre], d.[Cantidad], d.[TotalRegistrado]
                                FROM [Canasta].[DetalleTransaccion] d
                                JOIN [Canasta].[Transaccion] t ON t.[Pk_IdCanastaTransaccion] = d.[Fk_IdCanastaTransaccion]
                                JOIN [Canasta].[Producto] p ON p.[Pk_IdProductoCanasta] = d.[Fk_IdProductoCanasta]
                               WHERE t.[Fk_Idturno] = @IdTurno and t.[Activa] = 1
                               ORDER BY d.[Pk_IdDetalleTransaccion]";
-            return Consultar(query, p => p.Add("@IdTurno", SqlDbType.Int).Value = idTurno, r => new ProductoCanastaModel
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
             {
-                Codigo = r.GetString(0),
-                Nombre = r.GetString(1),
-                Cantidad = r.GetInt32(2),
-                PrecioVenta = r.GetDecimal(3)
-            });
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    comando.Parameters.Add("@IdTurno", System.Data.SqlDbType.Int).Value = idTurno;
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            var producto = new ProductoCanastaModel();
+                            producto.Codigo = reader.GetString(0);
+                            producto.Nombre = reader.GetString(1);
+                            producto.Cantidad = reader.GetInt32(2);
+                            producto.PrecioVenta = reader.GetDecimal(3);
+                            result.Add(producto);
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return result;
         }
 
         /// <summary>
@@ -189,7 +307,33 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public int RegistrarVentaCanasta(RegistrarVentaCanastaModel venta)
         {
-            return RegistrarVenta(venta, "", "", "", p => { });
+            int idTransaccion = 0;
+            string query = @"INSERT INTO [dbo].[FacturaDetalle] ([NumeroFactura],[Fk_IdFactura]) VALUES (@NumeroFactura, @IdFactura);
+                             INSERT INTO [Canasta].[Transaccion] ([FechaTransaccion],[TotalDineroTransaccion],[Totalbase],[TotalImpuesto],[Fk_Idturno],[Fk_IdPosicion],[Fk_IdEstadoTransaccion],[Fk_IdFacturaDetalle],[Activa],[Cliente],[Nit])
+                             VALUES (@Fecha, @TotalDinero, @TotalBase, @TotalImpuesto, @IdTurno, @IdPosicion, @IdEstadoTransaccion, SCOPE_IDENTITY(), 1, @Cliente, @Nit);
+                             SELECT SCOPE_IDENTITY();";
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
+            {
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    comando.Parameters.Add("@NumeroFactura", System.Data.SqlDbType.Int).Value = venta.NumeroFactura;
+                    comando.Parameters.Add("@IdFactura", System.Data.SqlDbType.Int).Value = venta.IdFactura;
+                    comando.Parameters.Add("@Fecha", System.Data.SqlDbType.DateTime).Value = DateTime.Now;
+                    comando.Parameters.Add("@TotalDinero", System.Data.SqlDbType.Float).Value = (double)venta.TotalDinero;
+                    comando.Parameters.Add("@TotalBase", System.Data.SqlDbType.Float).Value = (double)venta.TotalBase;
+                    comando.Parameters.Add("@TotalImpuesto", System.Data.SqlDbType.Float).Value = (double)venta.TotalImpuesto;
+                    comando.Parameters.Add("@IdTurno", System.Data.SqlDbType.Int).Value = venta.IdTurno;
+                    comando.Parameters.Add("@IdPosicion", System.Data.SqlDbType.Int).Value = venta.IdPosicion;
+                    comando.Parameters.Add("@IdEstadoTransaccion", System.Data.SqlDbType.Int).Value = venta.IdEstadoTransaccion;
+                    // The fiscal sale sets no customer: NULL goes in their place.
+                    comando.Parameters.Add("@Cliente", System.Data.SqlDbType.VarChar).Value = (object)venta.Cliente ?? DBNull.Value;
+                    comando.Parameters.Add("@Nit", System.Data.SqlDbType.VarChar).Value = (object)venta.Nit ?? DBNull.Value;
+                    idTransaccion = Convert.ToInt32(comando.ExecuteScalar());
+                }
+                connection.Close();
+            }
+            return idTransaccion;
         }
 
         /// <summary>
@@ -198,59 +342,67 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public int RegistrarVentaCanastaCliente(RegistrarVentaCanastaModel venta)
         {
-            return RegistrarVenta(venta,
-                ",[Fk_IdCuenta],[Fk_IdIdentificador],[NombreCuenta],[Placa],[Serial],[TipoCuenta],[Saldo]",
-                ", @IdCuenta, @IdIdentificador, @NombreCuenta, @Placa, @Serial, @TipoCuenta, @Saldo",
-                "UPDATE [Cuentas].[Cuenta] SET [Cupo] = @Saldo WHERE [Pk_IdCuenta] = @IdCuenta;",
-                p =>
-                {
-                    p.Add("@IdCuenta", SqlDbType.Int).Value = venta.Idcuenta;
-                    p.Add("@IdIdentificador", SqlDbType.Int).Value = venta.IdIdentificador;
-                    p.Add("@NombreCuenta", SqlDbType.VarChar).Value = Valor(venta.NombreCuenta);
-                    p.Add("@Placa", SqlDbType.VarChar).Value = Valor(venta.Placa);
-                    p.Add("@Serial", SqlDbType.VarChar).Value = Valor(venta.Serial);
-                    p.Add("@TipoCuenta", SqlDbType.VarChar).Value = Valor(venta.TipoCuenta);
-                    p.Add("@Saldo", SqlDbType.Money).Value = decimal.Parse(venta.Saldo);
-                });
-        }
-
-        private int RegistrarVenta(RegistrarVentaCanastaModel venta, string columnas, string valores, string actualizacion, Action<SqlParameterCollection> parametros)
-        {
+            int idTransaccion = 0;
             string query = @"INSERT INTO [dbo].[FacturaDetalle] ([NumeroFactura],[Fk_IdFactura]) VALUES (@NumeroFactura, @IdFactura);
-                             INSERT INTO [Canasta].[Transaccion] ([FechaTransaccion],[TotalDineroTransaccion],[Totalbase],[TotalImpuesto],[Fk_Idturno],[Fk_IdPosicion],[Fk_IdEstadoTransaccion],[Fk_IdFacturaDetalle],[Activa],[Cliente],[Nit]" + columnas + @")
-                             VALUES (@Fecha, @TotalDinero, @TotalBase, @TotalImpuesto, @IdTurno, @IdPosicion, @IdEstadoTransaccion, SCOPE_IDENTITY(), 1, @Cliente, @Nit" + valores + @");
-                             " + actualizacion + @"
+                             INSERT INTO [Canasta].[Transaccion] ([FechaTransaccion],[TotalDineroTransaccion],[Totalbase],[TotalImpuesto],[Fk_Idturno],[Fk_IdPosicion],[Fk_IdEstadoTransaccion],[Fk_IdFacturaDetalle],[Activa],[Cliente],[Nit],[Fk_IdCuenta],[Fk_IdIdentificador],[NombreCuenta],[Placa],[Serial],[TipoCuenta],[Saldo])
+                             VALUES (@Fecha, @TotalDinero, @TotalBase, @TotalImpuesto, @IdTurno, @IdPosicion, @IdEstadoTransaccion, SCOPE_IDENTITY(), 1, @Cliente, @Nit, @IdCuenta, @IdIdentificador, @NombreCuenta, @Placa, @Serial, @TipoCuenta, @Saldo);
+                             UPDATE [Cuentas].[Cuenta] SET [Cupo] = @Saldo WHERE [Pk_IdCuenta] = @IdCuenta;
                              SELECT SCOPE_IDENTITY();";
             using (SqlConnection connection = new SqlConnection(cadenaConexion))
             {
                 connection.Open();
                 using (SqlCommand comando = new SqlCommand(query, connection))
                 {
-                    comando.Parameters.Add("@NumeroFactura", SqlDbType.Int).Value = venta.NumeroFactura;
-                    comando.Parameters.Add("@IdFactura", SqlDbType.Int).Value = venta.IdFactura;
-                    comando.Parameters.Add("@Fecha", SqlDbType.DateTime).Value = DateTime.Now;
-                    comando.Parameters.Add("@TotalDinero", SqlDbType.Float).Value = (double)venta.TotalDinero;
-                    comando.Parameters.Add("@TotalBase", SqlDbType.Float).Value = (double)venta.TotalBase;
-                    comando.Parameters.Add("@TotalImpuesto", SqlDbType.Float).Value = (double)venta.TotalImpuesto;
-                    comando.Parameters.Add("@IdTurno", SqlDbType.Int).Value = venta.IdTurno;
-                    comando.Parameters.Add("@IdPosicion", SqlDbType.Int).Value = venta.IdPosicion;
-                    comando.Parameters.Add("@IdEstadoTransaccion", SqlDbType.Int).Value = venta.IdEstadoTransaccion;
-                    comando.Parameters.Add("@Cliente", SqlDbType.VarChar).Value = Valor(venta.Cliente);
-                    comando.Parameters.Add("@Nit", SqlDbType.VarChar).Value = Valor(venta.Nit);
-                    parametros(comando.Parameters);
-                    return Convert.ToInt32(comando.ExecuteScalar());
+                    comando.Parameters.Add("@NumeroFactura", System.Data.SqlDbType.Int).Value = venta.NumeroFactura;
+                    comando.Parameters.Add("@IdFactura", System.Data.SqlDbType.Int).Value = venta.IdFactura;
+                    comando.Parameters.Add("@Fecha", System.Data.SqlDbType.DateTime).Value = DateTime.Now;
+                    comando.Parameters.Add("@TotalDinero", System.Data.SqlDbType.Float).Value = (double)venta.TotalDinero;
+                    comando.Parameters.Add("@TotalBase", System.Data.SqlDbType.Float).Value = (double)venta.TotalBase;
+                    comando.Parameters.Add("@TotalImpuesto", System.Data.SqlDbType.Float).Value = (double)venta.TotalImpuesto;
+                    comando.Parameters.Add("@IdTurno", System.Data.SqlDbType.Int).Value = venta.IdTurno;
+                    comando.Parameters.Add("@IdPosicion", System.Data.SqlDbType.Int).Value = venta.IdPosicion;
+                    comando.Parameters.Add("@IdEstadoTransaccion", System.Data.SqlDbType.Int).Value = venta.IdEstadoTransaccion;
+                    // The account sale sets no customer: NULL goes in their place.
+                    comando.Parameters.Add("@Cliente", System.Data.SqlDbType.VarChar).Value = (object)venta.Cliente ?? DBNull.Value;
+                    comando.Parameters.Add("@Nit", System.Data.SqlDbType.VarChar).Value = (object)venta.Nit ?? DBNull.Value;
+                    comando.Parameters.Add("@IdCuenta", System.Data.SqlDbType.Int).Value = venta.Idcuenta;
+                    comando.Parameters.Add("@IdIdentificador", System.Data.SqlDbType.Int).Value = venta.IdIdentificador;
+                    comando.Parameters.Add("@NombreCuenta", System.Data.SqlDbType.VarChar).Value = (object)venta.NombreCuenta ?? DBNull.Value;
+                    comando.Parameters.Add("@Placa", System.Data.SqlDbType.VarChar).Value = (object)venta.Placa ?? DBNull.Value;
+                    comando.Parameters.Add("@Serial", System.Data.SqlDbType.VarChar).Value = (object)venta.Serial ?? DBNull.Value;
+                    comando.Parameters.Add("@TipoCuenta", System.Data.SqlDbType.VarChar).Value = (object)venta.TipoCuenta ?? DBNull.Value;
+                    comando.Parameters.Add("@Saldo", System.Data.SqlDbType.Money).Value = decimal.Parse(venta.Saldo);
+                    idTransaccion = Convert.ToInt32(comando.ExecuteScalar());
                 }
+                connection.Close();
             }
+            return idTransaccion;
         }
 
         public int ObtenerFacturaByidCanastaTransaccion(int idCanastaTransaccion)
         {
+            int numeroFactura = 0;
             string query = @"SELECT f.[NumeroFactura]
                                FROM [Canasta].[Transaccion] t
                                JOIN [dbo].[FacturaDetalle] f ON f.[Pk_IdDetalleFactura] = t.[Fk_IdFacturaDetalle]
                               WHERE t.[Pk_IdCanastaTransaccion] = @IdTransaccion";
-            var numeros = Consultar(query, p => p.Add("@IdTransaccion", SqlDbType.Int).Value = idCanastaTransaccion, r => r.GetInt32(0));
-            return numeros.Count > 0 ? numeros[0] : 0;
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
+            {
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    comando.Parameters.Add("@IdTransaccion", System.Data.SqlDbType.Int).Value = idCanastaTransaccion;
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            numeroFactura = reader.GetInt32(0);
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return numeroFactura;
         }
 
         /// <summary>
@@ -262,16 +414,30 @@ namespace VelnoTo.Droid.Services
                              VALUES (@IdTransaccion, @IdProductoCanasta, @IdAlmacen, @Cantidad, @TotalRegistrado, @Impuesto, @Base);
                              UPDATE [Canasta].[Stock] SET [Cantidad] = [Cantidad] - @Cantidad
                               WHERE [Fk_IdAlmacen] = @IdAlmacen and [Fk_IdProductoCanasta] = @IdProductoCanasta";
-            return Ejecutar(query, p =>
+            try
             {
-                p.Add("@IdTransaccion", SqlDbType.Int).Value = detalle.IdTransaccion;
-                p.Add("@IdProductoCanasta", SqlDbType.Int).Value = detalle.IdProductoCanasta;
-                p.Add("@IdAlmacen", SqlDbType.Int).Value = detalle.IdAlmacen;
-                p.Add("@Cantidad", SqlDbType.Int).Value = detalle.Cantidad;
-                p.Add("@TotalRegistrado", SqlDbType.Money).Value = detalle.TotalRegistrado;
-                p.Add("@Impuesto", SqlDbType.Money).Value = detalle.Impuesto;
-                p.Add("@Base", SqlDbType.Money).Value = detalle.Base;
-            });
+                using (SqlConnection connection = new SqlConnection(cadenaConexion))
+                {
+                    connection.Open();
+                    using (SqlCommand comando = new SqlCommand(query, connection))
+                    {
+                        comando.Parameters.Add("@IdTransaccion", System.Data.SqlDbType.Int).Value = detalle.IdTransaccion;
+                        comando.Parameters.Add("@IdProductoCanasta", System.Data.SqlDbType.Int).Value = detalle.IdProductoCanasta;
+                        comando.Parameters.Add("@IdAlmacen", System.Data.SqlDbType.Int).Value = detalle.IdAlmacen;
+                        comando.Parameters.Add("@Cantidad", System.Data.SqlDbType.Int).Value = detalle.Cantidad;
+                        comando.Parameters.Add("@TotalRegistrado", System.Data.SqlDbType.Money).Value = detalle.TotalRegistrado;
+                        comando.Parameters.Add("@Impuesto", System.Data.SqlDbType.Money).Value = detalle.Impuesto;
+                        comando.Parameters.Add("@Base", System.Data.SqlDbType.Money).Value = detalle.Base;
+                        comando.ExecuteNonQuery();
+                    }
+                    connection.Close();
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>
@@ -281,13 +447,27 @@ namespace VelnoTo.Droid.Services
         {
             string query = @"INSERT INTO [Canasta].[VentaFiscal] ([Fk_IdCanastaTransaccion],[NumeroFactura],[ValorPago],[Impreso])
                              VALUES (@IdTransaccion, @NumeroFactura, @ValorPago, @Impreso)";
-            return Ejecutar(query, p =>
+            try
             {
-                p.Add("@IdTransaccion", SqlDbType.Int).Value = idTransaccion;
-                p.Add("@NumeroFactura", SqlDbType.Int).Value = venta.NumeroFactura;
-                p.Add("@ValorPago", SqlDbType.Money).Value = decimal.Parse(valorPago);
-                p.Add("@Impreso", SqlDbType.Bit).Value = false;
-            });
+                using (SqlConnection connection = new SqlConnection(cadenaConexion))
+                {
+                    connection.Open();
+                    using (SqlCommand comando = new SqlCommand(query, connection))
+                    {
+                        comando.Parameters.Add("@IdTransaccion", System.Data.SqlDbType.Int).Value = idTransaccion;
+                        comando.Parameters.Add("@NumeroFactura", System.Data.SqlDbType.Int).Value = venta.NumeroFactura;
+                        comando.Parameters.Add("@ValorPago", System.Data.SqlDbType.Money).Value = decimal.Parse(valorPago);
+                        comando.Parameters.Add("@Impreso", System.Data.SqlDbType.Bit).Value = false;
+                        comando.ExecuteNonQuery();
+                    }
+                    connection.Close();
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>
@@ -296,8 +476,25 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public CanastaConfiguracionModel BuscarCanastaConfiguracion()
         {
-            var configuraciones = Consultar("SELECT TOP(1) [Valor] FROM [Canasta].[Configuracion] ORDER BY [Pk_IdConfiguracion]", p => { }, r => new CanastaConfiguracionModel { Valor = r.GetString(0) });
-            return configuraciones.Count > 0 ? configuraciones[0] : null;
+            CanastaConfiguracionModel model = null;
+            string query = @"SELECT TOP(1) [Valor] FROM [Canasta].[Configuracion] ORDER BY [Pk_IdConfiguracion]";
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
+            {
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            model = new CanastaConfiguracionModel();
+                            model.Valor = reader.GetString(0);
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return model;
         }
 
         /// <summary>
@@ -320,85 +517,6 @@ namespace VelnoTo.Droid.Services
         {
             string query = @"INSERT INTO [dbo].[ImpresionPosicion] ([Posicion],[ConsecutivoVenta],[Texto],[Impreso])
                              VALUES (@Posicion, @ConsecutivoVenta, @Texto, @Impreso)";
-            return Ejecutar(query, p =>
-            {
-                p.Add("@Posicion", SqlDbType.Int).Value = posicion;
-                p.Add("@ConsecutivoVenta", SqlDbType.Int).Value = consecutivoVenta;
-                p.Add("@Texto", SqlDbType.VarChar).Value = texto;
-                p.Add("@Impreso", SqlDbType.Bit).Value = false;
-            });
-        }
-
-        /// <summary>
-        /// The account behind the vehicle identifier with this serial and password. The Existe
-        /// flags stay false for what does not match.
-        /// </summary>
-        public CuentaModel ValidarCupoCredito(string identificador, string passwordIdentificador)
-        {
-            string query = @"SELECT i.[Pk_IdIdentificador], i.[Activo], v.[Pk_IdVehiculo], v.[Placa], v.[Bloqueado],
-                                    c.[Pk_IdCuenta], c.[NombreCuenta], c.[Fk_IdTipoTransaccion], c.[Cupo], c.[FechaVigencia], c.[Bloqueada]
-                               FROM [Cuentas].[Identificador] i
-                               LEFT JOIN [Cuentas].[Vehiculo] v ON v.[Pk_IdVehiculo] = i.[Fk_IdVehiculo]
-                               LEFT JOIN [Cuentas].[Cuenta] c ON c.[Pk_IdCuenta] = v.[Fk_IdCuenta]
-                              WHERE i.[Serial] = @Serial and i.[Password] = @Password";
-            var cuentas = Consultar(query, p =>
-            {
-                p.Add("@Serial", SqlDbType.VarChar).Value = identificador;
-                p.Add("@Password", SqlDbType.VarChar).Value = passwordIdentificador;
-            }, r =>
-            {
-                var cuenta = new CuentaModel { IdIdentificador = r.GetInt32(0), IdentificadorVehiculoActivo = r.GetBoolean(1) };
-                if (!r.IsDBNull(2))
-                {
-                    cuenta.Existevehiculo = true;
-                    cuenta.PlacaVehiculo = r.GetString(3);
-                    cuenta.BloqueoVehiculo = r.GetBoolean(4);
-                }
-                if (!r.IsDBNull(5))
-                {
-                    cuenta.ExisteCuenta = true;
-                    cuenta.Idcuenta = r.GetInt32(5);
-                    cuenta.NombreCuenta = r.GetString(6);
-                    cuenta.IdTipoTransaccion = r.GetInt32(7);
-                    cuenta.TipoTransaccion = ((TipoTransaccionEnum)cuenta.IdTipoTransaccion).ToString();
-                    cuenta.CupoCuenta = r.GetDecimal(8);
-                    cuenta.FechaVigenciaCuenta = r.GetDateTime(9);
-                    cuenta.BloqueoCuenta = r.GetBoolean(10);
-                }
-                return cuenta;
-            });
-            return cuentas.Count > 0 ? cuentas[0] : new CuentaModel();
-        }
-
-        private static object Valor(string texto)
-        {
-            return (object)texto ?? DBNull.Value;
-        }
-
-        private List<T> Consultar<T>(string query, Action<SqlParameterCollection> parametros, Func<SqlDataReader, T> leer)
-        {
-            var result = new List<T>();
-            using (SqlConnection connection = new SqlConnection(cadenaConexion))
-            {
-                connection.Open();
-                using (SqlCommand comando = new SqlCommand(query, connection))
-                {
-                    parametros(comando.Parameters);
-                    using (SqlDataReader reader = comando.ExecuteReader())
-                    {
-                        while (reader.Read())
-                        {
-                            result.Add(leer(reader));
-                        }
-                    }
-                }
-                connection.Close();
-            }
-            return result;
-        }
-
-        private bool Ejecutar(string query, Action<SqlParameterCollection> parametros)
-        {
             try
             {
                 using (SqlConnection connection = new SqlConnection(cadenaConexion))
@@ -406,7 +524,10 @@ namespace VelnoTo.Droid.Services
                     connection.Open();
                     using (SqlCommand comando = new SqlCommand(query, connection))
                     {
-                        parametros(comando.Parameters);
+                        comando.Parameters.Add("@Posicion", System.Data.SqlDbType.Int).Value = posicion;
+                        comando.Parameters.Add("@ConsecutivoVenta", System.Data.SqlDbType.Int).Value = consecutivoVenta;
+                        comando.Parameters.Add("@Texto", System.Data.SqlDbType.VarChar).Value = texto;
+                        comando.Parameters.Add("@Impreso", System.Data.SqlDbType.Bit).Value = false;
                         comando.ExecuteNonQuery();
                     }
                     connection.Close();
@@ -417,6 +538,59 @@ namespace VelnoTo.Droid.Services
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The account behind the vehicle identifier with this serial and password. The Existe
+        /// flags stay false for what does not match.
+        /// </summary>
+        public CuentaModel ValidarCupoCredito(string identificador, string passwordIdentificador)
+        {
+            CuentaModel model = new CuentaModel();
+            string query = @"SELECT i.[Pk_IdIdentificador], i.[Activo], v.[Pk_IdVehiculo], v.[Placa], v.[Bloqueado],
+                                    c.[Pk_IdCuenta], c.[NombreCuenta], c.[Fk_IdTipoTransaccion], c.[Cupo], c.[FechaVigencia], c.[Bloqueada]
+                               FROM [Cuentas].[Identificador] i
+                               LEFT JOIN [Cuentas].[Vehiculo] v ON v.[Pk_IdVehiculo] = i.[Fk_IdVehiculo]
+                               LEFT JOIN [Cuentas].[Cuenta] c ON c.[Pk_IdCuenta] = v.[Fk_IdCuenta]
+                              WHERE i.[Serial] = @Serial and i.[Password] = @Password";
+            using (SqlConnection connection = new SqlConnection(cadenaConexion))
+            {
+                connection.Open();
+                using (SqlCommand comando = new SqlCommand(query, connection))
+                {
+                    comando.Parameters.Add("@Serial", System.Data.SqlDbType.VarChar).Value = identificador;
+                    comando.Parameters.Add("@Password", System.Data.SqlDbType.VarChar).Value = passwordIdentificador;
+                    using (SqlDataReader reader = comando.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            model.IdIdentificador = reader.GetInt32(0);
+                            model.IdentificadorVehiculoActivo = reader.GetBoolean(1);
+                            // The LEFT JOINs leave the vehicle's and the account's columns NULL
+                            // when the identifier has none.
+                            if (!reader.IsDBNull(2))
+                            {
+                                model.Existevehiculo = true;
+                                model.PlacaVehiculo = reader.GetString(3);
+                                model.BloqueoVehiculo = reader.GetBoolean(4);
+                            }
+                            if (!reader.IsDBNull(5))
+                            {
+                                model.ExisteCuenta = true;
+                                model.Idcuenta = reader.GetInt32(5);
+                                model.NombreCuenta = reader.GetString(6);
+                                model.IdTipoTransaccion = reader.GetInt32(7);
+                                model.TipoTransaccion = ((TipoTransaccionEnum)model.IdTipoTransaccion).ToString();
+                                model.CupoCuenta = reader.GetDecimal(8);
+                                model.FechaVigenciaCuenta = reader.GetDateTime(9);
+                                model.BloqueoCuenta = reader.GetBoolean(10);
+                            }
+                        }
+                    }
+                }
+                connection.Close();
+            }
+            return model;
         }
     }
 }
