@@ -72,13 +72,5 @@ namespace Xamarin.Forms.Platform.Android
                 },
                 () => () => a.SetResult(a.Cancel)));
         }
-
-        // Forms' own DisplayPromptAsync: the typed text, or null when cancelled.
-        public static void Prompt(PromptArguments a)
-        {
-            string title = string.IsNullOrEmpty(a.Title) ? "" : a.Title + " | ";
-            Show(new Dialog($"-- Prompt: {title}{a.Message}", "answer with the text to type",
-                text => () => a.SetResult(text), () => () => a.SetResult(null)));
-        }
     }
 }

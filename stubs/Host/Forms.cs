@@ -1,15 +1,12 @@
 // Stand-in for Xamarin.Forms' Android platform (Xamarin.Forms.Platform.Android, which needs Android):
 // Forms.Init and FormsApplicationActivity.LoadApplication, doing the platform's part for Forms 5
-// (platform services, device info, idiom, system resources, the Application.Properties store) and
-// routing the pages' alerts, action sheets and prompts to the console screen's dialog queue.
+// (platform services, idiom, system resources, the Application.Properties store) and routing the
+// pages' alerts and action sheets to the console screen's dialog queue.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Net.Http;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,7 +30,6 @@ namespace Xamarin.Forms
             // The thread calling Init is the main (UI) thread; work for it goes to its context.
             var main = SynchronizationContext.Current ?? new SynchronizationContext();
             Device.PlatformServices = new ConsolePlatformServices(main, Thread.CurrentThread);
-            Device.Info = new ConsoleDeviceInfo();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.RegisterSingleton<ISystemResourcesProvider>(new SystemResourcesProvider());
             string appName = activity.GetType().Assembly.GetName().Name;
@@ -43,10 +39,8 @@ namespace Xamarin.Forms
             // As Android's platform does, the pages' dialog requests are shown by the platform.
             MessagingCenter.Unsubscribe<Page, AlertArguments>(Subscriber, Page.AlertSignalName);
             MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(Subscriber, Page.ActionSheetSignalName);
-            MessagingCenter.Unsubscribe<Page, PromptArguments>(Subscriber, Page.PromptSignalName);
             MessagingCenter.Subscribe<Page, AlertArguments>(Subscriber, Page.AlertSignalName, (_, a) => Dialogs.Alert(a));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(Subscriber, Page.ActionSheetSignalName, (_, a) => Dialogs.ActionSheet(a));
-            MessagingCenter.Subscribe<Page, PromptArguments>(Subscriber, Page.PromptSignalName, (_, a) => Dialogs.Prompt(a));
         }
     }
 }
@@ -111,7 +105,6 @@ namespace Xamarin.Forms.Platform.Android
 
     sealed class ConsolePlatformServices : IPlatformServices
     {
-        static readonly HttpClient Http = new HttpClient();
         readonly SynchronizationContext _main;
         readonly Thread _mainThread;
 
@@ -126,12 +119,7 @@ namespace Xamarin.Forms.Platform.Android
         public string RuntimePlatform => Device.Android;
 
         public void BeginInvokeOnMainThread(Action action) => _main.Post(_ => action(), null);
-        public Ticker CreateTicker() => new ConsoleTicker(_main);
         public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
-        public string GetHash(string input) => GetMD5Hash(input);
-        public string GetMD5Hash(string input) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(input)));
-        public Color GetNamedColor(string name) => Color.Default;
-        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => Http.GetStreamAsync(uri, cancellationToken);
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(Size.Zero);
         public void QuitApplication() => Forms.Activity?.Finish();
 
@@ -141,62 +129,13 @@ namespace Xamarin.Forms.Platform.Android
         public void OpenUriAction(Uri uri) =>
             throw new NotSupportedException("The console host cannot open " + uri);
 
-        // Android's named font sizes, in scaled pixels.
-        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes)
-        {
-            switch (size)
-            {
-                case NamedSize.Micro: return 10;
-                case NamedSize.Small: return 12;
-                case NamedSize.Medium: return 14;
-                case NamedSize.Large: return 18;
-                case NamedSize.Body: return 16;
-                case NamedSize.Caption: return 12;
-                case NamedSize.Header: return 96;
-                case NamedSize.Subtitle: return 16;
-                case NamedSize.Title: return 24;
-                default:
-                    return typeof(InputView).IsAssignableFrom(targetElementType) ? 18 : 14;
-            }
-        }
-
-        // The callback runs on the main thread, again after each interval while it returns true.
-        public void StartTimer(TimeSpan interval, Func<bool> callback)
-        {
-            Timer timer = null;
-            timer = new Timer(_ => _main.Post(__ =>
-            {
-                if (callback())
-                    timer.Change(interval, Timeout.InfiniteTimeSpan);
-                else
-                    timer.Dispose();
-            }, null), null, interval, Timeout.InfiniteTimeSpan);
-        }
-    }
-
-    sealed class ConsoleTicker : Ticker
-    {
-        readonly SynchronizationContext _main;
-        Timer _timer;
-
-        public ConsoleTicker(SynchronizationContext main) => _main = main;
-
-        protected override void EnableTimer() =>
-            _timer = new Timer(_ => _main.Post(__ => SendSignals(), null), null, 16, 16);
-
-        protected override void DisableTimer()
-        {
-            _timer?.Dispose();
-            _timer = null;
-        }
-    }
-
-    /// <summary>A phone screen of 1080x1920 pixels at Android's xxhdpi density.</summary>
-    sealed class ConsoleDeviceInfo : DeviceInfo
-    {
-        public override Size PixelScreenSize => new Size(1080, 1920);
-        public override Size ScaledScreenSize => new Size(1080 / ScalingFactor, 1920 / ScalingFactor);
-        public override double ScalingFactor => 3;
+        public Ticker CreateTicker() => throw new NotSupportedException();
+        public string GetHash(string input) => throw new NotSupportedException();
+        public string GetMD5Hash(string input) => throw new NotSupportedException();
+        public Color GetNamedColor(string name) => throw new NotSupportedException();
+        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => throw new NotSupportedException();
+        public void StartTimer(TimeSpan interval, Func<bool> callback) => throw new NotSupportedException();
     }
 
     sealed class SystemResourcesProvider : ISystemResourcesProvider
