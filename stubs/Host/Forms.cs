@@ -192,11 +192,6 @@ namespace Xamarin.Forms.Platform.Android
                 case bool b: json.WriteBooleanValue(b); break;
                 case int or long or short or byte or uint or ushort or sbyte:
                     json.WriteNumberValue(Convert.ToInt64(value)); break;
-                case double or float or decimal when double.IsFinite(Convert.ToDouble(value)):
-                    // Written with a decimal point, so it is read back as a double, not an int.
-                    string number = Convert.ToDouble(value).ToString("R", CultureInfo.InvariantCulture);
-                    json.WriteRawValue(number.IndexOfAny(new[] { '.', 'E' }) < 0 ? number + ".0" : number);
-                    break;
                 default: json.WriteStringValue(Convert.ToString(value, CultureInfo.InvariantCulture)); break;
             }
         }
@@ -208,10 +203,7 @@ namespace Xamarin.Forms.Platform.Android
                 case JsonValueKind.String: return value.GetString();
                 case JsonValueKind.True: return true;
                 case JsonValueKind.False: return false;
-                case JsonValueKind.Number:
-                    if (value.GetRawText().IndexOfAny(new[] { '.', 'e', 'E' }) >= 0)
-                        return value.GetDouble();
-                    return value.TryGetInt32(out int i) ? i : value.GetInt64();
+                case JsonValueKind.Number: return value.TryGetInt32(out int i) ? i : (object)value.GetInt64();
                 default: return null;
             }
         }
