@@ -130,7 +130,7 @@ namespace Xamarin.Forms.Platform.Android
             switch (element)
             {
                 case Label label:
-                    _output.WriteLine($"{name}: {label.Text ?? label.FormattedText?.ToString()}");
+                    _output.WriteLine($"{name}: {label.Text}");
                     break;
                 case InputView input:
                     _output.WriteLine($"{name}: [{input.Text}]");
@@ -161,8 +161,6 @@ namespace Xamarin.Forms.Platform.Android
         // An item's public readable properties in declaration order, without the null ones.
         static string Describe(object item)
         {
-            if (item == null || item is string || item.GetType().IsPrimitive)
-                return Convert.ToString(item, CultureInfo.InvariantCulture);
             return string.Join(", ", item.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.CanRead && p.GetIndexParameters().Length == 0)
                 .Select(p => (p.Name, Value: p.GetValue(item)))
@@ -308,12 +306,6 @@ namespace Xamarin.Forms.Platform.Android
                 case Button button:
                     ((IButtonController)button).SendClicked();
                     break;
-                case Entry entry:
-                    ((IEntryController)entry).SendCompleted(); // the keyboard's enter key
-                    break;
-                case SearchBar search:
-                    ((ISearchBarController)search).OnSearchButtonPressed();
-                    break;
                 default:
                     Error(name + " cannot be tapped");
                     break;
@@ -369,33 +361,16 @@ namespace Xamarin.Forms.Platform.Android
                 Error("scan takes the code read");
                 return;
             }
-            BarcodeFormat format = code.All(char.IsDigit) && code.Length == 13 ? BarcodeFormat.EAN_13
-                : code.All(char.IsDigit) && code.Length == 8 ? BarcodeFormat.EAN_8 : BarcodeFormat.CODE_128;
             // The camera's reader reports from its own thread; the app posts back to the main thread.
-            Task.Run(() => scanner.RaiseScanResult(new Result(code, null, null, format))).GetAwaiter().GetResult();
+            Task.Run(() => scanner.RaiseScanResult(new Result(code, null, null, BarcodeFormat.CODE_128))).GetAwaiter().GetResult();
         }
 
         /// <summary>The main thread's message queue: awaits' continuations and posted work run here, in order.</summary>
         sealed class MainThread : SynchronizationContext
         {
             readonly ConcurrentQueue<(SendOrPostCallback, object)> _queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
-            readonly Thread _thread = Thread.CurrentThread;
 
             public override void Post(SendOrPostCallback callback, object state) => _queue.Enqueue((callback, state));
-
-            public override void Send(SendOrPostCallback callback, object state)
-            {
-                if (Thread.CurrentThread == _thread)
-                {
-                    callback(state);
-                    return;
-                }
-                using (var done = new ManualResetEventSlim())
-                {
-                    Post(s => { try { callback(s); } finally { done.Set(); } }, state);
-                    done.Wait();
-                }
-            }
 
             public override SynchronizationContext CreateCopy() => this;
 
