@@ -10,7 +10,6 @@ namespace Acr.UserDialogs
 {
     public enum InputType
     {
-        Default,
         Name,
         Number,
         DecimalNumber
@@ -67,7 +66,7 @@ namespace Acr.UserDialogs
         }
 
         public static IUserDialogs Instance =>
-            _instance ?? throw new ArgumentException("In android, you must call UserDialogs.Init(Activity) from your first activity");
+            _instance ?? throw new ArgumentException("UserDialogs.Init has not been called: call it with the first activity before using Instance.");
     }
 
     sealed class ConsoleUserDialogs : IUserDialogs
