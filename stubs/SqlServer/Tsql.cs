@@ -1,6 +1,6 @@
 // Stand-in for SQL Server (a TDS server that hands the SQL to SQLite).
 // This file turns T-SQL text into SQLite statements: GO batches, statement splitting, TOP -> LIMIT,
-// SCOPE_IDENTITY(), GETDATE(), N'..' literals, CREATE TABLE details, and CREATE PROCEDURE parsing.
+// SCOPE_IDENTITY(), CREATE TABLE details, and CREATE PROCEDURE parsing.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,12 +18,9 @@ namespace SqlServerStub
     static class Tsql
     {
         const RegexOptions I = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
-        const string Now = "(strftime('%Y-%m-%d %H:%M:%f','now','localtime'))";
-        static readonly Regex TopRx = new Regex(@"\G(\s+(?:DISTINCT|ALL)\b)?\s+TOP\s*(?:\(([^()]*)\)|(\d+|@\w+))(\s+PERCENT\b)?", I);
-        static readonly Regex EmptyParens = new Regex(@"\G\s*\(\s*\)", I);
-        static readonly Regex NoLock = new Regex(@"\G\s*\(\s*NOLOCK\s*\)", I);
+        static readonly Regex TopRx = new Regex(@"\G\s+TOP\s*\(([^()]*)\)", I);
         static readonly Regex ProcRx = new Regex(
-            @"^\s*(?:--[^\n]*\n\s*)*(?:CREATE\s+OR\s+ALTER|CREATE|ALTER)\s+PROC(?:EDURE)?\s+((?:\[[^\]]+\]|\w+)(?:\s*\.\s*(?:\[[^\]]+\]|\w+))?)(.*?)\bAS\b(.*)$",
+            @"^\s*(?:--[^\n]*\n\s*)*CREATE\s+PROC(?:EDURE)?\s+((?:\[[^\]]+\]|\w+)(?:\s*\.\s*(?:\[[^\]]+\]|\w+))?)(.*?)\bAS\b(.*)$",
             I | RegexOptions.Singleline);
 
         /// <summary>Splits a script into its batches at lines that are just GO.</summary>
@@ -52,8 +49,6 @@ namespace SqlServerStub
             var sb = new StringBuilder();
             var limits = new Dictionary<int, string>();
             int depth = 0, i = 0, n = sql.Length;
-            string first = null, prev = null;
-            bool hasValues = false;
 
             void Flush(int d) { if (limits.Remove(d, out var l)) sb.Append(" LIMIT ").Append(l).Append(' '); }
             void End()
@@ -61,7 +56,7 @@ namespace SqlServerStub
                 for (int d = depth; d >= 0; d--) Flush(d);
                 var s = sb.ToString().Trim();
                 if (s.Length > 0) list.Add(s);
-                sb.Clear(); limits.Clear(); depth = 0; first = prev = null; hasValues = false;
+                sb.Clear(); limits.Clear(); depth = 0;
             }
 
             while (i < n)
@@ -69,7 +64,6 @@ namespace SqlServerStub
                 char c = sql[i];
                 if (c == '\'' || c == '"' || c == '[') { int j = Quoted(sql, i); sb.Append(sql, i, j - i); i = j; continue; }
                 if (c == '-' && i + 1 < n && sql[i + 1] == '-') { while (i < n && sql[i] != '\n') i++; sb.Append(' '); continue; }
-                if (c == '/' && i + 1 < n && sql[i + 1] == '*') { int j = sql.IndexOf("*/", i + 2, StringComparison.Ordinal); i = j < 0 ? n : j + 2; sb.Append(' '); continue; }
                 if (c == '(') { depth++; sb.Append(c); i++; continue; }
                 if (c == ')') { Flush(depth); if (depth > 0) depth--; sb.Append(c); i++; continue; }
                 if (c == ';') { End(); i++; continue; }
@@ -80,59 +74,26 @@ namespace SqlServerStub
                 string w = sql.Substring(i, k - i), u = w.ToUpperInvariant();
                 i = k;
                 bool dotted = sb.Length > 0 && sb[sb.Length - 1] == '.';
-                if (depth == 0 && !dotted && !u.StartsWith("@"))
-                {
-                    if (first != null && Breaks(u, first, prev, hasValues)) End();
-                    first ??= u; prev = u;
-                    if (u == "VALUES") hasValues = true;
-                }
                 if (dotted) { sb.Append(w); continue; }
                 switch (u)
                 {
-                    case "N" when i < n && sql[i] == '\'': break; // N'text' -> 'text'
                     case "SELECT":
                         Flush(depth);
                         sb.Append(w);
                         var m = TopRx.Match(sql, i);
                         if (m.Success)
                         {
-                            sb.Append(m.Groups[1].Value).Append(' ');
-                            limits[depth] = (m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value).Trim();
+                            sb.Append(' ');
+                            limits[depth] = m.Groups[1].Value.Trim();
                             i += m.Length;
                         }
                         break;
                     case "SCOPE_IDENTITY": sb.Append("last_insert_rowid"); break;
-                    case "@@IDENTITY": sb.Append("last_insert_rowid()"); break;
-                    case "ISNULL": sb.Append("IFNULL"); break;
-                    case "GETDATE":
-                    case "SYSDATETIME":
-                        var e = EmptyParens.Match(sql, i);
-                        if (e.Success) { i += e.Length; sb.Append(Now); } else sb.Append(w);
-                        break;
-                    case "WITH" when NoLock.IsMatch(sql, i): i += NoLock.Match(sql, i).Length; break;
                     default: sb.Append(w); break;
                 }
             }
             End();
             return list;
-        }
-
-        /// <summary>Whether a keyword at the top level starts a new statement (T-SQL needs no ';').</summary>
-        static bool Breaks(string u, string first, string prev, bool hasValues)
-        {
-            if (first == "WITH" && u is "INSERT" or "UPDATE" or "DELETE" or "SELECT") return false;
-            switch (u)
-            {
-                case "INSERT": case "CREATE": case "DROP": case "ALTER": case "TRUNCATE": case "EXEC": case "EXECUTE":
-                case "DECLARE": case "PRINT": case "USE":
-                    return true;
-                case "UPDATE": case "DELETE": return prev != "ON";
-                case "SET": return first != "UPDATE";
-                case "SELECT":
-                    if (prev is "UNION" or "ALL" or "EXCEPT" or "INTERSECT") return false;
-                    return first is "UPDATE" or "DELETE" or "SET" or "SELECT" or "DROP" or "EXEC" or "TRUNCATE" || (first == "INSERT" && hasValues);
-                default: return false;
-            }
         }
 
         static int Quoted(string s, int i)
@@ -148,19 +109,12 @@ namespace SqlServerStub
             }
         }
 
-        /// <summary>SQL Server's CREATE TABLE in SQLite's words; tables without a schema go to dbo.</summary>
+        /// <summary>SQL Server's CREATE TABLE in SQLite's words.</summary>
         public static string CreateTable(string sql)
         {
             sql = Regex.Replace(sql, @"^CREATE\s+TABLE\s+(?!IF\b)", "CREATE TABLE IF NOT EXISTS ", I);
-            sql = Regex.Replace(sql, @"^(CREATE TABLE IF NOT EXISTS\s+)(\[[^\]]+\]|\w+)(?=\s*\()", "$1[dbo].$2", I);
-            bool pkInline = false;
             sql = Regex.Replace(sql, @"\b(?:INT|INTEGER|BIGINT)\s+IDENTITY\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(\s+NOT\s+NULL)?(\s+PRIMARY\s+KEY)?(\s+(?:NON)?CLUSTERED)?",
-                m => { pkInline |= m.Groups[2].Success; return "INTEGER PRIMARY KEY AUTOINCREMENT"; }, I);
-            if (!pkInline && sql.Contains("AUTOINCREMENT"))
-                sql = Regex.Replace(sql, @",\s*(?:CONSTRAINT\s+(?:\[[^\]]+\]|\w+)\s+)?PRIMARY\s+KEY\s*(?:(?:NON)?CLUSTERED\s*)?\([^)]*\)", "", I);
-            sql = Regex.Replace(sql, @"\b(?:NON)?CLUSTERED\b", "", I);
-            sql = Regex.Replace(sql, @"\bREFERENCES\s+(?:\[[^\]]+\]|\w+)\s*\.\s*", "REFERENCES ", I);
-            sql = Regex.Replace(sql, @"\)\s*(?:TEXTIMAGE_)?ON\s+\[?PRIMARY\]?", ")", I);
+                "INTEGER PRIMARY KEY AUTOINCREMENT", I);
             return sql;
         }
     }
