@@ -34,7 +34,6 @@ namespace SqlServerStub
         readonly SqliteConnection conn;
         readonly sqlite3 db;
         readonly HashSet<string> attached = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        bool noCount;
 
         public Session(string folder)
         {
@@ -60,24 +59,15 @@ namespace SqlServerStub
             Exec($"PRAGMA [{schema}].journal_mode = WAL");
         }
 
-        /// <summary>Runs a batch; declared names (a procedure's parameters) default to NULL.</summary>
-        public void Run(string sql, IDictionary<string, object> args, ICollection<string> declared, List<Result> results)
+        /// <summary>Runs a batch.</summary>
+        public void Run(string sql, IDictionary<string, object> args, List<Result> results)
         {
-            foreach (var s in Tsql.Statements(sql)) Statement(s, args, declared, results);
+            foreach (var s in Tsql.Statements(sql)) Statement(s, args, results);
         }
 
-        public void RunProcedure(Procedure p, IDictionary<string, object> args, List<Result> results)
+        void Statement(string sql, IDictionary<string, object> args, List<Result> results)
         {
-            bool saved = noCount;
-            try { Run(p.Body, args, p.Params, results); } finally { noCount = saved; }
-        }
-
-        void Statement(string sql, IDictionary<string, object> args, ICollection<string> declared, List<Result> results)
-        {
-            var m = Regex.Match(sql, @"^SET\s+NOCOUNT\s+(ON|OFF)\b", I);
-            if (m.Success) { noCount = m.Groups[1].Value.Equals("ON", StringComparison.OrdinalIgnoreCase); return; }
-            if (Regex.IsMatch(sql, @"^(SET|USE|PRINT)\b", I)) return;
-            m = Regex.Match(sql, @"^CREATE\s+SCHEMA\s+(?:\[([^\]]+)\]|(\w+))", I);
+            var m = Regex.Match(sql, @"^CREATE\s+SCHEMA\s+(?:\[([^\]]+)\]|(\w+))", I);
             if (m.Success) { Attach(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value); return; }
             if (Regex.IsMatch(sql, @"^CREATE\s+TABLE\b", I)) sql = Tsql.CreateTable(sql);
             string verb = Regex.Match(sql, @"^\w+").Value.ToUpperInvariant();
@@ -91,7 +81,7 @@ namespace SqlServerStub
                 using (st)
                 {
                     if (st == null || st.IsInvalid) continue;
-                    Bind(st, args, declared);
+                    Bind(st, args);
                     int n = raw.sqlite3_column_count(st), before = raw.sqlite3_total_changes(db), rc;
                     var rows = new List<object[]>();
                     while ((rc = raw.sqlite3_step(st)) == raw.SQLITE_ROW)
@@ -104,24 +94,23 @@ namespace SqlServerStub
                     if (n > 0)
                     {
                         var cols = Enumerable.Range(0, n).Select(i => Describe(st, i, rows)).ToArray();
-                        results.Add(new Result { Columns = cols, Rows = rows, Count = rows.Count, Command = 0xC1, HasCount = !noCount });
+                        results.Add(new Result { Columns = cols, Rows = rows, Count = rows.Count, Command = 0xC1, HasCount = true });
                     }
                     else
-                        results.Add(new Result { Count = raw.sqlite3_total_changes(db) - before, Command = command, HasCount = command > 0xC1 && !noCount });
+                        results.Add(new Result { Count = raw.sqlite3_total_changes(db) - before, Command = command, HasCount = command > 0xC1 });
                 }
             }
         }
 
         SqlError Error() => new SqlError(raw.sqlite3_errmsg(db).utf8_to_string());
 
-        static void Bind(sqlite3_stmt st, IDictionary<string, object> args, ICollection<string> declared)
+        static void Bind(sqlite3_stmt st, IDictionary<string, object> args)
         {
             for (int i = 1; i <= raw.sqlite3_bind_parameter_count(st); i++)
             {
                 string name = raw.sqlite3_bind_parameter_name(st, i).utf8_to_string();
                 if (name == null) continue;
-                object v = null;
-                if ((args == null || !args.TryGetValue(name, out v)) && (declared == null || !declared.Contains(name)))
+                if (args == null || !args.TryGetValue(name, out object v))
                     throw new SqlError($"Must declare the scalar variable \"{name}\".");
                 switch (v)
                 {

@@ -53,7 +53,7 @@ namespace SqlServerStub
             Directory.CreateDirectory(dataFolder);
             using (var session = new Session(dataFolder))
                 foreach (var batch in Tsql.Batches(File.ReadAllText(sqlFile)))
-                    if (!Register(batch)) session.Run(batch, null, null, new List<Result>());
+                    if (!Register(batch)) session.Run(batch, null, new List<Result>());
         }
 
         bool Register(string batch)
@@ -100,7 +100,7 @@ namespace SqlServerStub
                             var r = new Reader(msg);
                             r.SkipAllHeaders();
                             string sql = r.Unicode((msg.Length - r.Pos) / 2);
-                            Execute(w, false, results => conn.Session.Run(sql, null, null, results));
+                            Execute(w, false, results => conn.Session.Run(sql, null, results));
                             break;
                         case 0x03: Rpc(conn, msg, w); break;
                         default:
@@ -189,8 +189,8 @@ namespace SqlServerStub
             Execute(w, true, results =>
             {
                 if (error != null) throw new SqlError(error);
-                if (executeSql) conn.Session.Run(ps.Count > 0 ? Convert.ToString(ps[0].Value) : "", args, null, results);
-                else if (procedures.TryGetValue(Tsql.Key(name), out var p)) conn.Session.RunProcedure(p, args, results);
+                if (executeSql) conn.Session.Run(ps.Count > 0 ? Convert.ToString(ps[0].Value) : "", args, results);
+                else if (procedures.TryGetValue(Tsql.Key(name), out var p)) conn.Session.Run(p.Body, args, results);
                 else throw new SqlError($"Could not find stored procedure '{name}'.");
             });
         }

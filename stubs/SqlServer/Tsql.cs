@@ -1,7 +1,6 @@
 // Stand-in for SQL Server (a TDS server that hands the SQL to SQLite).
 // This file turns T-SQL text into SQLite statements: GO batches, statement splitting, TOP -> LIMIT,
 // SCOPE_IDENTITY(), CREATE TABLE details, and CREATE PROCEDURE parsing.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -12,7 +11,6 @@ namespace SqlServerStub
     sealed class Procedure
     {
         public string Name, Body;
-        public HashSet<string> Params = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     }
 
     static class Tsql
@@ -33,7 +31,6 @@ namespace SqlServerStub
             var m = ProcRx.Match(batch);
             if (!m.Success) return null;
             var p = new Procedure { Name = Key(m.Groups[1].Value), Body = m.Groups[3].Value };
-            foreach (Match a in Regex.Matches(m.Groups[2].Value, @"@\w+")) p.Params.Add(a.Value);
             var b = Regex.Match(p.Body, @"^\s*BEGIN\b(.*)\bEND\s*;?\s*$", I | RegexOptions.Singleline);
             if (b.Success) p.Body = b.Groups[1].Value;
             return p;
