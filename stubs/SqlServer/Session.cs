@@ -12,7 +12,7 @@ using SQLitePCL;
 
 namespace SqlServerStub
 {
-    enum Kind { Int, BigInt, Bit, Float, Money, Decimal, DateTime, NVarChar, VarBinary }
+    enum Kind { Int, Bit, Float, Money, Decimal, DateTime, NVarChar }
 
     sealed class Column { public string Name; public Kind Kind; public byte Precision = 18, Scale; public bool Max; }
 
@@ -120,7 +120,6 @@ namespace SqlServerStub
                     case double d: raw.sqlite3_bind_double(st, i, d); break;
                     case decimal d: raw.sqlite3_bind_double(st, i, (double)d); break;
                     case DateTime t: raw.sqlite3_bind_text(st, i, t.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)); break;
-                    case byte[] bytes: raw.sqlite3_bind_blob(st, i, bytes); break;
                     default: raw.sqlite3_bind_text(st, i, Convert.ToString(v, CultureInfo.InvariantCulture)); break;
                 }
             }
@@ -133,7 +132,6 @@ namespace SqlServerStub
                 case raw.SQLITE_INTEGER: return raw.sqlite3_column_int64(st, i);
                 case raw.SQLITE_FLOAT: return raw.sqlite3_column_double(st, i);
                 case raw.SQLITE_TEXT: return raw.sqlite3_column_text(st, i).utf8_to_string();
-                case raw.SQLITE_BLOB: return raw.sqlite3_column_blob(st, i).ToArray();
                 default: return null;
             }
         }
@@ -144,18 +142,15 @@ namespace SqlServerStub
             var c = new Column { Name = raw.sqlite3_column_name(st, i).utf8_to_string() ?? "" };
             string decl = raw.sqlite3_column_decltype(st, i).utf8_to_string()?.ToUpperInvariant();
             var vals = rows.Select(r => r[i]).Where(v => v != null).ToList();
-            bool wide = vals.Any(v => v is long l && (l < int.MinValue || l > int.MaxValue));
             if (decl == null)
             {
                 if (vals.Count == 0) c.Kind = Kind.Int;
-                else if (vals.All(v => v is byte[])) c.Kind = Kind.VarBinary;
-                else if (vals.Any(v => v is string || v is byte[]))
+                else if (vals.Any(v => v is string))
                     c.Kind = vals.All(v => v is string s && DateRx.IsMatch(s)) ? Kind.DateTime : Kind.NVarChar;
                 else if (vals.Any(v => v is double)) c.Kind = Kind.Float;
-                else c.Kind = wide ? Kind.BigInt : Kind.Int;
+                else c.Kind = Kind.Int;
             }
-            else if (decl.StartsWith("BIGINT")) c.Kind = Kind.BigInt;
-            else if (decl.Contains("INT")) c.Kind = wide ? Kind.BigInt : Kind.Int;
+            else if (decl.Contains("INT")) c.Kind = Kind.Int;
             else if (decl.StartsWith("BIT") || decl.StartsWith("BOOL")) c.Kind = Kind.Bit;
             else if (decl.StartsWith("FLOAT") || decl.StartsWith("REAL") || decl.StartsWith("DOUBLE")) c.Kind = Kind.Float;
             else if (decl.Contains("MONEY")) c.Kind = Kind.Money;
@@ -166,10 +161,8 @@ namespace SqlServerStub
                 if (m.Success) { c.Precision = byte.Parse(m.Groups[1].Value); c.Scale = m.Groups[2].Success ? byte.Parse(m.Groups[2].Value) : (byte)0; }
             }
             else if (decl.Contains("DATE")) c.Kind = Kind.DateTime;
-            else if (decl.Contains("BINARY") || decl.StartsWith("BLOB") || decl.StartsWith("IMAGE")) c.Kind = Kind.VarBinary;
             else c.Kind = Kind.NVarChar;
             if (c.Kind == Kind.NVarChar) c.Max = vals.Any(v => Text(v).Length > 4000);
-            if (c.Kind == Kind.VarBinary) c.Max = vals.Any(v => v is byte[] b && b.Length > 8000);
             return c;
         }
 
@@ -179,7 +172,6 @@ namespace SqlServerStub
         {
             string s => s,
             double d => d.ToString("R", Inv),
-            byte[] b => Convert.ToHexString(b),
             _ => Convert.ToString(v, Inv),
         };
         public static long ToLong(object v) => v switch

@@ -70,23 +70,20 @@ namespace SqlServerStub
             switch (c.Kind)
             {
                 case Kind.Int: U8(0x26); U8(4); break;
-                case Kind.BigInt: U8(0x26); U8(8); break;
                 case Kind.Bit: U8(0x68); U8(1); break;
                 case Kind.Float: U8(0x6D); U8(8); break;
                 case Kind.Money: U8(0x6E); U8(8); break;
                 case Kind.Decimal: U8(0x6A); U8(17); U8(Math.Max(c.Precision, c.Scale)); U8(c.Scale); break;
                 case Kind.DateTime: U8(0x6F); U8(8); break;
                 case Kind.NVarChar: U8(0xE7); U16(c.Max ? 0xFFFF : 8000); Bytes(Collation); break;
-                case Kind.VarBinary: U8(0xA5); U16(c.Max ? 0xFFFF : 8000); break;
             }
         }
 
         void Value(Column c, object v)
         {
-            bool varLen = c.Kind == Kind.NVarChar || c.Kind == Kind.VarBinary;
             if (v == null)
             {
-                if (!varLen) U8(0);
+                if (c.Kind != Kind.NVarChar) U8(0);
                 else if (c.Max) I64(-1);
                 else U16(0xFFFF);
                 return;
@@ -94,7 +91,6 @@ namespace SqlServerStub
             switch (c.Kind)
             {
                 case Kind.Int: U8(4); I32(checked((int)Session.ToLong(v))); break;
-                case Kind.BigInt: U8(8); I64(Session.ToLong(v)); break;
                 case Kind.Bit: U8(1); U8(Session.ToLong(v) != 0 ? 1 : 0); break;
                 case Kind.Float: U8(8); w.Write(Session.ToDouble(v)); break;
                 case Kind.Money:
@@ -115,7 +111,7 @@ namespace SqlServerStub
                     U8(8); I32(days); I32(ticks);
                     break;
                 default:
-                    var b = c.Kind == Kind.NVarChar ? Encoding.Unicode.GetBytes(Session.Text(v)) : v as byte[] ?? Encoding.UTF8.GetBytes(Session.Text(v));
+                    var b = Encoding.Unicode.GetBytes(Session.Text(v));
                     if (!c.Max) { U16(b.Length); Bytes(b); break; }
                     I64(b.Length);
                     if (b.Length > 0) { I32(b.Length); Bytes(b); }
@@ -153,79 +149,28 @@ namespace SqlServerStub
             int n, scale;
             switch (t)
             {
-                case 0x30: return (long)U8();                       // INT1
-                case 0x34: return (long)(short)U16();               // INT2
-                case 0x38: return (long)I32();                      // INT4
-                case 0x7F: return I64();                            // INT8
-                case 0x32: return U8() != 0;                        // BIT
-                case 0x3B: return (double)BitConverter.ToSingle(Bytes(4), 0);
-                case 0x3E: return BitConverter.ToDouble(Bytes(8), 0);
-                case 0x3C: return Money();
-                case 0x7A: return I32() / 10000m;
-                case 0x3D: return DateTime8();
-                case 0x3A: return SmallDateTime();
                 case 0x26: U8(); n = U8(); return n switch { 0 => null, 1 => (long)U8(), 2 => (long)(short)U16(), 4 => (long)I32(), _ => (object)I64() };
                 case 0x68: U8(); return U8() == 0 ? null : (object)(U8() != 0);
                 case 0x6D: U8(); n = U8(); return n == 0 ? null : n == 4 ? (double)BitConverter.ToSingle(Bytes(4), 0) : (object)BitConverter.ToDouble(Bytes(8), 0);
                 case 0x6E: U8(); n = U8(); return n == 0 ? null : n == 4 ? I32() / 10000m : (object)Money();
-                case 0x6F: U8(); n = U8(); return n == 0 ? null : n == 4 ? SmallDateTime() : (object)DateTime8();
-                case 0x6A: case 0x6C:                               // DECIMALN, NUMERICN
+                case 0x6F: U8(); n = U8(); return n == 0 ? null : (object)DateTime8();
+                case 0x6C:                                          // NUMERICN
                     U8(); U8(); scale = U8(); n = U8();
                     if (n == 0) return null;
                     bool positive = U8() == 1;
                     decimal v = (decimal)new BigInteger(Bytes(n - 1), isUnsigned: true) / Pow10(scale);
                     return positive ? v : -v;
-                case 0x28: n = U8(); return n == 0 ? null : (object)Date();
-                case 0x29: scale = U8(); n = U8(); return n == 0 ? null : (object)Time(n, scale);
-                case 0x2A: scale = U8(); n = U8(); if (n == 0) return null; { var time = Time(n - 3, scale); return Date() + time; }
-                case 0x2B:
-                    scale = U8(); n = U8(); if (n == 0) return null;
-                    { var time = Time(n - 5, scale); var utc = Date() + time; return utc.AddMinutes((short)U16()); }
-                case 0x24: U8(); n = U8(); return n == 0 ? null : (object)new Guid(Bytes(16));
-                case 0xA7: case 0xAF: case 0xE7: case 0xEF: case 0xA5: case 0xAD:
-                    {
-                        int max = U16();
-                        if (t != 0xA5 && t != 0xAD) Bytes(5); // collation
-                        byte[] b;
-                        if (max == 0xFFFF) b = Plp();
-                        else { n = U16(); b = n == 0xFFFF ? null : Bytes(n); }
-                        return Decode(t, b);
-                    }
-                case 0x23: case 0x63: case 0x22:                    // TEXT, NTEXT, IMAGE
-                    I32();
-                    if (t != 0x22) Bytes(5);
-                    n = I32();
-                    return Decode(t, n == -1 ? null : Bytes(n));
+                case 0xA7: case 0xE7:                               // BIGVARCHAR, NVARCHAR
+                    U16(); Bytes(5); // max length, collation
+                    n = U16();
+                    return n == 0xFFFF ? null : Decode(t, Bytes(n));
                 default: throw new NotSupportedException($"Parameter type 0x{t:X2} is not supported by this server.");
             }
         }
 
-        static object Decode(int t, byte[] b)
-        {
-            if (b == null) return null;
-            if (t == 0xE7 || t == 0xEF || t == 0x63) return Encoding.Unicode.GetString(b);
-            if (t == 0xA5 || t == 0xAD || t == 0x22) return b;
-            return Encoding.GetEncoding(1252).GetString(b);
-        }
-
-        byte[] Plp()
-        {
-            if ((ulong)I64() == ulong.MaxValue) return null;
-            var ms = new MemoryStream();
-            for (int chunk = I32(); chunk != 0; chunk = I32()) ms.Write(Bytes(chunk));
-            return ms.ToArray();
-        }
+        static string Decode(int t, byte[] b) => t == 0xE7 ? Encoding.Unicode.GetString(b) : Encoding.GetEncoding(1252).GetString(b);
 
         decimal Money() { long hi = I32(); long lo = (uint)I32(); return ((hi << 32) | lo) / 10000m; }
         DateTime DateTime8() { int days = I32(); long ticks = (uint)I32(); return new DateTime(1900, 1, 1).AddDays(days).AddTicks(ticks * TimeSpan.TicksPerSecond / 300); }
-        DateTime SmallDateTime() { int days = U16(), minutes = U16(); return new DateTime(1900, 1, 1).AddDays(days).AddMinutes(minutes); }
-        DateTime Date() { int days = U8() | (U8() << 8) | (U8() << 16); return DateTime.MinValue.AddDays(days); }
-        TimeSpan Time(int n, int scale)
-        {
-            long v = 0;
-            for (int i = 0; i < n; i++) v |= (long)U8() << (8 * i);
-            for (int i = scale; i < 7; i++) v *= 10;
-            return new TimeSpan(v);
-        }
     }
 }
