@@ -173,7 +173,8 @@ namespace SqlServerStub
             var r = new Reader(msg);
             r.SkipAllHeaders();
             int nameLen = r.U16();
-            string name = nameLen == 0xFFFF ? (r.U16() == 10 ? "sp_executesql" : "sp_#") : r.Unicode(nameLen);
+            string name = nameLen == 0xFFFF ? "sp_executesql" : r.Unicode(nameLen);
+            if (nameLen == 0xFFFF) r.U16(); // its procedure id, 10
             r.U16(); // option flags
             var ps = new List<KeyValuePair<string, object>>();
             string error = null;
