@@ -112,6 +112,8 @@ namespace SqlServerStub
             sql = Regex.Replace(sql, @"^CREATE\s+TABLE\s+(?!IF\b)", "CREATE TABLE IF NOT EXISTS ", I);
             sql = Regex.Replace(sql, @"\b(?:INT|INTEGER|BIGINT)\s+IDENTITY\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(\s+NOT\s+NULL)?(\s+PRIMARY\s+KEY)?(\s+(?:NON)?CLUSTERED)?",
                 "INTEGER PRIMARY KEY AUTOINCREMENT", I);
+            // Text compares without regard to case, as under the collation the server announces.
+            sql = Regex.Replace(sql, @"\b(N?(?:VAR)?CHAR\s*\([^)]*\))", "$1 COLLATE NOCASE", I);
             return sql;
         }
     }
