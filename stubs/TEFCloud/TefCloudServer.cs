@@ -97,7 +97,7 @@ namespace TEFCloudStub
                 string accion = (contexto.Request.Headers["SOAPAction"] ?? "").Trim('"');
                 if (operacion == null || operacion.Name.Namespace != Tem || accion != Tem.NamespaceName + operacion.Name.LocalName)
                 {
-                    throw new ArgumentException("Server did not recognize the value of HTTP Header SOAPAction: " + accion + ".");
+                    throw new ArgumentException("The SOAPAction header \"" + accion + "\" does not match an operation of this service in the request body.");
                 }
                 Func<string, string> p = nombre => (string)operacion.Element(Tem + nombre) ?? "";
                 string resultado = Operar(operacion.Name.LocalName, p);
