@@ -12,7 +12,7 @@ using SQLitePCL;
 
 namespace SqlServerStub
 {
-    enum Kind { Int, BigInt, Bit, Float, Money, Decimal, DateTime, NVarChar, VarBinary }
+    enum Kind { Int, Bit, Float, Money, Decimal, DateTime, NVarChar }
 
     sealed class Column { public string Name; public Kind Kind; public byte Precision = 18, Scale; public bool Max; }
 
@@ -34,7 +34,6 @@ namespace SqlServerStub
         readonly SqliteConnection conn;
         readonly sqlite3 db;
         readonly HashSet<string> attached = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        bool noCount;
 
         public Session(string folder)
         {
@@ -60,24 +59,15 @@ namespace SqlServerStub
             Exec($"PRAGMA [{schema}].journal_mode = WAL");
         }
 
-        /// <summary>Runs a batch; declared names (a procedure's parameters) default to NULL.</summary>
-        public void Run(string sql, IDictionary<string, object> args, ICollection<string> declared, List<Result> results)
+        /// <summary>Runs a batch.</summary>
+        public void Run(string sql, IDictionary<string, object> args, List<Result> results)
         {
-            foreach (var s in Tsql.Statements(sql)) Statement(s, args, declared, results);
+            foreach (var s in Tsql.Statements(sql)) Statement(s, args, results);
         }
 
-        public void RunProcedure(Procedure p, IDictionary<string, object> args, List<Result> results)
+        void Statement(string sql, IDictionary<string, object> args, List<Result> results)
         {
-            bool saved = noCount;
-            try { Run(p.Body, args, p.Params, results); } finally { noCount = saved; }
-        }
-
-        void Statement(string sql, IDictionary<string, object> args, ICollection<string> declared, List<Result> results)
-        {
-            var m = Regex.Match(sql, @"^SET\s+NOCOUNT\s+(ON|OFF)\b", I);
-            if (m.Success) { noCount = m.Groups[1].Value.Equals("ON", StringComparison.OrdinalIgnoreCase); return; }
-            if (Regex.IsMatch(sql, @"^(SET|USE|PRINT)\b", I)) return;
-            m = Regex.Match(sql, @"^CREATE\s+SCHEMA\s+(?:\[([^\]]+)\]|(\w+))", I);
+            var m = Regex.Match(sql, @"^CREATE\s+SCHEMA\s+(?:\[([^\]]+)\]|(\w+))", I);
             if (m.Success) { Attach(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value); return; }
             if (Regex.IsMatch(sql, @"^CREATE\s+TABLE\b", I)) sql = Tsql.CreateTable(sql);
             string verb = Regex.Match(sql, @"^\w+").Value.ToUpperInvariant();
@@ -91,7 +81,7 @@ namespace SqlServerStub
                 using (st)
                 {
                     if (st == null || st.IsInvalid) continue;
-                    Bind(st, args, declared);
+                    Bind(st, args);
                     int n = raw.sqlite3_column_count(st), before = raw.sqlite3_total_changes(db), rc;
                     var rows = new List<object[]>();
                     while ((rc = raw.sqlite3_step(st)) == raw.SQLITE_ROW)
@@ -104,24 +94,23 @@ namespace SqlServerStub
                     if (n > 0)
                     {
                         var cols = Enumerable.Range(0, n).Select(i => Describe(st, i, rows)).ToArray();
-                        results.Add(new Result { Columns = cols, Rows = rows, Count = rows.Count, Command = 0xC1, HasCount = !noCount });
+                        results.Add(new Result { Columns = cols, Rows = rows, Count = rows.Count, Command = 0xC1, HasCount = true });
                     }
                     else
-                        results.Add(new Result { Count = raw.sqlite3_total_changes(db) - before, Command = command, HasCount = command > 0xC1 && !noCount });
+                        results.Add(new Result { Count = raw.sqlite3_total_changes(db) - before, Command = command, HasCount = command > 0xC1 });
                 }
             }
         }
 
         SqlError Error() => new SqlError(raw.sqlite3_errmsg(db).utf8_to_string());
 
-        static void Bind(sqlite3_stmt st, IDictionary<string, object> args, ICollection<string> declared)
+        static void Bind(sqlite3_stmt st, IDictionary<string, object> args)
         {
             for (int i = 1; i <= raw.sqlite3_bind_parameter_count(st); i++)
             {
                 string name = raw.sqlite3_bind_parameter_name(st, i).utf8_to_string();
                 if (name == null) continue;
-                object v = null;
-                if ((args == null || !args.TryGetValue(name, out v)) && (declared == null || !declared.Contains(name)))
+                if (args == null || !args.TryGetValue(name, out object v))
                     throw new SqlError($"Must declare the scalar variable \"{name}\".");
                 switch (v)
                 {
@@ -131,7 +120,6 @@ namespace SqlServerStub
                     case double d: raw.sqlite3_bind_double(st, i, d); break;
                     case decimal d: raw.sqlite3_bind_double(st, i, (double)d); break;
                     case DateTime t: raw.sqlite3_bind_text(st, i, t.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)); break;
-                    case byte[] bytes: raw.sqlite3_bind_blob(st, i, bytes); break;
                     default: raw.sqlite3_bind_text(st, i, Convert.ToString(v, CultureInfo.InvariantCulture)); break;
                 }
             }
@@ -144,7 +132,6 @@ namespace SqlServerStub
                 case raw.SQLITE_INTEGER: return raw.sqlite3_column_int64(st, i);
                 case raw.SQLITE_FLOAT: return raw.sqlite3_column_double(st, i);
                 case raw.SQLITE_TEXT: return raw.sqlite3_column_text(st, i).utf8_to_string();
-                case raw.SQLITE_BLOB: return raw.sqlite3_column_blob(st, i).ToArray();
                 default: return null;
             }
         }
@@ -155,18 +142,15 @@ namespace SqlServerStub
             var c = new Column { Name = raw.sqlite3_column_name(st, i).utf8_to_string() ?? "" };
             string decl = raw.sqlite3_column_decltype(st, i).utf8_to_string()?.ToUpperInvariant();
             var vals = rows.Select(r => r[i]).Where(v => v != null).ToList();
-            bool wide = vals.Any(v => v is long l && (l < int.MinValue || l > int.MaxValue));
             if (decl == null)
             {
                 if (vals.Count == 0) c.Kind = Kind.Int;
-                else if (vals.All(v => v is byte[])) c.Kind = Kind.VarBinary;
-                else if (vals.Any(v => v is string || v is byte[]))
+                else if (vals.Any(v => v is string))
                     c.Kind = vals.All(v => v is string s && DateRx.IsMatch(s)) ? Kind.DateTime : Kind.NVarChar;
                 else if (vals.Any(v => v is double)) c.Kind = Kind.Float;
-                else c.Kind = wide ? Kind.BigInt : Kind.Int;
+                else c.Kind = Kind.Int;
             }
-            else if (decl.StartsWith("BIGINT")) c.Kind = Kind.BigInt;
-            else if (decl.Contains("INT")) c.Kind = wide ? Kind.BigInt : Kind.Int;
+            else if (decl.Contains("INT")) c.Kind = Kind.Int;
             else if (decl.StartsWith("BIT") || decl.StartsWith("BOOL")) c.Kind = Kind.Bit;
             else if (decl.StartsWith("FLOAT") || decl.StartsWith("REAL") || decl.StartsWith("DOUBLE")) c.Kind = Kind.Float;
             else if (decl.Contains("MONEY")) c.Kind = Kind.Money;
@@ -177,10 +161,8 @@ namespace SqlServerStub
                 if (m.Success) { c.Precision = byte.Parse(m.Groups[1].Value); c.Scale = m.Groups[2].Success ? byte.Parse(m.Groups[2].Value) : (byte)0; }
             }
             else if (decl.Contains("DATE")) c.Kind = Kind.DateTime;
-            else if (decl.Contains("BINARY") || decl.StartsWith("BLOB") || decl.StartsWith("IMAGE")) c.Kind = Kind.VarBinary;
             else c.Kind = Kind.NVarChar;
             if (c.Kind == Kind.NVarChar) c.Max = vals.Any(v => Text(v).Length > 4000);
-            if (c.Kind == Kind.VarBinary) c.Max = vals.Any(v => v is byte[] b && b.Length > 8000);
             return c;
         }
 
@@ -190,7 +172,6 @@ namespace SqlServerStub
         {
             string s => s,
             double d => d.ToString("R", Inv),
-            byte[] b => Convert.ToHexString(b),
             _ => Convert.ToString(v, Inv),
         };
         public static long ToLong(object v) => v switch

@@ -53,7 +53,7 @@ namespace SqlServerStub
             Directory.CreateDirectory(dataFolder);
             using (var session = new Session(dataFolder))
                 foreach (var batch in Tsql.Batches(File.ReadAllText(sqlFile)))
-                    if (!Register(batch)) session.Run(batch, null, null, new List<Result>());
+                    if (!Register(batch)) session.Run(batch, null, new List<Result>());
         }
 
         bool Register(string batch)
@@ -100,7 +100,7 @@ namespace SqlServerStub
                             var r = new Reader(msg);
                             r.SkipAllHeaders();
                             string sql = r.Unicode((msg.Length - r.Pos) / 2);
-                            Execute(w, false, results => conn.Session.Run(sql, null, null, results));
+                            Execute(w, false, results => conn.Session.Run(sql, null, results));
                             break;
                         case 0x03: Rpc(conn, msg, w); break;
                         default:
@@ -173,7 +173,8 @@ namespace SqlServerStub
             var r = new Reader(msg);
             r.SkipAllHeaders();
             int nameLen = r.U16();
-            string name = nameLen == 0xFFFF ? (r.U16() == 10 ? "sp_executesql" : "sp_#") : r.Unicode(nameLen);
+            string name = nameLen == 0xFFFF ? "sp_executesql" : r.Unicode(nameLen);
+            if (nameLen == 0xFFFF) r.U16(); // its procedure id, 10
             r.U16(); // option flags
             var ps = new List<KeyValuePair<string, object>>();
             string error = null;
@@ -189,8 +190,8 @@ namespace SqlServerStub
             Execute(w, true, results =>
             {
                 if (error != null) throw new SqlError(error);
-                if (executeSql) conn.Session.Run(ps.Count > 0 ? Convert.ToString(ps[0].Value) : "", args, null, results);
-                else if (procedures.TryGetValue(Tsql.Key(name), out var p)) conn.Session.RunProcedure(p, args, results);
+                if (executeSql) conn.Session.Run(ps.Count > 0 ? Convert.ToString(ps[0].Value) : "", args, results);
+                else if (procedures.TryGetValue(Tsql.Key(name), out var p)) conn.Session.Run(p.Body, args, results);
                 else throw new SqlError($"Could not find stored procedure '{name}'.");
             });
         }
