@@ -64,7 +64,8 @@ namespace VelnoTo.Droid.Tests
 
         /// <summary>
         /// Starts the app as the launcher does, in the state of a new process (no one logged in, no
-        /// basket page yet), and feeds it these lines; returns what the screen printed.
+        /// basket page yet), and feeds it these lines; returns what the screen printed. Fails when the
+        /// screen could not carry out a line (a `!!` line).
         /// </summary>
         public string Ejecutar(params string[] lineas)
         {
@@ -73,6 +74,12 @@ namespace VelnoTo.Droid.Tests
             var salida = new StringWriter();
             Pantalla = new ConsoleScreen(new StringReader(string.Join("\n", lineas) + "\n"), salida);
             Pantalla.Run(() => new MainActivity().PerformCreate(null));
+            // A line the screen could not carry out means the script fell out of step with the screens.
+            string fuera = salida.ToString().Split('\n').FirstOrDefault(linea => linea.StartsWith("!!"));
+            if (fuera != null)
+            {
+                Assert.Fail("The screen could not carry out a line: " + fuera.TrimEnd() + "\n" + salida);
+            }
             return salida.ToString();
         }
 
