@@ -51,19 +51,21 @@ namespace VelnoTo.Droid.Tests
         {
             using (var estacion = new Estacion())
             {
-                estacion.Valor("INSERT INTO dbo.ImpresionPosicion (Posicion, ConsecutivoVenta, Texto, Impreso) VALUES (1, 1001, 'venta', 1), (1, 0, 'stock', 1), (2, 1002, 'otra', 1), (0, 1003, 'fiscal', 1)");
+                estacion.Valor("INSERT INTO dbo.ImpresionPosicion (Posicion, ConsecutivoVenta, Texto, Impreso) VALUES (1, 1000, 'anterior', 1), (1, 1001, 'venta', 1), (1, 0, 'stock', 1), (2, 1002, 'otra', 1), (0, 1003, 'fiscal', 1)");
 
                 string salida = estacion.Ejecutar(Menu("tap btn_Imprimir", "answer 1", "answer OK"));
 
                 Assert.Contains("Impresion enviada....", salida);
+                Assert.Equal(1, estacion.Valor("SELECT COUNT(*) FROM dbo.ImpresionPosicion WHERE Impreso = 0"));
                 Assert.Equal("venta", estacion.Valor("SELECT Texto FROM dbo.ImpresionPosicion WHERE Impreso = 0"));
             }
             using (var estacion = new Estacion(impresoraFiscal: true))
             {
-                estacion.Valor("INSERT INTO dbo.ImpresionPosicion (Posicion, ConsecutivoVenta, Texto, Impreso) VALUES (0, 1001, 'fiscal', 1), (1, 1002, 'venta', 1)");
+                estacion.Valor("INSERT INTO dbo.ImpresionPosicion (Posicion, ConsecutivoVenta, Texto, Impreso) VALUES (0, 1000, 'anterior', 1), (0, 1001, 'fiscal', 1), (1, 1002, 'venta', 1)");
 
                 estacion.Ejecutar(Menu("tap btn_Imprimir", "answer SI", "answer OK"));
 
+                Assert.Equal(1, estacion.Valor("SELECT COUNT(*) FROM dbo.ImpresionPosicion WHERE Impreso = 0"));
                 Assert.Equal("fiscal", estacion.Valor("SELECT Texto FROM dbo.ImpresionPosicion WHERE Impreso = 0"));
             }
         }
