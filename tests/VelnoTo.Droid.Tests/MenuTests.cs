@@ -93,10 +93,14 @@ namespace VelnoTo.Droid.Tests
             using (var estacion = new Estacion())
             {
                 estacion.Ejecutar(VentaDeUnAgua());
+                // A sale of ana's shift on the same island.
+                estacion.Valor("INSERT INTO Canasta.Transaccion (FechaTransaccion, TotalDineroTransaccion, Totalbase, TotalImpuesto, Fk_Idturno, Fk_IdPosicion, Fk_IdEstadoTransaccion, Fk_IdFacturaDetalle, Activa) VALUES ('2026-01-01 08:00:00', 3570, 3000, 570, 2, 2, 2, 0, 1)");
+                estacion.Valor("INSERT INTO Canasta.DetalleTransaccion (Fk_IdCanastaTransaccion, Fk_IdProductoCanasta, Fk_IdAlmacen, Cantidad, TotalRegistrado, Impuesto, Base) VALUES (2, 2, 1, 1, 3570, 570, 3000)");
 
                 string salida = estacion.Ejecutar(Menu("tap btn_VentasTurno", "answer OK"));
 
                 Assert.Contains("Codigo=7701, Nombre=Agua 600ml, Cantidad=1, PrecioVenta=2380.0000", salida);
+                Assert.DoesNotContain("Codigo=7702", salida);
                 Assert.Contains("Total: $ 2380.0000", salida);
             }
         }
