@@ -20,8 +20,12 @@ namespace VelnoTo.Droid.Tests
         {
             using (var estacion = new Estacion())
             {
+                // 7705 is stocked only on island 2.
+                estacion.Valor("INSERT INTO Canasta.Producto (Pk_IdProductoCanasta, Codigo, Nombre, PrecioVenta, Impuesto) VALUES (5, '7705', 'Refrigerante', 9000, 19)");
+                estacion.Valor("INSERT INTO Canasta.Stock (Fk_IdAlmacen, Fk_IdProductoCanasta, Cantidad) VALUES (2, 5, 8)");
+
                 string salida = estacion.Ejecutar(Menu("tap btn_BusquedaProducto",
-                    "set CodigoProductoEntry 7702", "tap btn_Buscar", "set CodigoProductoEntry 9999", "tap btn_Buscar", "answer OK"));
+                    "set CodigoProductoEntry 7702", "tap btn_Buscar", "set CodigoProductoEntry 7705", "tap btn_Buscar", "answer OK"));
 
                 Assert.Contains("Nombre: Gaseosa Cola 400ml\nPrecioVenta: $ 3000.0000\nImpuesto: 19.00 %", salida.Replace("\r", ""));
                 Assert.Contains("Codigo de producto no existe en la Isla", salida);
