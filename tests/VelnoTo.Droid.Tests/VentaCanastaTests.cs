@@ -133,7 +133,7 @@ namespace VelnoTo.Droid.Tests
         }
 
         [Fact]
-        public void VentaACuenta_DentroDelCupoLoDescuenta()
+        public void VentaACuenta_PrepagoLoDescuentaDelCupoYPrivadaLoDeja()
         {
             using (var estacion = new Estacion())
             {
@@ -144,6 +144,15 @@ namespace VelnoTo.Droid.Tests
                 Assert.Equal(497620m, estacion.Valor("SELECT Cupo FROM Cuentas.Cuenta WHERE Pk_IdCuenta = 1"));
                 Assert.Equal("ID-1001", estacion.Valor("SELECT Serial FROM Canasta.Transaccion WHERE Fk_IdCuenta = 1 AND Placa = 'ABC123'"));
                 Assert.Contains("Saldo:    $ 497620.0000|", (string)estacion.Valor("SELECT Texto FROM dbo.ImpresionPosicion"));
+
+                // The private account (type 4, Cupo 0) takes a sale of 29750 and keeps its Cupo.
+                salida = estacion.Ejecutar(Estacion.Canasta(Con(Estacion.Producto("7703", 1),
+                    "tap BtnCliente", "answer ID-1003 3333", "answer 2", "answer OK")));
+
+                Assert.Contains("La factura No.1002 fue generada satisfactoriamente", salida);
+                Assert.Equal(0m, estacion.Valor("SELECT Cupo FROM Cuentas.Cuenta WHERE Pk_IdCuenta = 3"));
+                Assert.Equal(1, estacion.Valor("SELECT COUNT(*) FROM Canasta.Transaccion WHERE Fk_IdCuenta = 3 AND Fk_IdIdentificador = 3 AND NombreCuenta = 'Empresa Privada' " +
+                    "AND Placa = 'GHI789' AND Serial = 'ID-1003' AND TipoCuenta = 'PrivadaLocal' AND Saldo = 0 AND TotalDineroTransaccion = 29750 AND Fk_IdPosicion = 2"));
             }
         }
 
