@@ -9,8 +9,8 @@ namespace VelnoTo.Droid.Tests
     {
         static string[] Menu(params string[] despues) => Estacion.Vendedor("juan", "1234", "answer OK").Concat(despues).ToArray();
 
-        /// <summary>A cash sale of one water (2380 with tax) at position 1: invoice 1001.</summary>
-        static string[] VentaDeUnAgua() => Estacion.Canasta(Estacion.Producto("7701", 1).Concat(new[]
+        /// <summary>A cash sale of one unit of the product at position 1: invoice 1001.</summary>
+        static string[] VentaDeUno(string codigo) => Estacion.Canasta(Estacion.Producto(codigo, 1).Concat(new[]
         {
             "tap BtnFinVenta", "answer OK", "answer Pedro", "answer 1", "answer 1", "answer OK"
         }).ToArray());
@@ -98,7 +98,7 @@ namespace VelnoTo.Droid.Tests
         {
             using (var estacion = new Estacion())
             {
-                estacion.Ejecutar(VentaDeUnAgua());
+                estacion.Ejecutar(VentaDeUno("7701"));
                 // A sale of ana's shift on the same island.
                 estacion.Valor("INSERT INTO Canasta.Transaccion (FechaTransaccion, TotalDineroTransaccion, Totalbase, TotalImpuesto, Fk_Idturno, Fk_IdPosicion, Fk_IdEstadoTransaccion, Fk_IdFacturaDetalle, Activa) VALUES ('2026-01-01 08:00:00', 3570, 3000, 570, 2, 2, 2, 0, 1)");
                 estacion.Valor("INSERT INTO Canasta.DetalleTransaccion (Fk_IdCanastaTransaccion, Fk_IdProductoCanasta, Fk_IdAlmacen, Cantidad, TotalRegistrado, Impuesto, Base) VALUES (2, 2, 1, 1, 3570, 570, 3000)");
@@ -116,20 +116,23 @@ namespace VelnoTo.Droid.Tests
         {
             using (var estacion = new Estacion())
             {
-                estacion.Ejecutar(VentaDeUnAgua());
+                // 29750, tax 4750 in it.
+                estacion.Ejecutar(VentaDeUno("7703"));
 
                 string salida = estacion.Ejecutar(Menu("tap btn_FormaPago", "answer Ultima Venta", "answer 1",
-                    "set ListFormasPago Efectivo", "set txtValor 3000", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK",
+                    "set ListFormasPago Efectivo", "set txtValor 30000", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK",
                     "select lsvFPago 0", "answer OK",
-                    "set ListFormasPago Efectivo", "set txtValor 1000", "tap btn_AgregarFP",
-                    "set ListFormasPago Tarjeta", "set txtValor 1380", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK",
+                    "set ListFormasPago Efectivo", "set txtValor 10000", "tap btn_AgregarFP",
+                    "set ListFormasPago Tarjeta", "set txtValor 19750", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK",
                     "tap btn_FormaPago", "answer No. Factura", "answer 1001", "answer OK"));
 
                 Assert.Contains("El valor discrimiado es mayor al valor total de la factura", salida);
                 Assert.Contains("Transaccion finalizada correctamente", salida);
                 Assert.Contains("La factura ya cuenta con discriminacion de formas de pago", salida);
-                Assert.Equal(1000m, estacion.Valor("SELECT Valor FROM FormaPago.DetalleFormaPago WHERE Fk_IdFormaPago = 1 AND ConsecutivoReferenciaTabla = 1"));
-                Assert.Equal(1380, estacion.Valor("SELECT Valor FROM dbo.OrdenCredibanco WHERE IdVenta = 1 AND IdTransaccion = 101"));
+                Assert.Equal(10000m, estacion.Valor("SELECT Valor FROM FormaPago.DetalleFormaPago WHERE Fk_IdFormaPago = 1 AND ConsecutivoReferenciaTabla = 1"));
+                Assert.Equal(19750, estacion.Valor("SELECT Valor FROM dbo.OrdenCredibanco WHERE IdVenta = 1 AND IdTransaccion = 101"));
+                // The card's share of net and tax, as sent to the gateway: 19750 / 29750 of 25000 and of 4750.
+                Assert.StartsWith("valorVenta:16597,valorIva:3153,valorImpuestos:0,valorPropina:0,valorTotal:19750,", (string)estacion.Valor("SELECT DataCreacion FROM dbo.OrdenCredibanco"));
             }
         }
 
@@ -138,7 +141,7 @@ namespace VelnoTo.Droid.Tests
         {
             using (var estacion = new Estacion(terminal: "0012345678;estacion;otra"))
             {
-                estacion.Ejecutar(VentaDeUnAgua());
+                estacion.Ejecutar(VentaDeUno("7701"));
 
                 string salida = estacion.Ejecutar(Menu("tap btn_FormaPago", "answer Ultima Venta", "answer 1",
                     "set ListFormasPago Tarjeta", "set txtValor 2380", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK"));
