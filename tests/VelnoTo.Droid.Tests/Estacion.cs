@@ -64,15 +64,17 @@ namespace VelnoTo.Droid.Tests
 
         /// <summary>
         /// Starts the app as the launcher does, in the state of a new process (no one logged in, no
-        /// basket page yet), and feeds it these lines; returns what the screen printed. Fails when the
-        /// screen could not carry out a line (a `!!` line).
+        /// basket page yet), and feeds it these lines; returns what the screen printed. A line
+        /// "sql STATEMENT" is not shown to the screen: it runs on the database when the screen
+        /// reaches it, as the back office would meanwhile. Fails when the screen could not carry out
+        /// a line (a `!!` line).
         /// </summary>
         public string Ejecutar(params string[] lineas)
         {
             App.IsUserLoggedIn = false;
             typeof(ListaProductosPage).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             var salida = new StringWriter();
-            Pantalla = new ConsoleScreen(new StringReader(string.Join("\n", lineas) + "\n"), salida);
+            Pantalla = new ConsoleScreen(new Guion(this, lineas), salida);
             Pantalla.Run(() => new MainActivity().PerformCreate(null));
             // A line the screen could not carry out means the script fell out of step with the screens.
             string fuera = salida.ToString().Split('\n').FirstOrDefault(linea => linea.StartsWith("!!"));
@@ -113,6 +115,27 @@ namespace VelnoTo.Droid.Tests
             _sql.Dispose();
             _tef.Dispose();
             Directory.Delete(_carpeta, true);
+        }
+
+        sealed class Guion : TextReader
+        {
+            readonly Estacion _estacion;
+            readonly Queue<string> _lineas;
+
+            public Guion(Estacion estacion, string[] lineas)
+            {
+                _estacion = estacion;
+                _lineas = new Queue<string>(lineas);
+            }
+
+            public override string ReadLine()
+            {
+                while (_lineas.Count > 0 && _lineas.Peek().StartsWith("sql "))
+                {
+                    _estacion.Valor(_lineas.Dequeue().Substring(4));
+                }
+                return _lineas.Count > 0 ? _lineas.Dequeue() : null;
+            }
         }
 
         static string CrearPlantilla()
