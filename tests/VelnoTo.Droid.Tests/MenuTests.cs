@@ -94,6 +94,25 @@ namespace VelnoTo.Droid.Tests
         }
 
         [Fact]
+        public void TurnoCerradoMientrasTrabaja_NoRegistraConsignacionNiVenta()
+        {
+            using (var estacion = new Estacion())
+            {
+                string[] consignar = Menu("tap btn_Consignacion", "answer OK",
+                    "sql UPDATE Turnos.Turno SET Fk_IdEstadoTurno = 2 WHERE Pk_IdTurno = 1",
+                    "set txtConsignar 50000", "tap btn_Ok", "answer OK", "back", "tap btn_VentaCanasta", "answer OK");
+
+                string salida = estacion.Ejecutar(consignar.Concat(Estacion.Producto("7701", 1)).Concat(new[] { "tap BtnFinVenta", "answer OK", "tap BtnCliente", "answer OK" }).ToArray());
+
+                Assert.Contains("El turno ya se encuentra cerrado, no es posible realizar consignaciones", salida);
+                Assert.Equal(2, salida.Split("El turno ya se encuentra cerrado, no es posible realizar ventas de canasta").Length - 1);
+                Assert.Equal(0, estacion.Valor("SELECT COUNT(*) FROM Consignaciones.Consignacion"));
+                Assert.Equal(0, estacion.Valor("SELECT COUNT(*) FROM Canasta.Transaccion"));
+                Assert.Equal(0, estacion.Valor("SELECT COUNT(*) FROM dbo.ImpresionPosicion"));
+            }
+        }
+
+        [Fact]
         public void VentasDelTurno_ListaLoVendidoConSuTotal()
         {
             using (var estacion = new Estacion())
