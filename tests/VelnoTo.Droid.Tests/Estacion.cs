@@ -11,8 +11,11 @@ using System.Text.Json;
 using SqlServerStub;
 using TEFCloudStub;
 using VelnoTo.Droid.Views;
+using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
+using ZXing;
+using ZXing.Net.Mobile.Forms;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -66,8 +69,10 @@ namespace VelnoTo.Droid.Tests
         /// Starts the app as the launcher does, in the state of a new process (no one logged in, no
         /// basket page yet), and feeds it these lines; returns what the screen printed. A line
         /// "sql STATEMENT" is not shown to the screen: it runs on the database when the screen
-        /// reaches it, as the back office would meanwhile. Fails when the screen could not carry out
-        /// a line (a `!!` line).
+        /// reaches it, as the back office would meanwhile. "taps N BUTTON" taps the visible page's
+        /// button N times in a row, faster than the screen shows what a tap opens; "scans N CODE" has
+        /// the open scanner report the code N times before it closes. Fails when the screen could not
+        /// carry out a line (a `!!` line).
         /// </summary>
         public string Ejecutar(params string[] lineas)
         {
@@ -133,6 +138,21 @@ namespace VelnoTo.Droid.Tests
                 while (_lineas.Count > 0 && _lineas.Peek().StartsWith("sql "))
                 {
                     _estacion.Valor(_lineas.Dequeue().Substring(4));
+                }
+                if (_lineas.Count > 0 && (_lineas.Peek().StartsWith("taps ") || _lineas.Peek().StartsWith("scans ")))
+                {
+                    string[] partes = _lineas.Dequeue().Split(' ', 3);
+                    Page pagina = _estacion.Pantalla.VisiblePage;
+                    for (int i = 0; i < int.Parse(partes[1]); i++)
+                    {
+                        if (partes[0] == "taps")
+                            ((IButtonController)pagina.FindByName<Button>(partes[2])).SendClicked();
+                        else
+                            typeof(ZXingScannerPage).GetMethod("RaiseScanResult", BindingFlags.NonPublic | BindingFlags.Instance)
+                                .Invoke(pagina, new object[] { new Result(partes[2], null, null, BarcodeFormat.CODE_128) });
+                    }
+                    // The screen then settles and shows what the taps or the reports opened.
+                    return "# " + string.Join(" ", partes);
                 }
                 return _lineas.Count > 0 ? _lineas.Dequeue() : null;
             }
