@@ -85,9 +85,9 @@ namespace VelnoTo.Droid.Views
                 // deposit.
                 canClick = false;
 
-                // Only these exact strings are rejected here; other text that double.Parse cannot
-                // read (for example "1,2,3" or "abc") reaches the parse below and throws.
-                if (string.IsNullOrWhiteSpace(txtConsignar.Text) || txtConsignar.Text == "0" || txtConsignar.Text == "." || txtConsignar.Text == "-")
+                // Besides these exact strings, any text that is not a number (for example "abc") is
+                // rejected here with the same message.
+                if (string.IsNullOrWhiteSpace(txtConsignar.Text) || txtConsignar.Text == "0" || txtConsignar.Text == "." || txtConsignar.Text == "-" || !double.TryParse(txtConsignar.Text, out double valor))
                 {
                     await DisplayAlert("Informacion", "Ingrese valor a consignar", "OK");
                 }
@@ -101,7 +101,7 @@ namespace VelnoTo.Droid.Views
                         ConsignacionModel consignacionModel = new ConsignacionModel()
                         {
                             IdTurno = _idTurno,
-                            Valor = double.Parse(txtConsignar.Text),
+                            Valor = valor,
                             Fecha = DateTime.Now
                         };
 
@@ -123,10 +123,11 @@ namespace VelnoTo.Droid.Views
                         await DisplayAlert("Error", "El turno ya se encuentra cerrado, no es posible realizar consignaciones", "OK");
                     }
                 }
-            }                
-            // Runs on every path, including after a rejected input or failed insert, so the button
-            // works again once the alert is dismissed.
-            canClick = true;
+                // Runs on every path of the tap that ran the body, including after a rejected input
+                // or failed insert, so the button works again once the alert is dismissed. A tap
+                // skipped above leaves the flag as it is.
+                canClick = true;
+            }
         }
 
     }

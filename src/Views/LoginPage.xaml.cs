@@ -140,10 +140,10 @@ namespace VelnoTo.Droid.Views
                                             foreach (IslaModel itemV in islasModel)
                                             {
 
-                                                // Convert.ToInt32 throws on text that is not a whole
-                                                // number in int range. The numeric keyboard set on
-                                                // the prompt only limits what can be typed.
-                                                if (itemV.NumeroIsla == Convert.ToInt32(result.Text))
+                                                // Text that is not a whole number in int range matches
+                                                // no island. The numeric keyboard set on the prompt
+                                                // only limits what can be typed.
+                                                if (int.TryParse(result.Text, out int numeroIsla) && itemV.NumeroIsla == numeroIsla)
                                                 {
                                                     valida = true;
                                                     App._Usuario = UsuarioEntry.Text;
@@ -241,9 +241,14 @@ namespace VelnoTo.Droid.Views
                                 //  valida la si existe inicio de sesion con ese usuario
                                 SesionVelnoToModel sesionVelnoToModel = sesionVelnoToService.ValidarSesionAbierta(UsuarioEntry.Text, PasswordEntry.Text, ref mensajeSQL, mac);
 
+                                // A check that failed on the database shows the connection error.
+                                if (!string.IsNullOrEmpty(mensajeSQL))
+                                {
+                                    await DisplayAlert("Información", "Error en la conexión a la base de datos, verifique la IP y las Credenciales de Conexión", "OK");
+                                }
                                 // IdEstadoSesion 0 is treated as "no open session" for this user.
                                 // Any other value means a session is already open somewhere.
-                                if (sesionVelnoToModel.IdEstadoSesion == 0)
+                                else if (sesionVelnoToModel.IdEstadoSesion == 0)
                                 {
 
                                     // Name and surname come from the first row. Island, shift and
@@ -307,13 +312,13 @@ namespace VelnoTo.Droid.Views
                                             if (result.Ok)
                                             {
                                                 bool valida = false;
-                                                // Every row with the typed number is processed. If
-                                                // two rows share a number, a session is inserted and
-                                                // navigation attempted once for each.
+                                                // Only the first row with the typed number is used, so
+                                                // two rows that share a number open one session. Text
+                                                // that is not a whole number matches no row.
                                                 foreach (VendedorIslaModel itemV in vendedorIslas)
                                                 {
 
-                                                    if (itemV.NumeroIsla == Convert.ToInt32(result.Text))
+                                                    if (int.TryParse(result.Text, out int numeroIsla) && itemV.NumeroIsla == numeroIsla)
                                                     {
                                                         valida = true;
                                                         vendedorIslaModel.NumeroIsla = itemV.NumeroIsla;
@@ -344,7 +349,7 @@ namespace VelnoTo.Droid.Views
                                                         {
                                                             await DisplayAlert("Error", "Error al insertar el inicio de sesión", "OK");
                                                         }
-
+                                                        break;
 
                                                     }
                                                 }
@@ -370,14 +375,18 @@ namespace VelnoTo.Droid.Views
                                     if (mac.Equals(sesionVelnoToModel.IdEquipo))
                                     {
                                         bool cierreSesion = sesionVelnoToService.CerrarSesion(sesionVelnoToModel.IdSesionUsuario);
-                                        // If closing fails, no message is shown and the seller
-                                        // stays on this page.
+                                        // If closing fails, the seller is told and stays on this
+                                        // page.
                                         if (cierreSesion)
                                         {
                                             // Not awaited: this handler continues to its end and
                                             // sets canClick back to true while the session flow is
                                             // still running.
                                             IniciarSesion(vendedorIslas);
+                                        }
+                                        else
+                                        {
+                                            await DisplayAlert("Error", "No se puede cerrar sesión", "OK");
                                         }
                                     }
                                     else
@@ -527,8 +536,9 @@ namespace VelnoTo.Droid.Views
                         foreach (VendedorIslaModel itemV in listaVendedorIslaModels)
                         {
 
-                            // Throws on text that is not a whole number in int range.
-                            if (itemV.NumeroIsla == Convert.ToInt32(result.Text))
+                            // Text that is not a whole number in int range matches no row; only the
+                            // first row with the typed number is used.
+                            if (int.TryParse(result.Text, out int numeroIsla) && itemV.NumeroIsla == numeroIsla)
                             {
                                 valida = true;
                                 vendedorIslaModel.NumeroIsla = itemV.NumeroIsla;
@@ -559,7 +569,7 @@ namespace VelnoTo.Droid.Views
                                 {
                                     await DisplayAlert("Error", "Error al insertar el inicio de sesión", "OK");
                                 }
-
+                                break;
                             }
                         }
 

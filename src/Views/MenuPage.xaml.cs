@@ -184,9 +184,10 @@ namespace VelnoTo.Droid.Views
                     /* Verificar que la sesion de telvavio plus contenga una sesion abierta asociada al turno (isla) */
                     SesionVelnoToModel sesionVelnoToModel = sesionVelnoToService.ValidarSesionAbierta(usuario, password, ref mensaje, idEquipo);
 
-                    // Closes the session by the id returned from the open-session check. The login
-                    // page is shown only if the close succeeds.
-                    bool cerrarsesion = sesionVelnoToService.CerrarSesion(sesionVelnoToModel.IdSesionUsuario);
+                    // Closes the session by the id returned from the open-session check; a check that
+                    // failed on the database (mensaje set) closes nothing. The login page is shown
+                    // only if the close succeeds.
+                    bool cerrarsesion = string.IsNullOrEmpty(mensaje) && sesionVelnoToService.CerrarSesion(sesionVelnoToModel.IdSesionUsuario);
                     if (cerrarsesion)
                     {
                         App.IsUserLoggedIn = false;
@@ -202,10 +203,10 @@ namespace VelnoTo.Droid.Views
                         await DisplayAlert("Error", "No se puede cerrar sesión", "OK");
                     }
                 }
+                // Runs on every path of a tap that ran the body, including when logout is declined,
+                // so the buttons become active again. A tap skipped above leaves the gate as it is.
+                canClick = true;
             }
-            // Runs on every path, including when logout is declined, so the buttons become active
-            // again.
-            canClick = true;
         }
 
         /// <summary>
@@ -231,8 +232,8 @@ namespace VelnoTo.Droid.Views
 
                     await Navigation.PushModalAsync(new ConsignacionesPage());
                 }
+                canClick = true;
             }
-            canClick = true;
         }
 
         private async void Click_FormaPago(object sender, EventArgs args)
@@ -360,12 +361,9 @@ namespace VelnoTo.Droid.Views
                     await DisplayAlert("Error", "Error al buscar la factura", "OK");
                 }
 
+                // Reached after both success and failure, so the buttons become active again.
+                canClick = true;
             }
-
-
-            // Reached after both success and failure, so the buttons become active again.
-            canClick = true;
-           
         }
 
         private async void Click_Imprimir(object sender, EventArgs args)
@@ -374,111 +372,120 @@ namespace VelnoTo.Droid.Views
             {
                 canClick = false;
 
-                List<PosicionIslaModel> listaPosicionIslaModels = new List<PosicionIslaModel>();
-                ProductoCanasta productoCanastaService = new ProductoCanasta(_ip,_user,_pass);
-                ImpresionService impresionService = new ImpresionService(_ip, _user, _pass);
-                bool ImpresoraFiscal = false;
-
-                // When the flag is missing, the non-fiscal path by position is used.
-                if (Xamarin.Forms.Application.Current.Properties.ContainsKey("ImpresoraFiscal"))
+                // An answer that is not a number, or a failed lookup or print, lands in the catch,
+                // which reports it; the gate is then reset below.
+                try
                 {
-                    ImpresoraFiscal = Convert.ToBoolean(Xamarin.Forms.Application.Current.Properties["ImpresoraFiscal"]);
-                }
+                    List<PosicionIslaModel> listaPosicionIslaModels = new List<PosicionIslaModel>();
+                    ProductoCanasta productoCanastaService = new ProductoCanasta(_ip,_user,_pass);
+                    ImpresionService impresionService = new ImpresionService(_ip, _user, _pass);
+                    bool ImpresoraFiscal = false;
 
-                // The fiscal printer reprints the last basket sale without asking for a position.
-                if (ImpresoraFiscal)
-                {
-                    bool answer = await DisplayAlert("Informacion", "Desea imprimir copia última venta de canasta?", "SI", "NO");
-                    if (answer)
+                    // When the flag is missing, the non-fiscal path by position is used.
+                    if (Xamarin.Forms.Application.Current.Properties.ContainsKey("ImpresoraFiscal"))
                     {
-                        if (impresionService.ImprimirUltimaVentaFiscal())
-                        {
-                            await DisplayAlert("Informacion", "Impresion enviada....", "OK");
-                        }
-                        else
-                        {
-                            await DisplayAlert("Informacion", "No fue posible enviar la impresion", "OK");
-                        }
+                        ImpresoraFiscal = Convert.ToBoolean(Xamarin.Forms.Application.Current.Properties["ImpresoraFiscal"]);
                     }
-                }
-                else
-                {
-                    // An empty list means the island has no positions configured, and nothing is
-                    // printed.
-                    listaPosicionIslaModels = productoCanastaService.BuscarPosicionIsla(_idIsla);
 
-                    if (listaPosicionIslaModels.Count > 0)
+                    // The fiscal printer reprints the last basket sale without asking for a position.
+                    if (ImpresoraFiscal)
                     {
-                        // Starts with "0" because of the zero entry appended below. The actual
-                        // positions are added after it, separated by spaces.
-                        string cadena = "0";
-
-                        foreach (PosicionIslaModel posicion in listaPosicionIslaModels)
+                        bool answer = await DisplayAlert("Informacion", "Desea imprimir copia última venta de canasta?", "SI", "NO");
+                        if (answer)
                         {
-                            cadena = cadena + " " + posicion.IdPosicion.ToString();
-
-                        }
-
-                        // This zero entry is added after the prompt text is built, so that typing
-                        // 0 matches a position. That is why the prompt list starts with "0". For
-                        // example, island positions 3 and 4 give the prompt list "0 3 4". Entering
-                        // 0 prints using position id 0.
-                        PosicionIslaModel vacio = new PosicionIslaModel()
-                        {
-                            IdPosicion = 0,
-                            IdDispensador = 0,
-                            IdIsla = 0,
-                            NumeroComunicacion = 0,
-                            NumeroIsla = 0,
-                        };
-
-                        listaPosicionIslaModels.Add(vacio);
-
-                        PromptConfig promptConfig = new PromptConfig();
-                        promptConfig.InputType = InputType.Number;
-                        promptConfig.IsCancellable = true;
-                        promptConfig.Message = "Digite numero Posicion de la que desea imprimir la copia: " + cadena;
-                        PromptResult resultado = await UserDialogs.Instance.PromptAsync(promptConfig);
-
-                        if (resultado.Ok)
-                        {
-                            bool valida = false;
-
-                            foreach (PosicionIslaModel posicionIslaModel in listaPosicionIslaModels)
+                            if (impresionService.ImprimirUltimaVentaFiscal())
                             {
-                                // Every matching entry triggers a print. The entered text is
-                                // converted again for each entry in the list.
-                                if (posicionIslaModel.IdPosicion == (Convert.ToInt32(resultado.Text)))
-                                {
-                                    valida = true;
-
-                                    if (impresionService.ImprimirUltimaVentaByPosicion(posicionIslaModel.IdPosicion))
-                                    {
-                                        await DisplayAlert("Informacion", "Impresion enviada....", "OK");
-                                    }
-                                    else
-                                    {
-                                        await DisplayAlert("Informacion", "No fue posible enviar la impresion", "OK");
-                                    }
-                                }
+                                await DisplayAlert("Informacion", "Impresion enviada....", "OK");
                             }
-                            // Reached when the entered number matches neither an island position
-                            // nor the zero entry.
-                            if (!valida)
+                            else
                             {
-                                await DisplayAlert("Informacion", "La posicion: " + resultado.Text + " no corresponde a la Isla ",
-                                                            "OK");
+                                await DisplayAlert("Informacion", "No fue posible enviar la impresion", "OK");
                             }
                         }
                     }
                     else
                     {
-                        await DisplayAlert("Informacion", "La isla: " + _idIsla.ToString() + " no tiene posiciones asociadas verifique en el sistema TELVAVIO", "OK");
+                        // An empty list means the island has no positions configured, and nothing is
+                        // printed.
+                        listaPosicionIslaModels = productoCanastaService.BuscarPosicionIsla(_idIsla);
+
+                        if (listaPosicionIslaModels.Count > 0)
+                        {
+                            // Starts with "0" because of the zero entry appended below. The actual
+                            // positions are added after it, separated by spaces.
+                            string cadena = "0";
+
+                            foreach (PosicionIslaModel posicion in listaPosicionIslaModels)
+                            {
+                                cadena = cadena + " " + posicion.IdPosicion.ToString();
+
+                            }
+
+                            // This zero entry is added after the prompt text is built, so that typing
+                            // 0 matches a position. That is why the prompt list starts with "0". For
+                            // example, island positions 3 and 4 give the prompt list "0 3 4". Entering
+                            // 0 prints using position id 0.
+                            PosicionIslaModel vacio = new PosicionIslaModel()
+                            {
+                                IdPosicion = 0,
+                                IdDispensador = 0,
+                                IdIsla = 0,
+                                NumeroComunicacion = 0,
+                                NumeroIsla = 0,
+                            };
+
+                            listaPosicionIslaModels.Add(vacio);
+
+                            PromptConfig promptConfig = new PromptConfig();
+                            promptConfig.InputType = InputType.Number;
+                            promptConfig.IsCancellable = true;
+                            promptConfig.Message = "Digite numero Posicion de la que desea imprimir la copia: " + cadena;
+                            PromptResult resultado = await UserDialogs.Instance.PromptAsync(promptConfig);
+
+                            if (resultado.Ok)
+                            {
+                                bool valida = false;
+
+                                foreach (PosicionIslaModel posicionIslaModel in listaPosicionIslaModels)
+                                {
+                                    // Every matching entry triggers a print. The entered text is
+                                    // converted again for each entry in the list.
+                                    if (posicionIslaModel.IdPosicion == (Convert.ToInt32(resultado.Text)))
+                                    {
+                                        valida = true;
+
+                                        if (impresionService.ImprimirUltimaVentaByPosicion(posicionIslaModel.IdPosicion))
+                                        {
+                                            await DisplayAlert("Informacion", "Impresion enviada....", "OK");
+                                        }
+                                        else
+                                        {
+                                            await DisplayAlert("Informacion", "No fue posible enviar la impresion", "OK");
+                                        }
+                                    }
+                                }
+                                // Reached when the entered number matches neither an island position
+                                // nor the zero entry.
+                                if (!valida)
+                                {
+                                    await DisplayAlert("Informacion", "La posicion: " + resultado.Text + " no corresponde a la Isla ",
+                                                                "OK");
+                                }
+                            }
+                        }
+                        else
+                        {
+                            await DisplayAlert("Informacion", "La isla: " + _idIsla.ToString() + " no tiene posiciones asociadas verifique en el sistema TELVAVIO", "OK");
+                        }
                     }
                 }
+                catch (Exception)
+                {
+                    await DisplayAlert("Informacion", "No fue posible enviar la impresion", "OK");
+                }
+                // Runs on every path of a tap that ran the body so the buttons become active again.
+                canClick = true;
             }
-            // Runs on every path so the buttons become active again.
-            canClick = true;
         }
 
         private async void Click_Stock(object sender, EventArgs args)
@@ -487,90 +494,99 @@ namespace VelnoTo.Droid.Views
             {
                 canClick = false;
 
-                // The question is asked before the services are created. When the answer is NO,
-                // nothing else happens apart from resetting the gate.
-                bool imprimir = await DisplayAlert("Informacion", "Desea imprimir el inventario de la isla?", "OK", "NO");
-
-                ProductoCanasta productoCanastaService = new ProductoCanasta(_ip, _user, _pass);
-                ImpresionService impresionService = new ImpresionService(_ip, _user, _pass);
-
-                if (imprimir)
+                // An answer that is not a number, or a failed lookup or print, lands in the catch,
+                // which reports it; the gate is then reset below.
+                try
                 {
-                    List<PosicionIslaModel> listaPosicionIslaModels = new List<PosicionIslaModel>();
+                    // The question is asked before the services are created. When the answer is NO,
+                    // nothing else happens apart from resetting the gate.
+                    bool imprimir = await DisplayAlert("Informacion", "Desea imprimir el inventario de la isla?", "OK", "NO");
 
-                    listaPosicionIslaModels = productoCanastaService.BuscarPosicionIsla(_idIsla);
-                    if (listaPosicionIslaModels.Count > 0)
+                    ProductoCanasta productoCanastaService = new ProductoCanasta(_ip, _user, _pass);
+                    ImpresionService impresionService = new ImpresionService(_ip, _user, _pass);
+
+                    if (imprimir)
                     {
-                        // Starts with "0" to list the zero entry added below, followed by the
-                        // island's position ids separated by spaces.
-                        string cadena = "0";
+                        List<PosicionIslaModel> listaPosicionIslaModels = new List<PosicionIslaModel>();
 
-                        foreach (PosicionIslaModel posicion in listaPosicionIslaModels)
+                        listaPosicionIslaModels = productoCanastaService.BuscarPosicionIsla(_idIsla);
+                        if (listaPosicionIslaModels.Count > 0)
                         {
-                            cadena = cadena + " " + posicion.IdPosicion.ToString();
-                        }
+                            // Starts with "0" to list the zero entry added below, followed by the
+                            // island's position ids separated by spaces.
+                            string cadena = "0";
 
-                        // This zero entry mirrors the one in Click_Imprimir. It makes 0 an
-                        // accepted answer that matches the leading "0" shown in the prompt.
-                        PosicionIslaModel vacio = new PosicionIslaModel()
-                        {
-                            IdPosicion = 0,
-                            IdDispensador = 0,
-                            IdIsla = 0,
-                            NumeroComunicacion = 0,
-                            NumeroIsla = 0,
-                        };
-
-                        listaPosicionIslaModels.Add(vacio);
-
-                        PromptConfig promptConfig = new PromptConfig();
-                        promptConfig.InputType = InputType.Number;
-                        promptConfig.IsCancellable = true;
-                        promptConfig.Message = "Digite numero Posicion de la que desea imprimir: " + cadena;
-                        PromptResult resultado = await UserDialogs.Instance.PromptAsync(promptConfig);
-
-                        if (resultado.Ok)
-                        {
-                            bool valida = false;
-
-                            foreach (PosicionIslaModel posicionIslaModel in listaPosicionIslaModels)
+                            foreach (PosicionIslaModel posicion in listaPosicionIslaModels)
                             {
-                                if (posicionIslaModel.IdPosicion == (Convert.ToInt32(resultado.Text)))
+                                cadena = cadena + " " + posicion.IdPosicion.ToString();
+                            }
+
+                            // This zero entry mirrors the one in Click_Imprimir. It makes 0 an
+                            // accepted answer that matches the leading "0" shown in the prompt.
+                            PosicionIslaModel vacio = new PosicionIslaModel()
+                            {
+                                IdPosicion = 0,
+                                IdDispensador = 0,
+                                IdIsla = 0,
+                                NumeroComunicacion = 0,
+                                NumeroIsla = 0,
+                            };
+
+                            listaPosicionIslaModels.Add(vacio);
+
+                            PromptConfig promptConfig = new PromptConfig();
+                            promptConfig.InputType = InputType.Number;
+                            promptConfig.IsCancellable = true;
+                            promptConfig.Message = "Digite numero Posicion de la que desea imprimir: " + cadena;
+                            PromptResult resultado = await UserDialogs.Instance.PromptAsync(promptConfig);
+
+                            if (resultado.Ok)
+                            {
+                                bool valida = false;
+
+                                foreach (PosicionIslaModel posicionIslaModel in listaPosicionIslaModels)
                                 {
-                                    valida = true;
-
-                                    // Stock is fetched for the whole island. The chosen position
-                                    // is passed to the printer along with it.
-                                    List<StockModel> listaStockModels = productoCanastaService.ObtenerStockByIsla(_idIsla);
-
-                                    // Reads "Vendedor", which the constructor always sets, so the
-                                    // key is present here.
-                                    if (StockIslaImpresion.ImprimirStockIsla(listaStockModels, posicionIslaModel.IdPosicion, _idIsla, Xamarin.Forms.Application.Current.Properties["Vendedor"].ToString(), _user, _pass, _ip))
+                                    if (posicionIslaModel.IdPosicion == (Convert.ToInt32(resultado.Text)))
                                     {
-                                        await DisplayAlert("Informacion", "Impresion enviada....", "OK");
-                                    }
-                                    else
-                                    {
-                                        await DisplayAlert("Informacion", "No fue posible enviar la impresion", "OK");
-                                    }
+                                        valida = true;
 
+                                        // Stock is fetched for the whole island. The chosen position
+                                        // is passed to the printer along with it.
+                                        List<StockModel> listaStockModels = productoCanastaService.ObtenerStockByIsla(_idIsla);
+
+                                        // Reads "Vendedor", which the constructor always sets, so the
+                                        // key is present here.
+                                        if (StockIslaImpresion.ImprimirStockIsla(listaStockModels, posicionIslaModel.IdPosicion, _idIsla, Xamarin.Forms.Application.Current.Properties["Vendedor"].ToString(), _user, _pass, _ip))
+                                        {
+                                            await DisplayAlert("Informacion", "Impresion enviada....", "OK");
+                                        }
+                                        else
+                                        {
+                                            await DisplayAlert("Informacion", "No fue posible enviar la impresion", "OK");
+                                        }
+
+                                    }
+                                }
+                                if (!valida)
+                                {
+                                    await DisplayAlert("Informacion", "La posicion: " + resultado.Text + " no corresponde a la Isla ",
+                                                                "OK");
                                 }
                             }
-                            if (!valida)
-                            {
-                                await DisplayAlert("Informacion", "La posicion: " + resultado.Text + " no corresponde a la Isla ",
-                                                            "OK");
-                            }
+                        }
+                        else
+                        {
+                            await DisplayAlert("Informacion", "La isla: " + _idIsla.ToString() + " no tiene posiciones asociadas verifique en el sistema TELVAVIO", "OK");
                         }
                     }
-                    else
-                    {
-                        await DisplayAlert("Informacion", "La isla: " + _idIsla.ToString() + " no tiene posiciones asociadas verifique en el sistema TELVAVIO", "OK");
-                    }
                 }
+                catch (Exception)
+                {
+                    await DisplayAlert("Informacion", "No fue posible enviar la impresion", "OK");
+                }
+                // Runs on every path of a tap that ran the body so the buttons become active again.
+                canClick = true;
             }
-            // Runs on every path so the buttons become active again.
-            canClick = true;
         }
     
 
@@ -586,9 +602,8 @@ namespace VelnoTo.Droid.Views
                 {
                     await Navigation.PushModalAsync(new ListaProductosVendidosPage());
                 }
+                canClick = true;
             }
-
-            canClick = true;
         }
     }
 }

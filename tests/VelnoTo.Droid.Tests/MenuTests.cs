@@ -38,11 +38,13 @@ namespace VelnoTo.Droid.Tests
         {
             using (var estacion = new Estacion())
             {
-                string salida = estacion.Ejecutar(Menu("tap btn_Stock", "answer OK", "answer 2", "answer OK",
-                    "tap btn_Stock", "answer OK", "answer 3", "answer OK"));
+                string salida = estacion.Ejecutar(Menu("taps 3 btn_Stock", "answer OK", "answer 2", "answer OK",
+                    "tap btn_Stock", "answer OK", "answer 3", "answer OK",
+                    "tap btn_Stock", "answer OK", "answer ", "answer OK", "tap btn_Stock", "answer NO"));
 
                 Assert.Contains("-- Prompt: Digite numero Posicion de la que desea imprimir: 0 1 2", salida);
                 Assert.Contains("La posicion: 3 no corresponde a la Isla", salida);
+                Assert.Contains("No fue posible enviar la impresion", salida);
                 Assert.Equal(1, estacion.Valor("SELECT COUNT(*) FROM dbo.ImpresionPosicion"));
                 string stock = (string)estacion.Valor("SELECT Texto FROM dbo.ImpresionPosicion WHERE Posicion = 2 AND ConsecutivoVenta = 0");
                 Assert.Contains("STOCK ISLA 1|", stock);
@@ -59,8 +61,9 @@ namespace VelnoTo.Droid.Tests
             {
                 estacion.Valor("INSERT INTO dbo.ImpresionPosicion (Posicion, ConsecutivoVenta, Texto, Impreso) VALUES (1, 1000, 'anterior', 1), (1, 1001, 'venta', 1), (1, 0, 'stock', 1), (2, 1002, 'otra', 1), (0, 1003, 'fiscal', 1)");
 
-                string salida = estacion.Ejecutar(Menu("tap btn_Imprimir", "answer 1", "answer OK"));
+                string salida = estacion.Ejecutar(Menu("taps 3 btn_Imprimir", "answer 1", "answer OK", "tap btn_Imprimir", "answer ", "answer OK"));
 
+                Assert.Contains("No fue posible enviar la impresion", salida);
                 Assert.Contains("Impresion enviada....", salida);
                 Assert.Equal(1, estacion.Valor("SELECT COUNT(*) FROM dbo.ImpresionPosicion WHERE Impreso = 0"));
                 Assert.Equal("venta", estacion.Valor("SELECT Texto FROM dbo.ImpresionPosicion WHERE Impreso = 0"));
@@ -81,15 +84,16 @@ namespace VelnoTo.Droid.Tests
         {
             using (var estacion = new Estacion())
             {
-                string salida = estacion.Ejecutar(Menu("tap btn_Consignacion", "answer OK",
-                    "set txtConsignar 0", "tap btn_Ok", "answer OK",
-                    "set txtConsignar 50000", "tap btn_Ok", "answer OK",
+                string salida = estacion.Ejecutar(Menu("taps 3 btn_Consignacion", "answer OK",
+                    "set txtConsignar 0", "tap btn_Ok", "answer OK", "set txtConsignar abc", "tap btn_Ok", "answer OK",
+                    "set txtConsignar 50000", "taps 3 btn_Ok", "answer OK",
                     "tap btn_Consignacion", "answer OK"));
 
-                Assert.Contains("Ingrese valor a consignar", salida);
+                Assert.Equal(2, salida.Split("-- Alert: Informacion | Ingrese valor a consignar").Length - 1);
                 Assert.Contains("Operacion realizada correctamente", salida);
                 Assert.Contains("txtNoConsignaciones: 1", salida.Substring(salida.LastIndexOf("== ConsignacionesPage")));
                 Assert.Equal(50000.0, estacion.Valor("SELECT Valor FROM Consignaciones.Consignacion WHERE Fk_IdTurno = 1 AND Activa = 1"));
+                Assert.Equal(1, estacion.Valor("SELECT COUNT(*) FROM Consignaciones.Consignacion"));
             }
         }
 
@@ -122,7 +126,7 @@ namespace VelnoTo.Droid.Tests
                 estacion.Valor("INSERT INTO Canasta.Transaccion (FechaTransaccion, TotalDineroTransaccion, Totalbase, TotalImpuesto, Fk_Idturno, Fk_IdPosicion, Fk_IdEstadoTransaccion, Fk_IdFacturaDetalle, Activa) VALUES ('2026-01-01 08:00:00', 3570, 3000, 570, 2, 2, 2, 0, 1)");
                 estacion.Valor("INSERT INTO Canasta.DetalleTransaccion (Fk_IdCanastaTransaccion, Fk_IdProductoCanasta, Fk_IdAlmacen, Cantidad, TotalRegistrado, Impuesto, Base) VALUES (2, 2, 1, 1, 3570, 570, 3000)");
 
-                string salida = estacion.Ejecutar(Menu("tap btn_VentasTurno", "answer OK"));
+                string salida = estacion.Ejecutar(Menu("taps 3 btn_VentasTurno", "answer OK", "back"));
 
                 Assert.Contains("Codigo=7701, Nombre=Agua 600ml, Cantidad=1, PrecioVenta=2380.0000", salida);
                 Assert.DoesNotContain("Codigo=7702", salida);
@@ -138,7 +142,7 @@ namespace VelnoTo.Droid.Tests
                 // 29750, tax 4750 in it.
                 estacion.Ejecutar(VentaDeUno("7703"));
 
-                string salida = estacion.Ejecutar(Menu("tap btn_FormaPago", "answer Ultima Venta", "answer 1",
+                string salida = estacion.Ejecutar(Menu("taps 3 btn_FormaPago", "answer Ultima Venta", "answer 1",
                     "set ListFormasPago Efectivo", "set txtValor 30000", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK",
                     "select lsvFPago 0", "answer OK",
                     "set ListFormasPago Efectivo", "set txtValor 10000", "tap btn_AgregarFP",

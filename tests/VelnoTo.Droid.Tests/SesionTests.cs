@@ -54,6 +54,13 @@ namespace VelnoTo.Droid.Tests
                 Assert.Contains("Vendedor: Ana Gomez Isla: 2", salida);
                 Assert.IsType<MenuPage>(estacion.Pantalla.VisiblePage);
                 Assert.Equal(3, App._VendedorIslaModel.IdTurno);
+
+                // juan with two open shifts on island 1: one session, one way into the menu.
+                estacion.Valor("INSERT INTO Turnos.Turno (Fk_IdIsla, Fk_IdIslero, FechaApertura, Fk_IdPosicionApertura, Fk_IdEstadoTurno, NumeroTurnoDia) VALUES (1, 1, '2026-01-01 14:00:00', 1, 1, 2)");
+                salida = estacion.Ejecutar(Estacion.Vendedor("juan", "1234", "answer 1", "answer OK"));
+                Assert.Equal(1, salida.Split("-- Alert: Informacion | Vendedor: Juan Perez Isla: 1").Length - 1);
+                Assert.IsType<MenuPage>(estacion.Pantalla.VisiblePage);
+                Assert.Equal(1, estacion.Valor("SELECT COUNT(*) FROM dbo.SesionUsuario WHERE Fk_IdIslero = 1"));
             }
         }
 
@@ -126,10 +133,19 @@ namespace VelnoTo.Droid.Tests
         {
             using (var estacion = new Estacion())
             {
-                estacion.Ejecutar(Estacion.Vendedor("juan", "1234", "answer OK", "tap btn_CerrarSesion", "answer OK"));
+                estacion.Ejecutar(Estacion.Vendedor("juan", "1234", "answer OK", "taps 3 btn_CerrarSesion", "answer OK", "set UsuarioEntry juan"));
 
                 Assert.IsType<LoginPage>(estacion.Pantalla.VisiblePage);
                 Assert.Equal(2, estacion.Valor("SELECT Fk_IdEstadoSesion FROM dbo.SesionUsuario WHERE Fk_IdIslero = 1"));
+            }
+            using (var estacion = new Estacion())
+            {
+                // The open-session check fails on the database: the session stays open and the seller in the menu.
+                string salida = estacion.Ejecutar(Estacion.Vendedor("juan", "1234", "answer OK", "sql DROP TABLE dbo.Islero", "tap btn_CerrarSesion", "answer OK", "answer OK"));
+
+                Assert.Contains("No se puede cerrar sesión", salida);
+                Assert.IsType<MenuPage>(estacion.Pantalla.VisiblePage);
+                Assert.Equal(1, estacion.Valor("SELECT Fk_IdEstadoSesion FROM dbo.SesionUsuario WHERE Fk_IdIslero = 1"));
             }
         }
     }
