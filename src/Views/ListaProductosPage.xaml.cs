@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using VelnoTo.Droid.Models;
 using VelnoTo.Droid.Services;
 using Acr.UserDialogs;
@@ -281,7 +282,7 @@ namespace VelnoTo.Droid.Views
                         {
                                 if (esValeFisico)
                                 {
-                                    ImpresionFiscal();
+                                    await ImpresionFiscal();
                                 }
                                 else
                                 {
@@ -564,7 +565,7 @@ namespace VelnoTo.Droid.Views
         /// Fiscal-printer sale. The sale is registered with position 0 and no customer, after the
         /// user enters a payment amount at least equal to the total.
         /// </summary>
-        public async void ImpresionFiscal()
+        public async Task ImpresionFiscal()
         {
 
             var impuestoIncluido = false;
@@ -857,16 +858,15 @@ namespace VelnoTo.Droid.Views
                                                                             }
                                                                             else
                                                                             {
-                                                                                // ValorImpuesto and totalDinero use Math.Round's
-                                                                                // default to-even mode, while totalImpuestos rounds
-                                                                                // away from zero. For example, a raw tax of 0.025
-                                                                                // adds 0.02 to the money total and 0.03 to the tax
-                                                                                // total.
+                                                                                // ValorImpuesto, totalImpuestos and totalDinero all
+                                                                                // use Math.Round's default to-even mode, as the
+                                                                                // detail lines below do. For example, a raw tax of
+                                                                                // 0.025 adds 0.02 to both the money and tax totals.
                                                                                 foreach (var productoCanasta1 in _listaProductoCanastaModel)
                                                                                 {
                                                                                     productoCanasta1.ValorImpuesto = Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2);
                                                                                     totalBase += productoCanasta1.PrecioVenta;
-                                                                                    totalImpuestos += Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2, MidpointRounding.AwayFromZero);
+                                                                                    totalImpuestos += Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2);
                                                                                     totalDinero += Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2) + productoCanasta1.PrecioVenta;
                                                                                 }
                                                                             }

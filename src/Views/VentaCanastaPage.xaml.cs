@@ -73,9 +73,12 @@ namespace VelnoTo.Droid.Views
 			{
 				canClick = false;
 
+				// The quantity in the entry must still be the one searched, so one edited after the
+				// search (or not a number) asks for a new search instead of skipping its checks.
 				if (productoCanastaModel != null
 				&& productoCanastaModel.Cantidad != 0
-				&& productoCanastaModel.Nombre != null)
+				&& productoCanastaModel.Nombre != null
+				&& int.TryParse(CantidadEntry.Text, out int cantidadDigitada) && cantidadDigitada == productoCanastaModel.Cantidad)
 				{
 					if (productoCanastaModel.Codigo != null)
 					{
@@ -88,8 +91,8 @@ namespace VelnoTo.Droid.Views
 						// decimal.Round uses to-even, so 2.345 becomes 2.34) and 3 units give
 						// 7.02.
 						productoCanastaModel.PrecioVenta = decimal.Round(decimal.Round(productoCanastaModel.PrecioVenta, 2) * Convert.ToInt32(CantidadEntry.Text), 2);
-						// Quantity is read from the entry again, so a value edited after the
-						// search replaces the searched quantity; a non-numeric entry throws here.
+						// Quantity is read from the entry again; the check above keeps it the searched
+						// quantity.
 						productoCanastaModel.Cantidad = Convert.ToInt32(CantidadEntry.Text);
 						// AgregarProducto returns true when the product was already in the cart
 						// and was modified, false when it was newly added.
@@ -146,22 +149,27 @@ namespace VelnoTo.Droid.Views
 				canClick = false;
 				var scan = new ZXingScannerPage();
 				await Navigation.PushModalAsync(scan, false);
-				// The handler is attached after the scanner page is pushed; canClick is reset
-				// here, not when the page opens, so a scanner closed without a result leaves every
-				// button on this page blocked.
+				// The scanner page now covers this page's buttons, so canClick is reset once it is
+				// open: a scanner closed without a result leaves the buttons working, and the search
+				// below finds canClick true.
+				canClick = true;
+				bool leido = false;
 				scan.OnScanResult += result =>
 				{
 					// Scan results arrive off the UI thread; navigation and entry updates must run
 					// on the main thread.
 					Device.BeginInvokeOnMainThread(async () => {
+						// The reader may report again before the scanner closes; only the first
+						// result closes it and searches.
+						if (leido)
+						{
+							return;
+						}
+						leido = true;
 						await Navigation.PopModalAsync();
 						this.CodigoProductoEntry.Text = result.Text;
-						// BuscarProducto ignores the call unless canClick is true, and canClick is
-						// only set back after this queued block is posted, so the search may be
-						// skipped.
 						BuscarProducto(this.CodigoProductoEntry.Text, this.CantidadEntry.Text);
 					});
-					canClick = true;
 				};
 			}
 		}
@@ -171,9 +179,9 @@ namespace VelnoTo.Droid.Views
 			if (canClick) 
 			{
 				canClick = false;
-				// The check reads the entries directly, not the codigo and cantidad arguments; "0"
-				// is rejected only as that exact text, so "00" passes.
-				if (string.IsNullOrEmpty(this.CodigoProductoEntry.Text) || string.IsNullOrEmpty(this.CantidadEntry.Text) || this.CantidadEntry.Text == "0")
+				// The check reads the entries directly, not the codigo and cantidad arguments; a
+				// quantity that is not a whole number above 0 (such as "1.5", "00" or "-1") is rejected.
+				if (string.IsNullOrEmpty(this.CodigoProductoEntry.Text) || string.IsNullOrEmpty(this.CantidadEntry.Text) || !int.TryParse(this.CantidadEntry.Text, out int cantidadDigitada) || cantidadDigitada <= 0)
 				{
 					await DisplayAlert("Informacion", "Ingrese codigo producto y cantidad / cantidad no puede ser 0", "OK");
 				}

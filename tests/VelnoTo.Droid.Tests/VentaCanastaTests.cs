@@ -49,7 +49,7 @@ namespace VelnoTo.Droid.Tests
             using (var estacion = new Estacion())
             {
                 string salida = estacion.Ejecutar(Estacion.Canasta(Con(Estacion.Producto("7701", 2),
-                    "tap BtnAgregar", "set CantidadEntry 1", "tap btnScan", "scan 7702", "tap btnGuardar", "answer OK",
+                    "tap BtnAgregar", "tap btnScan", "back", "set CantidadEntry 1", "tap btnScan", "scans 2 7702", "tap btnGuardar", "answer OK",
                     "select lsvProductos 0", "set CodigoProductoEntry 7701", "set CantidadEntry 3", "tap btn_Buscar", "tap btnGuardar", "answer OK",
                     "select lsvProductos 1", "tap btnEliminar", "answer OK")));
 
@@ -59,6 +59,23 @@ namespace VelnoTo.Droid.Tests
                 Assert.Contains("[0] Id=1, Codigo=7701, Nombre=Agua 600ml, Cantidad=3, PrecioVenta=6000.00", canasta);
                 Assert.DoesNotContain("[1]", canasta);
                 Assert.Contains("Total: $ 6000.00", canasta);
+            }
+        }
+
+        [Fact]
+        public void CantidadNoEnteraOCambiadaTrasBuscar_NoLlegaAlCarrito()
+        {
+            using (var estacion = new Estacion())
+            {
+                string salida = estacion.Ejecutar(Estacion.Canasta(
+                    "tap BtnAgregar", "set CodigoProductoEntry 7703", "set CantidadEntry 1.5", "tap btn_Buscar", "answer OK",
+                    "set CantidadEntry 1", "tap btn_Buscar", "set CantidadEntry 6", "tap btnGuardar", "answer OK",
+                    "set CantidadEntry x", "tap btnGuardar", "answer OK",
+                    "set CantidadEntry 1", "tap btnGuardar", "answer OK"));
+
+                Assert.Contains("-- Alert: Informacion | Ingrese codigo producto y cantidad", salida);
+                Assert.Equal(2, salida.Split("-- Alert: Informacion | Debe buscar un producto").Length - 1);
+                Assert.Contains("[0] Id=3, Codigo=7703, Nombre=Aceite Motor 2, Cantidad=1, PrecioVenta=25000.00", salida.Substring(salida.LastIndexOf("== ListaProductosPage")));
             }
         }
 
