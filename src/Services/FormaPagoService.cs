@@ -227,20 +227,21 @@ namespace VelnoTo.Droid.Services
         public bool InsertarDetalleFormaPago(DetalleFormaPagoModel detalleFormaPago)
         {
             // Loaded before branching because the card path needs the sale's totals and position.
-            // If the sale is not active in state 2, the model is empty, and the card path then
-            // divides by a zero total.
+            // If the sale is not active in state 2, the model is empty with a zero total, and the
+            // card path returns false without contacting the gateway.
             var canastaTransaccion = ObtenerVentaByIdTransaccion(detalleFormaPago.IdConsecutivoVenta);
-            System.Globalization.NumberFormatInfo provider = new System.Globalization.NumberFormatInfo();
-            provider.CurrencyDecimalSeparator = ".";
             var idendificador = detalleFormaPago.Identificador;
-            // The quotes become part of the stored value, because it is sent as a parameter and
-            // not spliced into SQL text.
-            idendificador = "'" + idendificador + "'";
+            // Sent as a parameter, as typed; no comprobante is stored as an empty text.
+            idendificador = idendificador ?? "";
             if (detalleFormaPago.IdFormaPago == 15)
             {
                 // For card payments the Identificador carries the gateway credentials. This
                 // overwrites any value cached by ObternerFormasPago.
                 this.credencialesCredibanco = detalleFormaPago.Identificador;
+                if (canastaTransaccion.TotalDineroTransaccion == 0)
+                {
+                    return false;
+                }
                 CredibancoService credibancoService = new CredibancoService();
                 var valorCompra = detalleFormaPago.Valor;
                 var valorImpuestos = canastaTransaccion.TotalImpuesto;
@@ -328,11 +329,8 @@ namespace VelnoTo.Droid.Services
                         connection.Open();
                         using (SqlCommand comando = new SqlCommand(query, connection))
                         {
-                            // Formatted with "." as the decimal separator.
-                            // NumberFormatInfo.CurrencyDecimalSeparator only affects currency
-                            // formats, so plain ToString uses the provider's default number
-                            // separator.
-                            comando.Parameters.Add("@valor", System.Data.SqlDbType.Decimal).Value = detalleFormaPago.Valor.ToString(provider);
+                            // Sent as a number, so no culture's decimal separator is involved.
+                            comando.Parameters.Add("@valor", System.Data.SqlDbType.Decimal).Value = detalleFormaPago.Valor;
                             comando.Parameters.Add("@identificador", System.Data.SqlDbType.VarChar).Value = idendificador;
                             comando.Parameters.Add("@IdConsecutivoVenta", System.Data.SqlDbType.Int).Value = detalleFormaPago.IdConsecutivoVenta;
                             comando.Parameters.Add("@IdTipoCompra", System.Data.SqlDbType.Int).Value = detalleFormaPago.IdTipoCompra;

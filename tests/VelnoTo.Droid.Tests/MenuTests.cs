@@ -1,4 +1,5 @@
 // The seller's menu jobs, run on the console screen as the seller juan (island 1, shift 1).
+using System.Globalization;
 using System.Linq;
 using VelnoTo.Droid.Views;
 using Xunit;
@@ -160,13 +161,48 @@ namespace VelnoTo.Droid.Tests
         }
 
         [Fact]
-        public void FormasDePago_ConCredencialesDelTerminalErradasLaTarjetaFalla()
+        public void FormasDePago_ElValorConDecimalesSeGuardaEnLaCulturaDelEquipo()
+        {
+            CultureInfo cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("es-CO");
+            try
+            {
+                using (var estacion = new Estacion())
+                {
+                    estacion.Ejecutar(VentaDeUno("7701"));
+
+                    estacion.Ejecutar(Menu("tap btn_FormaPago", "answer Ultima Venta", "answer 1",
+                        "set ListFormasPago Efectivo", "set txtValor 1000,5", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK"));
+
+                    Assert.Equal(1000.5m, estacion.Valor("SELECT Valor FROM FormaPago.DetalleFormaPago WHERE ConsecutivoReferenciaTabla = 1"));
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultura;
+            }
+        }
+
+        [Fact]
+        public void FormasDePago_ConCredencialesDelTerminalErradasOVentaAnuladaLaTarjetaFalla()
         {
             using (var estacion = new Estacion(terminal: "0012345678;estacion;otra"))
             {
                 estacion.Ejecutar(VentaDeUno("7701"));
 
                 string salida = estacion.Ejecutar(Menu("tap btn_FormaPago", "answer Ultima Venta", "answer 1",
+                    "set ListFormasPago Tarjeta", "set txtValor 2380", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK"));
+
+                Assert.Contains("Transaccion finalizada incorrectamente", salida);
+                Assert.Equal(0, estacion.Valor("SELECT COUNT(*) FROM dbo.OrdenCredibanco"));
+            }
+            using (var estacion = new Estacion())
+            {
+                estacion.Ejecutar(VentaDeUno("7701"));
+
+                // The back office voids the sale while its payment page is open: nothing goes to the gateway.
+                string salida = estacion.Ejecutar(Menu("tap btn_FormaPago", "answer Ultima Venta", "answer 1",
+                    "sql UPDATE Canasta.Transaccion SET Activa = 0",
                     "set ListFormasPago Tarjeta", "set txtValor 2380", "tap btn_AgregarFP", "tap btn_Ok", "answer OK", "answer OK"));
 
                 Assert.Contains("Transaccion finalizada incorrectamente", salida);
