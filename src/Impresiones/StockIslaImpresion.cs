@@ -69,8 +69,8 @@ namespace VelnoTo.Droid.Impresiones
         }
         private static String CompletarNombre(String nombre)
         {
-            // Pads to 11 characters, one more than the truncated width: "Gas" (3) gets 8 spaces.
-            for (int i = nombre.Length; i <= 10; i++)
+            // Pads to 10 characters, the truncated width: "Gas" (3) gets 7 spaces.
+            for (int i = nombre.Length; i < 10; i++)
             {
                 nombre += " ";
             }

@@ -49,7 +49,7 @@ namespace VelnoTo.Droid.Tests
                 Assert.Equal(1, estacion.Valor("SELECT COUNT(*) FROM dbo.ImpresionPosicion"));
                 string stock = (string)estacion.Valor("SELECT Texto FROM dbo.ImpresionPosicion WHERE Posicion = 2 AND ConsecutivoVenta = 0");
                 Assert.Contains("STOCK ISLA 1|", stock);
-                Assert.Contains("Agua 600ml               50|", stock);
+                Assert.Contains("Agua 600ml              50|", stock);
                 // Island 2's warehouse holds water too (10): it is not on island 1's print.
                 Assert.Equal(1, stock.Split("Agua 600ml").Length - 1);
             }
