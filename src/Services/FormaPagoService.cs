@@ -63,16 +63,16 @@ namespace VelnoTo.Droid.Services
                         // A NULL in any column makes the typed getter throw.
                         while (reader.Read())
                         {
-                            model.IdCanastaTransaccion = (int)reader.GetInt32(0);
-                            model.FechaTransaccion = (DateTime)reader.GetDateTime(1);
-                            model.TotalDineroTransaccion = (double)reader.GetDouble(2);
-                            model.TotalBase = (double)reader.GetDouble(3);
-                            model.TotalImpuesto = (double)reader.GetDouble(4);
-                            model.IdTurno = (int)reader.GetInt32(5);
-                            model.IdPosicion = (int)reader.GetInt32(6);
-                            model.IdEstadoTransaccion = (int)reader.GetInt32(7);
-                            model.IdFacturaDetalle = (int)reader.GetInt32(8);
-                            model.Activa = (bool)reader.GetBoolean(9);
+                            model.IdCanastaTransaccion = reader.GetInt32(0);
+                            model.FechaTransaccion = reader.GetDateTime(1);
+                            model.TotalDineroTransaccion = reader.GetDouble(2);
+                            model.TotalBase = reader.GetDouble(3);
+                            model.TotalImpuesto = reader.GetDouble(4);
+                            model.IdTurno = reader.GetInt32(5);
+                            model.IdPosicion = reader.GetInt32(6);
+                            model.IdEstadoTransaccion = reader.GetInt32(7);
+                            model.IdFacturaDetalle = reader.GetInt32(8);
+                            model.Activa = reader.GetBoolean(9);
                         }
                     }
                 }
@@ -114,16 +114,16 @@ namespace VelnoTo.Droid.Services
                     {
                         while (reader.Read())
                         {
-                            model.IdCanastaTransaccion = (int)reader.GetInt32(0);
-                            model.FechaTransaccion = (DateTime)reader.GetDateTime(1);
-                            model.TotalDineroTransaccion = (double)reader.GetDouble(2);
-                            model.TotalBase = (double)reader.GetDouble(3);
-                            model.TotalImpuesto = (double)reader.GetDouble(4);
-                            model.IdTurno = (int)reader.GetInt32(5);
-                            model.IdPosicion = (int)reader.GetInt32(6);
-                            model.IdEstadoTransaccion = (int)reader.GetInt32(7);
-                            model.IdFacturaDetalle = (int)reader.GetInt32(8);
-                            model.Activa = (bool)reader.GetBoolean(9);
+                            model.IdCanastaTransaccion = reader.GetInt32(0);
+                            model.FechaTransaccion = reader.GetDateTime(1);
+                            model.TotalDineroTransaccion = reader.GetDouble(2);
+                            model.TotalBase = reader.GetDouble(3);
+                            model.TotalImpuesto = reader.GetDouble(4);
+                            model.IdTurno = reader.GetInt32(5);
+                            model.IdPosicion = reader.GetInt32(6);
+                            model.IdEstadoTransaccion = reader.GetInt32(7);
+                            model.IdFacturaDetalle = reader.GetInt32(8);
+                            model.Activa = reader.GetBoolean(9);
                         }
                     }
                 }
@@ -165,16 +165,16 @@ namespace VelnoTo.Droid.Services
                     {
                         while (reader.Read())
                         {
-                            model.IdCanastaTransaccion = (int)reader.GetInt32(0);
-                            model.FechaTransaccion = (DateTime)reader.GetDateTime(1);
-                            model.TotalDineroTransaccion = (double)reader.GetDouble(2);
-                            model.TotalBase = (double)reader.GetDouble(3);
-                            model.TotalImpuesto = (double)reader.GetDouble(4);
-                            model.IdTurno = (int)reader.GetInt32(5);
-                            model.IdPosicion = (int)reader.GetInt32(6);
-                            model.IdEstadoTransaccion = (int)reader.GetInt32(7);
-                            model.IdFacturaDetalle = (int)reader.GetInt32(8);
-                            model.Activa = (bool)reader.GetBoolean(9);
+                            model.IdCanastaTransaccion = reader.GetInt32(0);
+                            model.FechaTransaccion = reader.GetDateTime(1);
+                            model.TotalDineroTransaccion = reader.GetDouble(2);
+                            model.TotalBase = reader.GetDouble(3);
+                            model.TotalImpuesto = reader.GetDouble(4);
+                            model.IdTurno = reader.GetInt32(5);
+                            model.IdPosicion = reader.GetInt32(6);
+                            model.IdEstadoTransaccion = reader.GetInt32(7);
+                            model.IdFacturaDetalle = reader.GetInt32(8);
+                            model.Activa = reader.GetBoolean(9);
                         }
                     }
                 }
@@ -208,9 +208,9 @@ namespace VelnoTo.Droid.Services
                         detalle = new FacturaDetalleModel();
                         while (reader.Read())
                         {
-                            detalle.IdDetalleFactura = (int)reader.GetInt32(0);
-                            detalle.NumeroFactura = (int)reader.GetInt32(1);
-                            detalle.IdFactura = (int)reader.GetInt32(2);
+                            detalle.IdDetalleFactura = reader.GetInt32(0);
+                            detalle.NumeroFactura = reader.GetInt32(1);
+                            detalle.IdFactura = reader.GetInt32(2);
                         }
                     }
                 }
@@ -376,9 +376,9 @@ namespace VelnoTo.Droid.Services
                         detalle = new FacturaDetalleModel();
                         while (reader.Read())
                         {
-                            detalle.IdDetalleFactura = (int)reader.GetInt32(0);
-                            detalle.NumeroFactura = (int)reader.GetInt32(1);
-                            detalle.IdFactura = (int)reader.GetInt32(2);
+                            detalle.IdDetalleFactura = reader.GetInt32(0);
+                            detalle.NumeroFactura = reader.GetInt32(1);
+                            detalle.IdFactura = reader.GetInt32(2);
                         }
                     }
                 }
@@ -494,10 +494,10 @@ namespace VelnoTo.Droid.Services
                         while (reader.Read())
                         {
                             FormaPagoModel formaPago = new FormaPagoModel();
-                            formaPago.IdTipoFormaPago = (int)reader.GetInt32(0);
-                            formaPago.Nombre = (string)reader.GetString(1);
-                            formaPago.Descripcion = (string)reader.GetString(2);
-                            formaPago.Activo = (bool)reader.GetBoolean(3);
+                            formaPago.IdTipoFormaPago = reader.GetInt32(0);
+                            formaPago.Nombre = reader.GetString(1);
+                            formaPago.Descripcion = reader.GetString(2);
+                            formaPago.Activo = reader.GetBoolean(3);
                             if (formaPago.IdTipoFormaPago == 15)
                             {
                                 // Throws IndexOutOfRangeException when the description has no '|',
