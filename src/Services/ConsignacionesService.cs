@@ -60,13 +60,13 @@ namespace VelnoTo.Droid.Services
 		{
 			System.Globalization.NumberFormatInfo numberFormatInfo = new System.Globalization.NumberFormatInfo();
 			numberFormatInfo.CurrencyDecimalSeparator = ".";
-			string query = string.Format("INSERT INTO [Consignaciones].[Consignacion]" +
+			string query = "INSERT INTO [Consignaciones].[Consignacion]" +
 						"([Valor]" +
 						",[Fecha]" +
 						",[Fk_IdTurno]" +
 						",[Activa]" +
 						") VALUES" +
-						"(@Valor, @Fecha, @IdTurno, @Activa)");
+						"(@Valor, @Fecha, @IdTurno, @Activa)";
 			// Any failure, including connection errors, is reported only as false.
 			try
 			{

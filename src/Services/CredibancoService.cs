@@ -15,12 +15,8 @@ namespace VelnoTo.Droid.Services
 		{
 			try
 			{
-				string respuesta = "";
-
 				VelnoTo.Droid.TEFCloud.TEFCloud wsClient = new VelnoTo.Droid.TEFCloud.TEFCloud();
-				respuesta = wsClient.Token(codigoUnico, usuario, pass);
-
-				return respuesta;
+				return wsClient.Token(codigoUnico, usuario, pass);
 			}
 			catch (Exception ex)
 			{
@@ -31,12 +27,8 @@ namespace VelnoTo.Droid.Services
 		{
 			try
 			{
-				string respuesta = "";
-
 				VelnoTo.Droid.TEFCloud.TEFCloud wsClient = new VelnoTo.Droid.TEFCloud.TEFCloud();
-				respuesta = wsClient.DatosCompra(codigoUnico, idTransaccion, data, token, sobreescribir);
-
-				return respuesta;
+				return wsClient.DatosCompra(codigoUnico, idTransaccion, data, token, sobreescribir);
 			}
 			catch
 			{
@@ -99,12 +91,8 @@ namespace VelnoTo.Droid.Services
 		{
 			try
 			{
-				string respuesta = "";
-
 				VelnoTo.Droid.TEFCloud.TEFCloud wsClient = new VelnoTo.Droid.TEFCloud.TEFCloud();
-				respuesta = wsClient.Respuesta(codigoUnico, idTransaccion, token);
-
-				return respuesta;
+				return wsClient.Respuesta(codigoUnico, idTransaccion, token);
 			}
 			catch
 			{
@@ -116,11 +104,8 @@ namespace VelnoTo.Droid.Services
 		{
 			try
 			{
-				string respuesta = "";
-
 				VelnoTo.Droid.TEFCloud.TEFCloud wsClient = new VelnoTo.Droid.TEFCloud.TEFCloud();
-				respuesta = wsClient.BorrarTransaccion(codigoUnico, idTransaccion, token);
-				return respuesta;
+				return wsClient.BorrarTransaccion(codigoUnico, idTransaccion, token);
 			}
 			catch
 			{

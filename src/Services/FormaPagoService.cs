@@ -230,9 +230,8 @@ namespace VelnoTo.Droid.Services
             // If the sale is not active in state 2, the model is empty with a zero total, and the
             // card path returns false without contacting the gateway.
             var canastaTransaccion = ObtenerVentaByIdTransaccion(detalleFormaPago.IdConsecutivoVenta);
-            var idendificador = detalleFormaPago.Identificador;
             // Sent as a parameter, as typed; no comprobante is stored as an empty text.
-            idendificador = idendificador ?? "";
+            var idendificador = detalleFormaPago.Identificador ?? "";
             if (detalleFormaPago.IdFormaPago == 15)
             {
                 // For card payments the Identificador carries the gateway credentials. This
@@ -290,8 +289,7 @@ namespace VelnoTo.Droid.Services
                 // The gateway call comes first, so a failed request writes no order. If the later
                 // insert fails, the gateway transaction already exists and no order row records
                 // it.
-                var r = credibancoService.CrearTransaccionCompra((canastaTransaccion.IdPosicion + 100).ToString(), trama, credencialesCredibanco, out var mensaje);
-                if (!r)
+                if (!credibancoService.CrearTransaccionCompra((canastaTransaccion.IdPosicion + 100).ToString(), trama, credencialesCredibanco, out var mensaje))
                 {
                     return false;
                 }
@@ -307,7 +305,7 @@ namespace VelnoTo.Droid.Services
             }
             else
             {
-                string query = string.Format(@"INSERT INTO [FormaPago].[DetalleFormaPago]
+                string query = @"INSERT INTO [FormaPago].[DetalleFormaPago]
                                                   ([Valor]
                                                   ,[Identificador]
                                                   ,[ConsecutivoReferenciaTabla]
@@ -321,7 +319,7 @@ namespace VelnoTo.Droid.Services
                                                   ,@IdTipoCompra
                                                   ,@IdFormaPago
                                                   ,@idTurno
-                                                  ,@Activo)");
+                                                  ,@Activo)";
                 try
                 {
                     using (SqlConnection connection = new SqlConnection(cadenaConexion))
@@ -477,12 +475,12 @@ namespace VelnoTo.Droid.Services
         public List<FormaPagoModel> ObternerFormasPago()
         {
             List<FormaPagoModel> lstFormaPago = new List<FormaPagoModel>();
-            string query = string.Format(@"SELECT [Pk_IdFormaPago]
+            string query = @"SELECT [Pk_IdFormaPago]
                                                       ,[NombreFormaPago]
                                                       ,[Descripcion]
                                                       ,[Activo]
                                                   FROM [FormaPago].[FormaPago]
-                                                  WHERE  [Activo] = 1");
+                                                  WHERE  [Activo] = 1";
 
             using (SqlConnection connection = new SqlConnection(cadenaConexion))
             {

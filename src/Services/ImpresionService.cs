@@ -1,6 +1,5 @@
 using System;
 using System.Data.SqlClient;
-using System.Globalization;
 
 namespace VelnoTo.Droid.Services
 {
@@ -31,15 +30,12 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public bool ImprimirUltimaVentaByPosicion(int idPosicion)
         {
-            NumberFormatInfo provider = new NumberFormatInfo();
-            provider.CurrencyDecimalSeparator = ".";
-
-            string query = string.Format(@"UPDATE [dbo].[ImpresionPosicion]
+            string query = @"UPDATE [dbo].[ImpresionPosicion]
                                                SET Impreso = @Impreso
                                              WHERE [Pk_IdImpresionPosicion] = (SELECT TOP(1) [Pk_IdImpresionPosicion]
                                                                                  FROM [dbo].[ImpresionPosicion]
                                                                                 WHERE [Posicion] = @Posicion and [ConsecutivoVenta] <> 0 " +
-                                                " ORDER BY 1 DESC)");
+                                                " ORDER BY 1 DESC)";
 
             try
             {
@@ -69,15 +65,12 @@ namespace VelnoTo.Droid.Services
         /// </summary>
         public bool ImprimirUltimaVentaFiscal() 
         {
-            NumberFormatInfo provider = new NumberFormatInfo();
-            provider.CurrencyDecimalSeparator = ".";
-
-            string query = string.Format(@"UPDATE [dbo].[ImpresionPosicion]
+            string query = @"UPDATE [dbo].[ImpresionPosicion]
                                                SET Impreso = @Impreso
                                                where [Pk_IdImpresionPosicion] =
                                                (select top(1) [Pk_IdImpresionPosicion]
                                                     from [dbo].[ImpresionPosicion]
-                                                    where [Posicion] = @Posicion order by 1 desc)");
+                                                    where [Posicion] = @Posicion order by 1 desc)";
 
             try
             {

@@ -21,9 +21,7 @@ namespace VelnoTo
         public App()
         {
 
-            string _IdEquip = CrossDeviceInfo.Current.Id;
-
-            _IdEquipo = _IdEquip;
+            _IdEquipo = CrossDeviceInfo.Current.Id;
 
             //Por defecto nunca estaria logeado
             if (!IsUserLoggedIn)

@@ -51,12 +51,11 @@ namespace VelnoTo.Droid.Views
                 _pass = Convert.ToString(Xamarin.Forms.Application.Current.Properties["PasswordBD"]);
             }
             InsertarListaFormaPago();
-            var noFacturaS = noFactura.ToString();
             string valorFacturaString = canastaTransaccionModel.TotalDineroTransaccion.ToString("c",System.Globalization.NumberFormatInfo.CurrentInfo);
 
 
 
-            lbNoFacura.Text = "Factura No. " + noFacturaS;
+            lbNoFacura.Text = "Factura No. " + noFactura.ToString();
             lbValorFacura.Text = "Total Factura: " + valorFacturaString;
             
             _totalFactura = canastaTransaccionModel.TotalDineroTransaccion;
@@ -156,10 +155,9 @@ namespace VelnoTo.Droid.Views
             if (confirm)
             {
                 var formaPagoService= new FormaPagoService(_ip, _user, _pass);
-                var valortotalfp = _totalDiscriminado;
                 // Only an overpaid total is rejected. A total below the invoice, for example 40 of
                 // 50, is still accepted.
-                if (valortotalfp > _totalFactura)
+                if (_totalDiscriminado > _totalFactura)
                 {
                     await  DisplayAlert("Error", "El valor discrimiado es mayor al valor total de la factura", "OK");
                 }

@@ -708,7 +708,7 @@ namespace VelnoTo.Droid.Views
 
                         // The fiscal registration runs after all detail lines are written, with
                         // the transaction id and the paid amount.
-                        var fiscal = productoCanasta.RegistrarVentaCanastaFiscal(registrarVentaCanastaModel, idTransaccion, strValorPago);
+                        productoCanasta.RegistrarVentaCanastaFiscal(registrarVentaCanastaModel, idTransaccion, strValorPago);
 
 
                         // The success message and the modal close happen before the receipt is
@@ -734,7 +734,7 @@ namespace VelnoTo.Droid.Views
                             {
                                 // Stored through the fiscal variant, unlike the InsertarRecibo
                                 // call used by the other sale paths.
-                                bool resultadoInsertarRecibo = productoCanasta.InsertarReciboFiscal(data, registrarVentaCanastaModel);
+                                productoCanasta.InsertarReciboFiscal(data, registrarVentaCanastaModel);
                             }
                         }
 

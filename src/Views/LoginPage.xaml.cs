@@ -222,10 +222,9 @@ namespace VelnoTo.Droid.Views
                         ProductoCanasta productoCanastaRepository = new ProductoCanasta(_ip, _user, _pass);
                         SesionVelnoToService sesionVelnoToService = new SesionVelnoToService(_ip, _user, _pass);
                         string mensajeSQL = "";
-                        string mac = "";
                         // The device id is stored with the session and compared later to detect a
                         // session opened on another device.
-                        mac = App._IdEquipo;
+                        string mac = App._IdEquipo;
 
 
                         List<VendedorIslaModel> vendedorIslas = productoCanastaRepository.LoginVendedor(UsuarioEntry.Text, PasswordEntry.Text, ref mensajeSQL);
@@ -474,11 +473,9 @@ namespace VelnoTo.Droid.Views
         /// </summary>
         private async void IniciarSesion(List<VendedorIslaModel> listaVendedorIslaModels)
         {
-            ProductoCanasta productoCanastaRepository = new ProductoCanasta(_ip, _user, _pass);
             SesionVelnoToService sesionVelnoToService = new SesionVelnoToService(_ip, _user, _pass);
             // Reads the device id again so the new session is tied to this device.
-            string mac = "";
-            mac = App._IdEquipo;
+            string mac = App._IdEquipo;
             var vendedorIslaModel = new VendedorIslaModel
             {
                 Nombre = listaVendedorIslaModels[0].Nombre,
