@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using VelnoTo.Droid.Enumeraciones;
 using VelnoTo.Droid.Models;
 using VelnoTo.Droid.Services;
 using Acr.UserDialogs;
@@ -871,11 +872,11 @@ namespace VelnoTo.Droid.Views
                                                                                 }
                                                                             }
 
-                                                                            // Types 2 and 3 require the credit limit to cover
-                                                                            // the total. Type 4 is handled below without that
-                                                                            // check. Any other type registers nothing and shows
-                                                                            // no message.
-                                                                            if (cuentaModel.IdTipoTransaccion == 2 || cuentaModel.IdTipoTransaccion == 3)
+                                                                            // Prepaid and credit accounts require the credit limit
+                                                                            // to cover the total. Private accounts are handled
+                                                                            // below without that check. Any other type registers
+                                                                            // nothing and shows no message.
+                                                                            if (cuentaModel.IdTipoTransaccion == (int)TipoTransaccionEnum.PrepagoLocal || cuentaModel.IdTipoTransaccion == (int)TipoTransaccionEnum.CreditoLocal)
                                                                             {
                                                                                 // A limit equal to the total is accepted. For
                                                                                 // example, a limit of 119.00 allows a total of
@@ -1004,9 +1005,9 @@ namespace VelnoTo.Droid.Views
                                                                                 }
                                                                             }
 
-                                                                            // Type 4 skips the credit limit check entirely. A
-                                                                            // sale here goes through whatever the total.
-                                                                            if (cuentaModel.IdTipoTransaccion == 4)
+                                                                            // A private account skips the credit limit check
+                                                                            // entirely. A sale here goes through whatever the total.
+                                                                            if (cuentaModel.IdTipoTransaccion == (int)TipoTransaccionEnum.PrivadaLocal)
                                                                             {
                                                                                 RegistrarVentaCanastaModel registrarVentaCanastaModel = new RegistrarVentaCanastaModel();
                                                                                 var idTurno = 0;
