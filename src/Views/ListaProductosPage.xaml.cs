@@ -127,9 +127,9 @@ namespace VelnoTo.Droid.Views
             // The total is the plain sum of PrecioVenta over the basket lines; Cantidad is not
             // applied here. For example, lines of 5.00 and 3.50 give 8.50. The total is shown
             // after _moneda and one space, formatted with the current culture.
-            foreach (var productoCanastaModell in _listaProductoCanastaModel)
+            foreach (var productoCanastaModel in _listaProductoCanastaModel)
             {
-                total += productoCanastaModell.PrecioVenta;
+                total += productoCanastaModel.PrecioVenta;
             }
             Total.Text = _moneda + " " + total;
         }
@@ -345,11 +345,11 @@ namespace VelnoTo.Droid.Views
                                                         // These values are not rounded.
                                                         if (impuestoIncluido)
                                                         {
-                                                            foreach (var productoCanasta1 in _listaProductoCanastaModel)
+                                                            foreach (var productoCanastaModel in _listaProductoCanastaModel)
                                                             {
-                                                                totalBase += productoCanasta1.PrecioVenta / (1 + (productoCanasta1.Impuesto / 100));
-                                                                totalImpuestos += productoCanasta1.PrecioVenta - (productoCanasta1.PrecioVenta / (1 + (productoCanasta1.Impuesto / 100)));
-                                                                totalDinero += productoCanasta1.PrecioVenta;
+                                                                totalBase += productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100));
+                                                                totalImpuestos += productoCanastaModel.PrecioVenta - (productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100)));
+                                                                totalDinero += productoCanastaModel.PrecioVenta;
                                                             }
                                                         }
                                                         else
@@ -359,15 +359,15 @@ namespace VelnoTo.Droid.Views
                                                             // Impuesto 19 gives tax 19.00, base 100 and money
                                                             // 119.00. The tax is rounded to 2 decimals with
                                                             // Math.Round's default to-even mode.
-                                                            foreach (var productoCanasta1 in _listaProductoCanastaModel)
+                                                            foreach (var productoCanastaModel in _listaProductoCanastaModel)
                                                             {
                                                                 // ValorImpuesto is written back onto the basket
                                                                 // line. The receipt built later from the same list
                                                                 // relies on it.
-                                                                productoCanasta1.ValorImpuesto = Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2);
-                                                                totalBase += productoCanasta1.PrecioVenta;
-                                                                totalImpuestos += Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2);
-                                                                totalDinero += Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2) + productoCanasta1.PrecioVenta;
+                                                                productoCanastaModel.ValorImpuesto = Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2);
+                                                                totalBase += productoCanastaModel.PrecioVenta;
+                                                                totalImpuestos += Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2);
+                                                                totalDinero += Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2) + productoCanastaModel.PrecioVenta;
                                                             }
                                                         }
 
@@ -420,33 +420,33 @@ namespace VelnoTo.Droid.Views
                                                         // rounding.
                                                         if (impuestoIncluido)
                                                         {
-                                                            foreach (ProductoCanastaModel productoCanastaModel1 in _listaProductoCanastaModel)
+                                                            foreach (ProductoCanastaModel productoCanastaModel in _listaProductoCanastaModel)
                                                             {
                                                                 RegistrarDetalleTransaccionModel detalleTransaccionModel = new RegistrarDetalleTransaccionModel();
-                                                                detalleTransaccionModel.Cantidad = productoCanastaModel1.Cantidad;
-                                                                detalleTransaccionModel.TotalRegistrado = productoCanastaModel1.PrecioVenta;
-                                                                detalleTransaccionModel.Impuesto = productoCanastaModel1.PrecioVenta - (productoCanastaModel1.PrecioVenta / (1 + (productoCanastaModel1.Impuesto / 100)));
-                                                                detalleTransaccionModel.Base = productoCanastaModel1.PrecioVenta / (1 + (productoCanastaModel1.Impuesto / 100));
+                                                                detalleTransaccionModel.Cantidad = productoCanastaModel.Cantidad;
+                                                                detalleTransaccionModel.TotalRegistrado = productoCanastaModel.PrecioVenta;
+                                                                detalleTransaccionModel.Impuesto = productoCanastaModel.PrecioVenta - (productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100)));
+                                                                detalleTransaccionModel.Base = productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100));
                                                                 detalleTransaccionModel.IdTransaccion = idTransaccion;
-                                                                detalleTransaccionModel.IdProductoCanasta = productoCanastaModel1.Id;
-                                                                detalleTransaccionModel.IdAlmacen = productoCanastaModel1.IdAlmacen;
+                                                                detalleTransaccionModel.IdProductoCanasta = productoCanastaModel.Id;
+                                                                detalleTransaccionModel.IdAlmacen = productoCanastaModel.IdAlmacen;
                                                                 productoCanasta.RegistrarDetalleTransaccion(detalleTransaccionModel);
                                                             }
                                                         }
                                                         else
                                                         {
-                                                            foreach (ProductoCanastaModel productoCanastaModel1 in _listaProductoCanastaModel)
+                                                            foreach (ProductoCanastaModel productoCanastaModel in _listaProductoCanastaModel)
                                                             {
                                                                 RegistrarDetalleTransaccionModel detalleTransaccionModel = new RegistrarDetalleTransaccionModel();
-                                                                detalleTransaccionModel.Cantidad = productoCanastaModel1.Cantidad;
+                                                                detalleTransaccionModel.Cantidad = productoCanastaModel.Cantidad;
                                                                 detalleTransaccionModel.TotalRegistrado =
-                                                                    Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2) + productoCanastaModel1.PrecioVenta;
+                                                                    Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2) + productoCanastaModel.PrecioVenta;
                                                                 detalleTransaccionModel.Impuesto =
-                                                                    Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2);
-                                                                detalleTransaccionModel.Base = productoCanastaModel1.PrecioVenta;
+                                                                    Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2);
+                                                                detalleTransaccionModel.Base = productoCanastaModel.PrecioVenta;
                                                                 detalleTransaccionModel.IdTransaccion = idTransaccion;
-                                                                detalleTransaccionModel.IdProductoCanasta = productoCanastaModel1.Id;
-                                                                detalleTransaccionModel.IdAlmacen = productoCanastaModel1.IdAlmacen;
+                                                                detalleTransaccionModel.IdProductoCanasta = productoCanastaModel.Id;
+                                                                detalleTransaccionModel.IdAlmacen = productoCanastaModel.IdAlmacen;
                                                                 productoCanasta.RegistrarDetalleTransaccion(detalleTransaccionModel);
                                                             }
                                                         }
@@ -585,11 +585,11 @@ namespace VelnoTo.Droid.Views
             // 100 and tax 19.
             if (impuestoIncluido)
             {
-                foreach (var productoCanasta1 in _listaProductoCanastaModel)
+                foreach (var productoCanastaModel in _listaProductoCanastaModel)
                 {
-                    totalBase += productoCanasta1.PrecioVenta / (1 + (productoCanasta1.Impuesto / 100));
-                    totalImpuestos += productoCanasta1.PrecioVenta - (productoCanasta1.PrecioVenta / (1 + (productoCanasta1.Impuesto / 100)));
-                    totalDinero += productoCanasta1.PrecioVenta;
+                    totalBase += productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100));
+                    totalImpuestos += productoCanastaModel.PrecioVenta - (productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100)));
+                    totalDinero += productoCanastaModel.PrecioVenta;
                 }
             }
             else
@@ -597,12 +597,12 @@ namespace VelnoTo.Droid.Views
                 // The tax-excluded path rounds away from zero here, unlike the default to-even
                 // rounding in btnFacturar_Click. For example, PrecioVenta 0.25 at Impuesto 10
                 // gives 0.025, which becomes 0.03 here and 0.02 under to-even rounding.
-                foreach (var productoCanasta1 in _listaProductoCanastaModel)
+                foreach (var productoCanastaModel in _listaProductoCanastaModel)
                 {
-                    productoCanasta1.ValorImpuesto = Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2, MidpointRounding.AwayFromZero);
-                    totalBase += productoCanasta1.PrecioVenta;
-                    totalImpuestos += Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2, MidpointRounding.AwayFromZero);
-                    totalDinero += Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2, MidpointRounding.AwayFromZero) + productoCanasta1.PrecioVenta;
+                    productoCanastaModel.ValorImpuesto = Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2, MidpointRounding.AwayFromZero);
+                    totalBase += productoCanastaModel.PrecioVenta;
+                    totalImpuestos += Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2, MidpointRounding.AwayFromZero);
+                    totalDinero += Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2, MidpointRounding.AwayFromZero) + productoCanastaModel.PrecioVenta;
                 }
             }
 
@@ -675,33 +675,33 @@ namespace VelnoTo.Droid.Views
 
                         if (impuestoIncluido)
                         {
-                            foreach (ProductoCanastaModel productoCanastaModel1 in _listaProductoCanastaModel)
+                            foreach (ProductoCanastaModel productoCanastaModel in _listaProductoCanastaModel)
                             {
                                 RegistrarDetalleTransaccionModel detalleTransaccionModel = new RegistrarDetalleTransaccionModel();
-                                detalleTransaccionModel.Cantidad = productoCanastaModel1.Cantidad;
-                                detalleTransaccionModel.TotalRegistrado = productoCanastaModel1.PrecioVenta;
-                                detalleTransaccionModel.Impuesto = productoCanastaModel1.PrecioVenta - (productoCanastaModel1.PrecioVenta / (1 + (productoCanastaModel1.Impuesto / 100)));
-                                detalleTransaccionModel.Base = productoCanastaModel1.PrecioVenta / (1 + (productoCanastaModel1.Impuesto / 100));
+                                detalleTransaccionModel.Cantidad = productoCanastaModel.Cantidad;
+                                detalleTransaccionModel.TotalRegistrado = productoCanastaModel.PrecioVenta;
+                                detalleTransaccionModel.Impuesto = productoCanastaModel.PrecioVenta - (productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100)));
+                                detalleTransaccionModel.Base = productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100));
                                 detalleTransaccionModel.IdTransaccion = idTransaccion;
-                                detalleTransaccionModel.IdProductoCanasta = productoCanastaModel1.Id;
-                                detalleTransaccionModel.IdAlmacen = productoCanastaModel1.IdAlmacen;
+                                detalleTransaccionModel.IdProductoCanasta = productoCanastaModel.Id;
+                                detalleTransaccionModel.IdAlmacen = productoCanastaModel.IdAlmacen;
                                 productoCanasta.RegistrarDetalleTransaccion(detalleTransaccionModel);
                             }
                         }
                         else
                         {
-                            foreach (ProductoCanastaModel productoCanastaModel1 in _listaProductoCanastaModel)
+                            foreach (ProductoCanastaModel productoCanastaModel in _listaProductoCanastaModel)
                             {
                                 RegistrarDetalleTransaccionModel detalleTransaccionModel = new RegistrarDetalleTransaccionModel();
-                                detalleTransaccionModel.Cantidad = productoCanastaModel1.Cantidad;
+                                detalleTransaccionModel.Cantidad = productoCanastaModel.Cantidad;
                                 detalleTransaccionModel.TotalRegistrado =
-                                    Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2, MidpointRounding.AwayFromZero) + productoCanastaModel1.PrecioVenta;
+                                    Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2, MidpointRounding.AwayFromZero) + productoCanastaModel.PrecioVenta;
                                 detalleTransaccionModel.Impuesto =
-                                    Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2, MidpointRounding.AwayFromZero);
-                                detalleTransaccionModel.Base = productoCanastaModel1.PrecioVenta;
+                                    Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2, MidpointRounding.AwayFromZero);
+                                detalleTransaccionModel.Base = productoCanastaModel.PrecioVenta;
                                 detalleTransaccionModel.IdTransaccion = idTransaccion;
-                                detalleTransaccionModel.IdProductoCanasta = productoCanastaModel1.Id;
-                                detalleTransaccionModel.IdAlmacen = productoCanastaModel1.IdAlmacen;
+                                detalleTransaccionModel.IdProductoCanasta = productoCanastaModel.Id;
+                                detalleTransaccionModel.IdAlmacen = productoCanastaModel.IdAlmacen;
                                 productoCanasta.RegistrarDetalleTransaccion(detalleTransaccionModel);
                             }
                         }
@@ -850,11 +850,11 @@ namespace VelnoTo.Droid.Views
                                                                             // example, 119 at 19 gives base 100 and tax 19.
                                                                             if (impuestoIncluido)
                                                                             {
-                                                                                foreach (var productoCanasta1 in _listaProductoCanastaModel)
+                                                                                foreach (var productoCanastaModel in _listaProductoCanastaModel)
                                                                                 {
-                                                                                    totalBase += productoCanasta1.PrecioVenta / (1 + (productoCanasta1.Impuesto / 100));
-                                                                                    totalImpuestos += productoCanasta1.PrecioVenta - (productoCanasta1.PrecioVenta / (1 + (productoCanasta1.Impuesto / 100)));
-                                                                                    totalDinero += productoCanasta1.PrecioVenta;
+                                                                                    totalBase += productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100));
+                                                                                    totalImpuestos += productoCanastaModel.PrecioVenta - (productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100)));
+                                                                                    totalDinero += productoCanastaModel.PrecioVenta;
                                                                                 }
                                                                             }
                                                                             else
@@ -863,12 +863,12 @@ namespace VelnoTo.Droid.Views
                                                                                 // use Math.Round's default to-even mode, as the
                                                                                 // detail lines below do. For example, a raw tax of
                                                                                 // 0.025 adds 0.02 to both the money and tax totals.
-                                                                                foreach (var productoCanasta1 in _listaProductoCanastaModel)
+                                                                                foreach (var productoCanastaModel in _listaProductoCanastaModel)
                                                                                 {
-                                                                                    productoCanasta1.ValorImpuesto = Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2);
-                                                                                    totalBase += productoCanasta1.PrecioVenta;
-                                                                                    totalImpuestos += Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2);
-                                                                                    totalDinero += Math.Round(productoCanasta1.PrecioVenta * productoCanasta1.Impuesto / 100, 2) + productoCanasta1.PrecioVenta;
+                                                                                    productoCanastaModel.ValorImpuesto = Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2);
+                                                                                    totalBase += productoCanastaModel.PrecioVenta;
+                                                                                    totalImpuestos += Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2);
+                                                                                    totalDinero += Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2) + productoCanastaModel.PrecioVenta;
                                                                                 }
                                                                             }
 
@@ -929,33 +929,33 @@ namespace VelnoTo.Droid.Views
 
                                                                                     if (impuestoIncluido)
                                                                                     {
-                                                                                        foreach (ProductoCanastaModel productoCanastaModel1 in _listaProductoCanastaModel)
+                                                                                        foreach (ProductoCanastaModel productoCanastaModel in _listaProductoCanastaModel)
                                                                                         {
                                                                                             RegistrarDetalleTransaccionModel detalleTransaccionModel = new RegistrarDetalleTransaccionModel();
-                                                                                            detalleTransaccionModel.Cantidad = productoCanastaModel1.Cantidad;
-                                                                                            detalleTransaccionModel.TotalRegistrado = productoCanastaModel1.PrecioVenta;
-                                                                                            detalleTransaccionModel.Impuesto = productoCanastaModel1.PrecioVenta - (productoCanastaModel1.PrecioVenta / (1 + (productoCanastaModel1.Impuesto / 100)));
-                                                                                            detalleTransaccionModel.Base = productoCanastaModel1.PrecioVenta / (1 + (productoCanastaModel1.Impuesto / 100));
+                                                                                            detalleTransaccionModel.Cantidad = productoCanastaModel.Cantidad;
+                                                                                            detalleTransaccionModel.TotalRegistrado = productoCanastaModel.PrecioVenta;
+                                                                                            detalleTransaccionModel.Impuesto = productoCanastaModel.PrecioVenta - (productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100)));
+                                                                                            detalleTransaccionModel.Base = productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100));
                                                                                             detalleTransaccionModel.IdTransaccion = idTransaccion;
-                                                                                            detalleTransaccionModel.IdProductoCanasta = productoCanastaModel1.Id;
-                                                                                            detalleTransaccionModel.IdAlmacen = productoCanastaModel1.IdAlmacen;
+                                                                                            detalleTransaccionModel.IdProductoCanasta = productoCanastaModel.Id;
+                                                                                            detalleTransaccionModel.IdAlmacen = productoCanastaModel.IdAlmacen;
                                                                                             productoCanasta.RegistrarDetalleTransaccion(detalleTransaccionModel);
                                                                                         }
                                                                                     }
                                                                                     else
                                                                                     {
-                                                                                        foreach (ProductoCanastaModel productoCanastaModel1 in _listaProductoCanastaModel)
+                                                                                        foreach (ProductoCanastaModel productoCanastaModel in _listaProductoCanastaModel)
                                                                                         {
                                                                                             RegistrarDetalleTransaccionModel detalleTransaccionModel = new RegistrarDetalleTransaccionModel();
-                                                                                            detalleTransaccionModel.Cantidad = productoCanastaModel1.Cantidad;
+                                                                                            detalleTransaccionModel.Cantidad = productoCanastaModel.Cantidad;
                                                                                             detalleTransaccionModel.TotalRegistrado =
-                                                                                                Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2) + productoCanastaModel1.PrecioVenta;
+                                                                                                Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2) + productoCanastaModel.PrecioVenta;
                                                                                             detalleTransaccionModel.Impuesto =
-                                                                                                Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2);
-                                                                                            detalleTransaccionModel.Base = productoCanastaModel1.PrecioVenta;
+                                                                                                Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2);
+                                                                                            detalleTransaccionModel.Base = productoCanastaModel.PrecioVenta;
                                                                                             detalleTransaccionModel.IdTransaccion = idTransaccion;
-                                                                                            detalleTransaccionModel.IdProductoCanasta = productoCanastaModel1.Id;
-                                                                                            detalleTransaccionModel.IdAlmacen = productoCanastaModel1.IdAlmacen;
+                                                                                            detalleTransaccionModel.IdProductoCanasta = productoCanastaModel.Id;
+                                                                                            detalleTransaccionModel.IdAlmacen = productoCanastaModel.IdAlmacen;
                                                                                             productoCanasta.RegistrarDetalleTransaccion(detalleTransaccionModel);
                                                                                         }
                                                                                     }
@@ -1052,33 +1052,33 @@ namespace VelnoTo.Droid.Views
 
                                                                                 if (impuestoIncluido)
                                                                                 {
-                                                                                    foreach (ProductoCanastaModel productoCanastaModel1 in _listaProductoCanastaModel)
+                                                                                    foreach (ProductoCanastaModel productoCanastaModel in _listaProductoCanastaModel)
                                                                                     {
                                                                                         RegistrarDetalleTransaccionModel detalleTransaccionModel = new RegistrarDetalleTransaccionModel();
-                                                                                        detalleTransaccionModel.Cantidad = productoCanastaModel1.Cantidad;
-                                                                                        detalleTransaccionModel.TotalRegistrado = productoCanastaModel1.PrecioVenta;
-                                                                                        detalleTransaccionModel.Impuesto = productoCanastaModel1.PrecioVenta - (productoCanastaModel1.PrecioVenta / (1 + (productoCanastaModel1.Impuesto / 100)));
-                                                                                        detalleTransaccionModel.Base = productoCanastaModel1.PrecioVenta / (1 + (productoCanastaModel1.Impuesto / 100));
+                                                                                        detalleTransaccionModel.Cantidad = productoCanastaModel.Cantidad;
+                                                                                        detalleTransaccionModel.TotalRegistrado = productoCanastaModel.PrecioVenta;
+                                                                                        detalleTransaccionModel.Impuesto = productoCanastaModel.PrecioVenta - (productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100)));
+                                                                                        detalleTransaccionModel.Base = productoCanastaModel.PrecioVenta / (1 + (productoCanastaModel.Impuesto / 100));
                                                                                         detalleTransaccionModel.IdTransaccion = idTransaccion;
-                                                                                        detalleTransaccionModel.IdProductoCanasta = productoCanastaModel1.Id;
-                                                                                        detalleTransaccionModel.IdAlmacen = productoCanastaModel1.IdAlmacen;
+                                                                                        detalleTransaccionModel.IdProductoCanasta = productoCanastaModel.Id;
+                                                                                        detalleTransaccionModel.IdAlmacen = productoCanastaModel.IdAlmacen;
                                                                                         productoCanasta.RegistrarDetalleTransaccion(detalleTransaccionModel);
                                                                                     }
                                                                                 }
                                                                                 else
                                                                                 {
-                                                                                    foreach (ProductoCanastaModel productoCanastaModel1 in _listaProductoCanastaModel)
+                                                                                    foreach (ProductoCanastaModel productoCanastaModel in _listaProductoCanastaModel)
                                                                                     {
                                                                                         RegistrarDetalleTransaccionModel detalleTransaccionModel = new RegistrarDetalleTransaccionModel();
-                                                                                        detalleTransaccionModel.Cantidad = productoCanastaModel1.Cantidad;
+                                                                                        detalleTransaccionModel.Cantidad = productoCanastaModel.Cantidad;
                                                                                         detalleTransaccionModel.TotalRegistrado =
-                                                                                            Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2) + productoCanastaModel1.PrecioVenta;
+                                                                                            Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2) + productoCanastaModel.PrecioVenta;
                                                                                         detalleTransaccionModel.Impuesto =
-                                                                                            Math.Round(productoCanastaModel1.PrecioVenta * productoCanastaModel1.Impuesto / 100, 2);
-                                                                                        detalleTransaccionModel.Base = productoCanastaModel1.PrecioVenta;
+                                                                                            Math.Round(productoCanastaModel.PrecioVenta * productoCanastaModel.Impuesto / 100, 2);
+                                                                                        detalleTransaccionModel.Base = productoCanastaModel.PrecioVenta;
                                                                                         detalleTransaccionModel.IdTransaccion = idTransaccion;
-                                                                                        detalleTransaccionModel.IdProductoCanasta = productoCanastaModel1.Id;
-                                                                                        detalleTransaccionModel.IdAlmacen = productoCanastaModel1.IdAlmacen;
+                                                                                        detalleTransaccionModel.IdProductoCanasta = productoCanastaModel.Id;
+                                                                                        detalleTransaccionModel.IdAlmacen = productoCanastaModel.IdAlmacen;
                                                                                         productoCanasta.RegistrarDetalleTransaccion(detalleTransaccionModel);
 
                                                                                     }
