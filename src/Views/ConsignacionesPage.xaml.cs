@@ -61,19 +61,19 @@ namespace VelnoTo.Droid.Views
         /// </summary>
         private void Mostraronsignaciones()
         {
-            int _cont = 0;
-            double _total = 0.0;
-            ConsignacionesService _consignacionServicios = new ConsignacionesService(_ip, _user, _pass);
-            List<ConsignacionModel> _consignaciones = _consignacionServicios.ObternerConsignacionesByIdTurno(_idTurno);
+            int cont = 0;
+            double total = 0.0;
+            ConsignacionesService consignacionesService = new ConsignacionesService(_ip, _user, _pass);
+            List<ConsignacionModel> consignaciones = consignacionesService.ObternerConsignacionesByIdTurno(_idTurno);
 
-            foreach (ConsignacionModel item in _consignaciones)
+            foreach (ConsignacionModel item in consignaciones)
             {
-                _cont = _cont + 1;
-                _total = _total + item.Valor;
+                cont = cont + 1;
+                total = total + item.Valor;
             }
 
-            txtNoConsignaciones.Text = _cont.ToString();
-            txtTotalConsignado.Text = _total.ToString("c", NumberFormatInfo.CurrentInfo);
+            txtNoConsignaciones.Text = cont.ToString();
+            txtTotalConsignado.Text = total.ToString("c", NumberFormatInfo.CurrentInfo);
         }
 
         private async void click_Ok(Object sender,EventArgs args)
@@ -105,8 +105,8 @@ namespace VelnoTo.Droid.Views
                             Fecha = DateTime.Now
                         };
 
-                        ConsignacionesService _consignacionesService = new ConsignacionesService(_ip, _user, _pass);
-                        if (_consignacionesService.InsertarConsignacion(consignacionModel) == true)
+                        ConsignacionesService consignacionesService = new ConsignacionesService(_ip, _user, _pass);
+                        if (consignacionesService.InsertarConsignacion(consignacionModel) == true)
                         {
                             await DisplayAlert("Informacion", "Operacion realizada correctamente", "OK");
                             // Closes the page, which is expected to have been pushed modally.

@@ -66,8 +66,8 @@ namespace VelnoTo.Droid.Views
 
         public void InsertarListaFormaPago()
         {
-            FormaPagoService _fpService = new FormaPagoService(_ip, _user, _pass);
-            _listaFormaPago = _fpService.ObternerFormasPago();
+            FormaPagoService formaPagoService = new FormaPagoService(_ip, _user, _pass);
+            _listaFormaPago = formaPagoService.ObternerFormasPago();
             foreach (var fpago in _listaFormaPago)
             {
                 this.ListFormasPago.Items.Add(fpago.Nombre);

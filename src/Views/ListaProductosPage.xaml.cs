@@ -228,7 +228,7 @@ namespace VelnoTo.Droid.Views
             if (canClick)
             {
                 canClick = false;
-                FormaPagoService _formaPagoService = new FormaPagoService(_ip, _user, _pass);
+                FormaPagoService formaPagoService = new FormaPagoService(_ip, _user, _pass);
                 var esValeFisico = false;
                 // With the ImpresoraFiscal flag set, the sale goes to ImpresionFiscal instead of
                 // the position prompt below. A missing key means false.
@@ -244,7 +244,7 @@ namespace VelnoTo.Droid.Views
 
                 // Uses the shift id cached at construction. The id written on the sale is read
                 // again from Properties further down.
-                if (_formaPagoService.ValidarTurnoAbierto(_idTurno))
+                if (formaPagoService.ValidarTurnoAbierto(_idTurno))
                 {
                     var result = await DisplayAlert("Información", "Esta seguro de generar la impresión de venta?", "OK", "Cancel");
                     if (result)
@@ -764,8 +764,8 @@ namespace VelnoTo.Droid.Views
                 // before any prompt.
                 if (_listaProductoCanastaModel.Count > 0)
                 {
-                    FormaPagoService _formaPagoService = new FormaPagoService(_ip, _user, _pass);
-                    if (_formaPagoService.ValidarTurnoAbierto(_idTurno))
+                    FormaPagoService formaPagoService = new FormaPagoService(_ip, _user, _pass);
+                    if (formaPagoService.ValidarTurnoAbierto(_idTurno))
                     {
 
 

@@ -265,19 +265,19 @@ namespace VelnoTo.Droid.Views
                             // still throws. That lands in the catch block, which shows the generic
                             // lookup error.
                             int idPosicion = int.Parse(resultado.Text);
-                            FormaPagoService _formaPagoService = new FormaPagoService(_ip,_user,_pass);
-                            CanastaTransaccionModel canastaTransaccionModel = _formaPagoService.ObternerUltimaVentaByPosicion(idPosicion);
+                            FormaPagoService formaPagoService = new FormaPagoService(_ip,_user,_pass);
+                            CanastaTransaccionModel canastaTransaccionModel = formaPagoService.ObternerUltimaVentaByPosicion(idPosicion);
 
                             // A payment method can be assigned only while the sale's shift is
                             // open. When the shift is not open, the transaction state decides
                             // which message is shown.
-                            if (_formaPagoService.ValidarTurnoAbierto(canastaTransaccionModel.IdTurno))
+                            if (formaPagoService.ValidarTurnoAbierto(canastaTransaccionModel.IdTurno))
                             {
-                                FacturaDetalleModel facturaDetalleModel = _formaPagoService.ObternerUltimaVentaByidFacturaDetalle(canastaTransaccionModel.IdFacturaDetalle);
+                                FacturaDetalleModel facturaDetalleModel = formaPagoService.ObternerUltimaVentaByidFacturaDetalle(canastaTransaccionModel.IdFacturaDetalle);
 
                                 // A false result here means the invoice already has a payment
                                 // breakdown, so the payment page is not opened again.
-                                if (!_formaPagoService.ValidarFacuturaCuentaFormaPago(facturaDetalleModel.IdDetalleFactura))
+                                if (!formaPagoService.ValidarFacuturaCuentaFormaPago(facturaDetalleModel.IdDetalleFactura))
                                 {
                                     await DisplayAlert("Error", "La factura ya cuenta con discriminacion de formas de pago", "OK");
                                 }
@@ -315,21 +315,21 @@ namespace VelnoTo.Droid.Views
                         {
                             int numeroFactura = int.Parse(resultado.Text);
 
-                            FormaPagoService _formaPagoService = new FormaPagoService(_ip,_user,_pass);
-                            FacturaDetalleModel facturaDetalleModel = _formaPagoService.ObternerUltimaVentaByNoFactura(numeroFactura);
+                            FormaPagoService formaPagoService = new FormaPagoService(_ip,_user,_pass);
+                            FacturaDetalleModel facturaDetalleModel = formaPagoService.ObternerUltimaVentaByNoFactura(numeroFactura);
 
                             // An IdDetalleFactura of 0 is taken to mean that no invoice with this
                             // number exists.
                             if (facturaDetalleModel.IdDetalleFactura != 0)
                             {
 
-                                CanastaTransaccionModel canastaTransaccionModel = _formaPagoService.ObternerUltimaVentaByNoFacturaDetalle(facturaDetalleModel.IdDetalleFactura);
+                                CanastaTransaccionModel canastaTransaccionModel = formaPagoService.ObternerUltimaVentaByNoFacturaDetalle(facturaDetalleModel.IdDetalleFactura);
 
                                 // The same open-shift rule applies here as for the last sale by
                                 // position.
-                                if (_formaPagoService.ValidarTurnoAbierto(canastaTransaccionModel.IdTurno))
+                                if (formaPagoService.ValidarTurnoAbierto(canastaTransaccionModel.IdTurno))
                                 {
-                                    if (!_formaPagoService.ValidarFacuturaCuentaFormaPago(facturaDetalleModel.IdDetalleFactura))
+                                    if (!formaPagoService.ValidarFacuturaCuentaFormaPago(facturaDetalleModel.IdDetalleFactura))
                                     {
                                         await DisplayAlert("Error", "La factura ya cuenta con discriminacion de formas de pago", "OK");
                                     }
