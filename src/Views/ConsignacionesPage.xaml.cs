@@ -43,7 +43,7 @@ namespace VelnoTo.Droid.Views
             txtTurno.Text = _idTurno.ToString();
             txtNombre.Text = Application.Current.Properties["Vendedor"].ToString();
 
-            Mostraronsignaciones();
+            MostrarConsignaciones();
 
             if (Device.Idiom == TargetIdiom.Phone)
             {
@@ -59,7 +59,7 @@ namespace VelnoTo.Droid.Views
         /// Recounts from the service each time; with no deposits the count shows 0 and the total
         /// shows zero in the current culture's currency format.
         /// </summary>
-        private void Mostraronsignaciones()
+        private void MostrarConsignaciones()
         {
             int cont = 0;
             double total = 0.0;

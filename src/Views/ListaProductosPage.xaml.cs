@@ -145,12 +145,12 @@ namespace VelnoTo.Droid.Views
         /// </summary>
         private async void NavegarProductoCanasta(ProductoCanastaModel productoCanastaModel)
         {
-            var controlAcceso = new VentaCanastaPage();
-            controlAcceso.productoCanastaModel = productoCanastaModel;
+            var ventaCanastaPage = new VentaCanastaPage();
+            ventaCanastaPage.productoCanastaModel = productoCanastaModel;
             // The current modal is popped and the editor pushed without animation. Neither call is
             // awaited, so the push is issued right after the pop starts.
             Navigation.PopModalAsync();
-            Navigation.PushModalAsync(controlAcceso, false);
+            Navigation.PushModalAsync(ventaCanastaPage, false);
         }
 
         /// <summary>
@@ -229,12 +229,12 @@ namespace VelnoTo.Droid.Views
             {
                 canClick = false;
                 FormaPagoService formaPagoService = new FormaPagoService(_ip, _user, _pass);
-                var esValeFisico = false;
+                var impresoraFiscal = false;
                 // With the ImpresoraFiscal flag set, the sale goes to ImpresionFiscal instead of
                 // the position prompt below. A missing key means false.
                 if (Application.Current.Properties.ContainsKey("ImpresoraFiscal"))
                 {
-                    esValeFisico = Convert.ToBoolean(Application.Current.Properties["ImpresoraFiscal"]);
+                    impresoraFiscal = Convert.ToBoolean(Application.Current.Properties["ImpresoraFiscal"]);
                 }
                 var impuestoIncluido = false;
                 if (Application.Current.Properties.ContainsKey("Impuesto"))
@@ -281,7 +281,7 @@ namespace VelnoTo.Droid.Views
                         // them.
                         if (_listaProductoCanastaModel.Count > 0)
                         {
-                                if (esValeFisico)
+                                if (impresoraFiscal)
                                 {
                                     await ImpresionFiscal();
                                 }
@@ -471,8 +471,8 @@ namespace VelnoTo.Droid.Views
                                                             // "Recibo". The same value is passed to the receipt
                                                             // builder.
                                                             var valor = Convert.ToInt32(canastaConfiguracionModel.Valor);
-                                                            FacturaImpresionVenta pruebaPrint = new FacturaImpresionVenta();
-                                                            var data = pruebaPrint.CargarDatosVentaCanasta(registrarVentaCanastaModel, _listaProductoCanastaModel, userVendedor, valor, _moneda, impuestoIncluido);
+                                                            FacturaImpresionVenta print = new FacturaImpresionVenta();
+                                                            var data = print.CargarDatosVentaCanasta(registrarVentaCanastaModel, _listaProductoCanastaModel, userVendedor, valor, _moneda, impuestoIncluido);
                                                             // An empty receipt string skips storage and shows no
                                                             // message.
                                                             if (!string.IsNullOrEmpty(data))
@@ -969,11 +969,11 @@ namespace VelnoTo.Droid.Views
                                                                                     if (canastaConfiguracionModel != null)
                                                                                     {
                                                                                         var valor = Convert.ToInt32(canastaConfiguracionModel.Valor);
-                                                                                        FacturaImpresionVenta pruebaPrint = new FacturaImpresionVenta();
+                                                                                        FacturaImpresionVenta print = new FacturaImpresionVenta();
                                                                                         // The account variant of the receipt builder is
                                                                                         // used, fed with the account fields set on the model
                                                                                         // above.
-                                                                                        var data = pruebaPrint.CargarDatosVentaCanastaCliente(registrarVentaCanastaModel, _listaProductoCanastaModel, userVendedor, valor, _moneda, impuestoIncluido);
+                                                                                        var data = print.CargarDatosVentaCanastaCliente(registrarVentaCanastaModel, _listaProductoCanastaModel, userVendedor, valor, _moneda, impuestoIncluido);
                                                                                         if (!string.IsNullOrEmpty(data))
                                                                                         {
                                                                                             bool resultadoInsertarRecibo = productoCanasta.InsertarRecibo(data, registrarVentaCanastaModel);
@@ -1093,8 +1093,8 @@ namespace VelnoTo.Droid.Views
                                                                                 if (canastaConfiguracionModel != null)
                                                                                 {
                                                                                     var valor = Convert.ToInt32(canastaConfiguracionModel.Valor);
-                                                                                    FacturaImpresionVenta pruebaPrint = new FacturaImpresionVenta();
-                                                                                    var data = pruebaPrint.CargarDatosVentaCanastaCliente(registrarVentaCanastaModel, _listaProductoCanastaModel, userVendedor, valor, _moneda, impuestoIncluido);
+                                                                                    FacturaImpresionVenta print = new FacturaImpresionVenta();
+                                                                                    var data = print.CargarDatosVentaCanastaCliente(registrarVentaCanastaModel, _listaProductoCanastaModel, userVendedor, valor, _moneda, impuestoIncluido);
                                                                                     if (!string.IsNullOrEmpty(data))
                                                                                     {
                                                                                         bool resultadoInsertarRecibo = productoCanasta.InsertarRecibo(data, registrarVentaCanastaModel);

@@ -73,13 +73,13 @@ namespace VelnoTo.Droid.Views
             // The total adds PrecioVenta across all rows. For example, 1.50 + 2.25 shows as the
             // currency text followed by " 3.75". An empty list shows the currency followed by "
             // 0".
-            decimal t = 0;
+            decimal total = 0;
             // suma total ventas turno
             foreach (ProductoCanastaModel productoCanastaModel in lsvVentasIsla.ItemsSource)
             {
-                t = t + productoCanastaModel.PrecioVenta;
+                total = total + productoCanastaModel.PrecioVenta;
             }
-            Total.Text = _moneda + " " + t.ToString();
+            Total.Text = _moneda + " " + total.ToString();
 
 
 

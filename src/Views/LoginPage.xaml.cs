@@ -224,7 +224,7 @@ namespace VelnoTo.Droid.Views
                         string mensajeSQL = "";
                         // The device id is stored with the session and compared later to detect a
                         // session opened on another device.
-                        string mac = App._IdEquipo;
+                        string idEquipo = App._IdEquipo;
 
 
                         List<VendedorIslaModel> vendedorIslas = productoCanastaRepository.LoginVendedor(UsuarioEntry.Text, PasswordEntry.Text, ref mensajeSQL);
@@ -238,7 +238,7 @@ namespace VelnoTo.Droid.Views
                             if (vendedorIslas.Count > 0)
                             {
                                 //  valida la si existe inicio de sesion con ese usuario
-                                SesionVelnoToModel sesionVelnoToModel = sesionVelnoToService.ValidarSesionAbierta(UsuarioEntry.Text, PasswordEntry.Text, ref mensajeSQL, mac);
+                                SesionVelnoToModel sesionVelnoToModel = sesionVelnoToService.ValidarSesionAbierta(UsuarioEntry.Text, PasswordEntry.Text, ref mensajeSQL, idEquipo);
 
                                 // A check that failed on the database shows the connection error.
                                 if (!string.IsNullOrEmpty(mensajeSQL))
@@ -266,7 +266,7 @@ namespace VelnoTo.Droid.Views
                                         // The menu is shown only if the session row was inserted.
                                         // On failure the seller stays on this page with the
                                         // entries intact.
-                                        bool inicioSesion = sesionVelnoToService.InsertarSesionVelnoTo(vendedorIslas[0].IdIslero, mac);
+                                        bool inicioSesion = sesionVelnoToService.InsertarSesionVelnoTo(vendedorIslas[0].IdIslero, idEquipo);
 
                                         if (inicioSesion)
                                         {
@@ -331,7 +331,7 @@ namespace VelnoTo.Droid.Views
 
 
 
-                                                        bool inicioSesion = sesionVelnoToService.InsertarSesionVelnoTo(vendedorIslaModel.IdIslero, mac);
+                                                        bool inicioSesion = sesionVelnoToService.InsertarSesionVelnoTo(vendedorIslaModel.IdIslero, idEquipo);
 
                                                         if (inicioSesion)
                                                         {
@@ -371,7 +371,7 @@ namespace VelnoTo.Droid.Views
                                     // A session left open on this same device is closed and then a
                                     // fresh one is opened. A session on a different device blocks
                                     // login until it is closed there.
-                                    if (mac.Equals(sesionVelnoToModel.IdEquipo))
+                                    if (idEquipo.Equals(sesionVelnoToModel.IdEquipo))
                                     {
                                         bool cierreSesion = sesionVelnoToService.CerrarSesion(sesionVelnoToModel.IdSesionUsuario);
                                         // If closing fails, the seller is told and stays on this
@@ -475,7 +475,7 @@ namespace VelnoTo.Droid.Views
         {
             SesionVelnoToService sesionVelnoToService = new SesionVelnoToService(_ip, _user, _pass);
             // Reads the device id again so the new session is tied to this device.
-            string mac = App._IdEquipo;
+            string idEquipo = App._IdEquipo;
             var vendedorIslaModel = new VendedorIslaModel
             {
                 Nombre = listaVendedorIslaModels[0].Nombre,
@@ -487,7 +487,7 @@ namespace VelnoTo.Droid.Views
             if (listaVendedorIslaModels.Count == 1)
             {
 
-                bool inicioSesion = sesionVelnoToService.InsertarSesionVelnoTo(listaVendedorIslaModels[0].IdIslero, mac);
+                bool inicioSesion = sesionVelnoToService.InsertarSesionVelnoTo(listaVendedorIslaModels[0].IdIslero, idEquipo);
                 if (inicioSesion)
                 {
                     App._Usuario = UsuarioEntry.Text;
@@ -548,7 +548,7 @@ namespace VelnoTo.Droid.Views
 
 
                                 //Abrir la sesión sql
-                                bool inicioSesion = sesionVelnoToService.InsertarSesionVelnoTo(vendedorIslaModel.IdIslero, mac);
+                                bool inicioSesion = sesionVelnoToService.InsertarSesionVelnoTo(vendedorIslaModel.IdIslero, idEquipo);
                                 if (inicioSesion)
                                 {
                                     App._Usuario = UsuarioEntry.Text;

@@ -96,8 +96,8 @@ namespace VelnoTo.Droid.Views
 						productoCanastaModel.Cantidad = Convert.ToInt32(CantidadEntry.Text);
 						// AgregarProducto returns true when the product was already in the cart
 						// and was modified, false when it was newly added.
-						bool aux = this._listaProductoPage.AgregarProducto(productoCanastaModel);
-						if (aux)
+						bool existeProducto = this._listaProductoPage.AgregarProducto(productoCanastaModel);
+						if (existeProducto)
 						{
 							await DisplayAlert("Información", "El producto existe en la carrito y fue modificado", "OK");
 							this.Navigation.PopModalAsync();
