@@ -86,10 +86,8 @@ namespace VelnoTo.Droid.Views
 						if (productoCanastaModel.Nombre.Length > 14) { productoCanastaModel.Nombre = productoCanastaModel.Nombre.Substring(0, 14); }
 						productoCanastaModel.VrUnit = decimal.Round(productoCanastaModel.PrecioVenta, 2);
 						// Unit price is rounded to 2 decimals before multiplying by the typed
-						// quantity, then the line total is rounded again; e.g. 2.345 rounds to
-						// 2.35 (banker's rounding gives 2.34 at exactly .345 only for 2.345m?
-						// decimal.Round uses to-even, so 2.345 becomes 2.34) and 3 units give
-						// 7.02.
+						// quantity, then the line total is rounded again; decimal.Round rounds to
+						// even, so 2.345 becomes 2.34 and 3 units give 7.02.
 						productoCanastaModel.PrecioVenta = decimal.Round(decimal.Round(productoCanastaModel.PrecioVenta, 2) * Convert.ToInt32(CantidadEntry.Text), 2);
 						// Quantity is read from the entry again; the check above keeps it the searched
 						// quantity.
