@@ -51,14 +51,14 @@ namespace VelnoTo.Droid.Impresiones
             receipt_data += " " + newLine +
                 linea;
 
-            var mRegistrarVentaCanastaModel = new RegistrarVentaCanastaModel()
+            var registrarVentaCanastaModel = new RegistrarVentaCanastaModel()
             {
                 NumeroFactura = 0,
                 IdPosicion = idPosicionImpresion
             };
             ProductoCanasta productoCanasta = new ProductoCanasta(ip, user, password);
 
-            if (productoCanasta.InsertarRecibo(receipt_data, mRegistrarVentaCanastaModel))
+            if (productoCanasta.InsertarRecibo(receipt_data, registrarVentaCanastaModel))
             {
                 return true;
             }
